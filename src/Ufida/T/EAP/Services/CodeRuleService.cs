@@ -72,7 +72,7 @@ namespace Ufida.T.EAP.Services
         /// </summary>
         /// <param name="ruleName"></param>
         /// <returns></returns>
-        [ServiceMethod(CompressionLevel = CompressionLevel.NoNeed, AutoTran = AutoTran.NeedTran, Persist = Persist.need)]
+        [ServiceMethod(CompressionLevel = CompressionLevel.None, AutoTran = AutoTran.NeedTran, Persist = Persist.need)]
         public String getCodeValue(String ruleName)
 		{
 			return this.getCodeValue(null, ruleName);

@@ -16,7 +16,7 @@ namespace Ufida.T.EAP.Services
 	{
 		private static readonly ILog log = LogManager.GetLogger("CommonFindService");
 
-        [ServiceMethod(CompressionLevel = CompressionLevel.NoNeed)]
+        [ServiceMethod(CompressionLevel = CompressionLevel.None)]
 		public Field[] find(String objectName, String id)
 		{
             String TabName = BusinessObjectHelper.getObjectByName(objectName).MainTable ; 

@@ -15,7 +15,7 @@ namespace Ufida.T.EAP.Services.coreServices
   {
     private static readonly ILog log = LogManager.GetLogger("AttchFileService");
     /**得到某个对象实例某项目附件的索引*/
-    [ServiceMethod(CompressionLevel=CompressionLevel.none)]
+    [ServiceMethod(CompressionLevel=CompressionLevel.None)]
     public AttchFile[] getFiles(string ObjectName)
     {
       IList lst = DBSessionFactory.getDBSession().find("select id,objectid,filename,filetitle,filetype,userid,createdate,updatedate,filesize from sys_userfile where objectid='"+SqlText(ObjectName)+"'");
@@ -37,7 +37,7 @@ namespace Ufida.T.EAP.Services.coreServices
       }
       return aFile;
     }
-    [ServiceMethod(CompressionLevel=CompressionLevel.none)]
+    [ServiceMethod(CompressionLevel=CompressionLevel.None)]
     public byte[] getFileContent(string FileID)
     {
       IList lst = DBSessionFactory.getDBSession().find("select filecontent from sys_userfile where id='"+SqlText(FileID)+"'");

@@ -1,0 +1,38 @@
+using System.IO;
+using Ufida.T.EAP.Aop.Server;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("server")]
+    public class ConsoleClientTests
+    {
+        public ConsoleClientTests(ServerFixture server)
+        {
+        }
+
+        [Fact]
+        public void ServesCommandsLineByLine()
+        {
+            StringWriter output = new StringWriter();
+            new ConsoleClient(output).Serve(new StringReader(
+                "IGranuleLockService.IsLocked x\n" +
+                "login admin\n" +
+                "IGranuleLockService.AddLock \"console lock\"\n" +
+                "IGranuleLockService.IsLocked \"console lock\"\n" +
+                "IRemoteFileSerivce.create c.bin <base64Binary>aGk=</base64Binary>\n" +
+                "IRemoteFileSerivce.getStr c.bin\n" +
+                "IRemoteFileSerivce.GetFileName null\n" +
+                "IGranuleLockService.nothing\n" +
+                "quit\n" +
+                "IGranuleLockService.IsLocked x\n"));
+            string[] lines = output.ToString().TrimEnd().Split('\n');
+            Assert.StartsWith("error: InvalidOperationException", lines[0]);
+            Assert.StartsWith("ok ", lines[1]);
+            Assert.Equal(new[] { "ok", "true", "true", "hi" }, new[] { lines[2].Trim(), lines[3].Trim(), lines[4].Trim(), lines[5].Trim() });
+            Assert.Contains("c.bin</string>", lines[6]);
+            Assert.StartsWith("error: MissingMethodException", lines[7]);
+            Assert.Equal(8, lines.Length);
+        }
+    }
+}
