@@ -546,6 +546,13 @@ namespace SqlServer
             }
         }
 
+        // A uniqueidentifier column takes GUIDs only, as on SQL Server: the end of its definition.
+        private static string GuidCheck(List<Tok> type, string column)
+        {
+            return Is(type[0], "uniqueidentifier") || type[0].Text.Equals("[uniqueidentifier]", StringComparison.OrdinalIgnoreCase)
+                ? " CHECK (" + column + " RLIKE '^[[:xdigit:]]{8}(-[[:xdigit:]]{4}){3}-[[:xdigit:]]{12}$')" : "";
+        }
+
         // The type at t[i] and its (...) if any; returns the index of its last token.
         private static int TypeEnd(List<Tok> t, int i)
         {
@@ -723,7 +730,7 @@ namespace SqlServer
                         rest.RemoveRange(identity + 1, Close(rest, identity + 1) - identity);
                     rest[identity].Text = "AUTO_INCREMENT";
                 }
-                columns.Add(def[0].Text + " " + DdlType(def.GetRange(1, typeEnd)) + " " + Text(rest));
+                columns.Add(def[0].Text + " " + DdlType(def.GetRange(1, typeEnd)) + " " + Text(rest) + GuidCheck(def.GetRange(1, typeEnd), def[0].Text));
             }
             List<Tok> tail = t.GetRange(close + 1, t.Count - close - 1);
             RemoveFileGroups(tail);
@@ -751,10 +758,14 @@ namespace SqlServer
                     t[i].Text = "MODIFY";
                 bool column = (Is(t, i, "add") && !Is(t, i + 1, "constraint") && !Is(t, i + 1, "primary") && !Is(t, i + 1, "foreign"))
                     || (Is(t, i, "column") && Is(t, i - 1, "modify"));
-                if (column && IsName(t, i + 2) && i + 2 < t.Count)
+                if (column && IsName(t, i + 2))
                 {
                     int end = TypeEnd(t, i + 2);
-                    Splice(t, i + 2, end, DdlType(t.GetRange(i + 2, end - i - 1)));
+                    List<Tok> type = t.GetRange(i + 2, end - i - 1);
+                    int defEnd = t.FindIndex(end, x => Is(x, ","));
+                    if (GuidCheck(type, t[i + 1].Text).Length > 0)
+                        t.InsertRange(defEnd < 0 ? t.Count : defEnd, Lex(GuidCheck(type, t[i + 1].Text)));
+                    Splice(t, i + 2, end, DdlType(type));
                 }
             }
         }
