@@ -1,6 +1,4 @@
 // Namespaces that the services name in using directives and take no type from.
 namespace Util { }
-namespace Ufida.T.EAP.Utils { }
-namespace Ufida.T.EAP.Dal { }
 namespace Ufida.T.EAP.Entity.DBhelper { }
 namespace Ufida.T.EAP.Interface.Permission { }

@@ -66,9 +66,11 @@ namespace SqlServer
             return new MySqlParameter();
         }
 
+        // A batch of comments alone does nothing, as on SQL Server.
         public override int ExecuteNonQuery()
         {
-            return Ready().ExecuteNonQuery();
+            MySqlCommand command = Ready();
+            return command.CommandText.Trim().Length == 0 ? -1 : command.ExecuteNonQuery();
         }
 
         // The first column of the first row of the first result, read as SqlClient reads it.

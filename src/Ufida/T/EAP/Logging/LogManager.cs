@@ -37,7 +37,7 @@ namespace Ufida.T.EAP.Logging
                 {
                     string dir = Constants.getAbsolutePath("/log/");
                     Directory.CreateDirectory(dir);
-                    File.AppendAllText(dir + "server.log", line, Encoding.UTF8);
+                    File.AppendAllText(dir + "server.log", line, new UTF8Encoding(false));
                 }
                 catch (IOException)
                 {

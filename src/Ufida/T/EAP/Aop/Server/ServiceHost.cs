@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Ufida.T.EAP.Aop.Imp;
 using Ufida.T.EAP.Aop.Session;
+using Ufida.T.EAP.Dal;
 
 namespace Ufida.T.EAP.Aop.Server
 {
@@ -98,14 +99,24 @@ namespace Ufida.T.EAP.Aop.Server
             UserSession previous = SessionManager.getSession();
             SessionManager.bind(session);
             session.touch();
+            DBSessionFactory.enterCall();
+            DBSession tranSession = null;
+            bool success = false;
             try
             {
                 object service = getInstance(session, impl);
                 if (attr != null && attr.Persist == Persist.need && service is IPersistService)
                     ((IPersistService)service).init();
+                if (attr != null && attr.AutoTran == AutoTran.NeedTran)
+                {
+                    tranSession = DBSessionFactory.getDBSession();
+                    tranSession.beginCallTransaction();
+                }
                 try
                 {
-                    return method.Invoke(service, args);
+                    object result = method.Invoke(service, args);
+                    success = true;
+                    return result;
                 }
                 catch (TargetInvocationException e)
                 {
@@ -115,6 +126,9 @@ namespace Ufida.T.EAP.Aop.Server
             }
             finally
             {
+                if (tranSession != null)
+                    tranSession.endCallTransaction(success);
+                DBSessionFactory.exitCall();
                 SessionManager.bind(previous);
             }
         }
