@@ -55,7 +55,7 @@ namespace Ufida.T.EAP.Aop.Imp
 
     /// <summary>
     /// A service that keeps state for its session: the host keeps one instance per session and
-    /// calls init() before each of its Persist.need methods.
+    /// calls init() before each of its Persist.need methods that return a value.
     /// </summary>
     public interface IPersistService
     {

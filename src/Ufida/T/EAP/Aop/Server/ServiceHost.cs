@@ -105,7 +105,9 @@ namespace Ufida.T.EAP.Aop.Server
             try
             {
                 object service = getInstance(session, impl);
-                if (attr != null && attr.Persist == Persist.need && service is IPersistService)
+                // What the session's instance handed out before and no call confirmed goes back
+                // before it hands out more; a call that confirms (returns nothing) keeps it.
+                if (attr != null && attr.Persist == Persist.need && service is IPersistService && method.ReturnType != typeof(void))
                     ((IPersistService)service).init();
                 if (attr != null && attr.AutoTran == AutoTran.NeedTran)
                 {
