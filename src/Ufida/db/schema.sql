@@ -14,6 +14,154 @@ INSERT INTO Sys_LoginUser (id, loginID, name, language) VALUES ('00000000-0000-0
 GO
 
 -- Toolbar buttons, roles and rights, navigation, envelopes, attachments, code numbering
+CREATE TABLE sys_BoButton (
+    id nvarchar(50) NOT NULL,
+    object nvarchar(50) NOT NULL,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    lVisible int NULL,
+    lListVisible int NULL,
+    lCardVisible int NULL,
+    lPos int NULL,
+    actionclazz nvarchar(200) NULL,
+    nextobject nvarchar(50) NULL,
+    nextbutton nvarchar(50) NULL,
+    style nvarchar(50) NULL,
+    PRIMARY KEY (id, object)
+)
+GO
+CREATE TABLE sys_DefaultButton (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    lVisible int NULL,
+    lListVisible int NULL,
+    lCardVisible int NULL,
+    lPos int NULL,
+    actionclazz nvarchar(200) NULL,
+    nextobject nvarchar(50) NULL,
+    nextbutton nvarchar(50) NULL,
+    style nvarchar(50) NULL
+)
+GO
+INSERT INTO sys_DefaultButton (id, name, title, lVisible, lListVisible, lCardVisible, lPos, actionclazz, nextobject, nextbutton, style) VALUES ('buttonnew', 'buttonnew', N'新增', 1, 1, 1, 0, '', '', '', '')
+INSERT INTO sys_DefaultButton (id, name, title, lVisible, lListVisible, lCardVisible, lPos, actionclazz, nextobject, nextbutton, style) VALUES ('buttonsave', 'buttonsave', N'保存', 1, 0, 1, 1, '', '', '', '')
+INSERT INTO sys_DefaultButton (id, name, title, lVisible, lListVisible, lCardVisible, lPos, actionclazz, nextobject, nextbutton, style) VALUES ('buttondel', 'buttondel', N'删除', 1, 1, 1, 2, '', '', '', '')
+INSERT INTO sys_DefaultButton (id, name, title, lVisible, lListVisible, lCardVisible, lPos, actionclazz, nextobject, nextbutton, style) VALUES ('buttonprint', 'buttonprint', N'打印', 1, 1, 1, 3, '', '', '', '')
+INSERT INTO sys_DefaultButton (id, name, title, lVisible, lListVisible, lCardVisible, lPos, actionclazz, nextobject, nextbutton, style) VALUES ('buttonoutput', 'buttonoutput', N'输出', 1, 1, 0, 4, '', '', '', '')
+GO
+CREATE TABLE Sys_ShortCutMenu (
+    object nvarchar(50) NOT NULL,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    parent nvarchar(50) NULL,
+    lLevel int NULL,
+    lPos int NULL
+)
+GO
+CREATE TABLE SYS_UserButtons (
+    userid nvarchar(50) NOT NULL,
+    objectname nvarchar(50) NOT NULL,
+    buttons nvarchar(max) NULL
+)
+GO
+CREATE TABLE sys_role (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NULL
+)
+GO
+CREATE TABLE sys_userdata (
+    userid nvarchar(50) NOT NULL,
+    data int NULL
+)
+GO
+CREATE TABLE sys_usermenuitems (
+    userid nvarchar(50) NOT NULL,
+    menuitemid nvarchar(50) NOT NULL
+)
+GO
+CREATE TABLE Sys_TopMenu (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    parent nvarchar(50) NULL,
+    lLevel int NULL,
+    lPos int NULL,
+    shortcutkey nvarchar(50) NULL,
+    dll nvarchar(200) NULL,
+    class nvarchar(200) NULL
+)
+GO
+CREATE TABLE sys_usertoolbar (
+    idemployee nvarchar(50) NOT NULL,
+    buttonname nvarchar(100) NULL,
+    toolbar nvarchar(100) NULL,
+    menuname nvarchar(100) NULL,
+    lpos int NULL,
+    visible int NULL
+)
+GO
+CREATE TABLE Sys_Nav (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    ldefault int NULL,
+    classname nvarchar(200) NULL,
+    dll nvarchar(200) NULL,
+    lPos int NULL
+)
+GO
+CREATE TABLE Sys_NavItem (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    ldefault int NULL,
+    idMenu nvarchar(50) NULL,
+    lPopup int NULL,
+    lVisible int NULL,
+    classname nvarchar(200) NULL,
+    dll nvarchar(200) NULL,
+    lPos int NULL
+)
+GO
+CREATE TABLE Sys_Plug (
+    name nvarchar(50) NOT NULL
+)
+GO
+CREATE TABLE Sys_Link (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    title nvarchar(100) NULL,
+    gettitle AS (title),
+    address nvarchar(500) NULL,
+    icon nvarchar(200) NULL,
+    username nvarchar(50) NULL,
+    lPos int NULL
+)
+GO
+CREATE TABLE sys_statici18n (
+    ID nvarchar(50) NOT NULL PRIMARY KEY,
+    resourceID nvarchar(200) NOT NULL,
+    sourceUI nvarchar(200) NULL
+)
+GO
+CREATE TABLE sys_i18n (
+    Sourceid nvarchar(50) NOT NULL,
+    Language nvarchar(50) NOT NULL,
+    title nvarchar(500) NULL
+)
+GO
+CREATE TABLE sys_baseword (
+    fromword nvarchar(200) NOT NULL,
+    toword nvarchar(200) NULL,
+    language nvarchar(50) NOT NULL
+)
+GO
 
 -- Business objects, fields and enumerations
 

@@ -300,7 +300,7 @@ namespace Ufida.T.EAP.Services
                   sql = "select name,getTitle,parent,lLevel,lPos,shortcutkey,dll,class,n.id from Sys_TopMenu n inner join  sys_usermenuitems u on u.menuitemid=n.id where u.userid='"+sqlValue(user.UserID)+"' order by n.lLevel,n.parent,n.lPos";
             }
             IList rs = DBSessionFactory.getDBSession().find(sql);
-            TMenuItem[] menus = new TMenuItem[rs.Count+1];
+            TMenuItem[] menus = new TMenuItem[rs.Count];
 
             int i = 0;
             foreach (IList r in rs)

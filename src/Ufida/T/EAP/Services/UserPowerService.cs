@@ -77,7 +77,7 @@ namespace Ufida.T.EAP.Services
             //添加功能授权功能权限记录
             for (int i = 0; i < r.menuitems.GetLength(0); i++)
             {
-                DBSessionFactory.getDBSession().execute("insert sys_usermenuitems(userid,menuitemid) values('" + sqlValue(r.id) + "','" + sqlValue(r.menuitems[i].Name) + "')");
+                DBSessionFactory.getDBSession().execute("insert sys_usermenuitems(userid,menuitemid) values('" + sqlValue(r.id) + "','" + sqlValue(r.menuitems[i].Id) + "')");
             }
             IList rs2 = DBSessionFactory.getDBSession().find("select id from sys_topmenu where name = 'Line'");
             for (int i = 0; i < rs2.Count; i++) {
