@@ -162,6 +162,58 @@ CREATE TABLE sys_baseword (
     language nvarchar(50) NOT NULL
 )
 GO
+CREATE TABLE CRM_Envelop (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    title nvarchar(100) NULL,
+    fileName nvarchar(200) NULL,
+    userid nvarchar(50) NULL,
+    sys int NULL,
+    hasTemplate int NULL
+)
+GO
+CREATE TABLE sys_userfile (
+    id nvarchar(50) NOT NULL PRIMARY KEY,
+    objectid nvarchar(50) NULL,
+    filename nvarchar(200) NULL,
+    filetitle nvarchar(200) NULL,
+    filetype nvarchar(50) NULL,
+    userid nvarchar(50) NULL,
+    createdate datetime NULL,
+    updatedate datetime NULL,
+    filesize bigint NULL,
+    filecontent image NULL
+)
+GO
+CREATE TABLE code_rule (
+    id nvarchar(32) NOT NULL PRIMARY KEY,
+    name nvarchar(50) NULL,
+    title nvarchar(100) NULL,
+    rulecodex nvarchar(20) NULL,
+    prefix nvarchar(20) NULL
+)
+GO
+CREATE TABLE code_recorder (
+    id nvarchar(32) NOT NULL PRIMARY KEY,
+    idcode_rule nvarchar(32) NOT NULL,
+    fathercode nvarchar(100) NULL,
+    maxvalue bigint NOT NULL
+)
+GO
+CREATE TABLE CRM_ParameterConfig (
+    paraCode nvarchar(20) NOT NULL PRIMARY KEY,
+    paraValue nvarchar(500) NULL
+)
+GO
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM011', N'祝您生日快乐！')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM019', 'crm@localhost')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM063', 'EMAIL')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM065', '0')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM066', N'生日祝福')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM067', 'localhost')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM068', '25')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM069', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM070', '22B7715AC000')
+GO
 
 -- Business objects, fields and enumerations
 

@@ -187,6 +187,26 @@ namespace Ufida.T.EAP.Dal
             return executeNonQuery(sql);
         }
 
+        /// <summary>
+        /// Runs sql with its parameters given as name, value pairs: execute(sql, "id", id, ...).
+        /// </summary>
+        public int execute(string sql, params object[] nameValues)
+        {
+            try
+            {
+                using (DbCommand cmd = command(sql))
+                {
+                    for (int i = 0; i + 1 < nameValues.Length; i += 2)
+                        addParameter(cmd, (string)nameValues[i], nameValues[i + 1]);
+                    return cmd.ExecuteNonQuery();
+                }
+            }
+            catch (DbException e)
+            {
+                throw error(e, sql);
+            }
+        }
+
         public int executeNonQuery(string sql)
         {
             try

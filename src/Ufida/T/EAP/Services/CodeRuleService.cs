@@ -503,11 +503,11 @@ namespace Ufida.T.EAP.Services
 					codeValues = this.innerGetCodeValues(fatherCodeValue, prefix, level, rulecodexs[level], theBeginValue, num);
 					if (fatherCodeValue != null && !fatherCodeValue.Trim().Equals(""))
 					{
-						dbs.executeNonQuery(" insert into code_recorder(id,idcode_rule,fathercode,maxvalue) values('" + Guid.NewGuid().ToString("N") + "','" + escapeSql(rid) + "','" + escapeSql(fatherCodeValue) + "'," + (theBeginValue + codeValues.Count) + ")");
+						dbs.executeNonQuery(" insert into code_recorder(id,idcode_rule,fathercode,maxvalue) values('" + Guid.NewGuid().ToString("N") + "','" + escapeSql(rid) + "','" + escapeSql(fatherCodeValue) + "'," + (theBeginValue + codeValues.Count - 1) + ")");
 					}
 					else
 					{
-						dbs.executeNonQuery(" insert into code_recorder(id,idcode_rule,maxvalue) values('" + Guid.NewGuid().ToString("N") + "','" + escapeSql(rid) + "'," + (theBeginValue + codeValues.Count) + ")");
+						dbs.executeNonQuery(" insert into code_recorder(id,idcode_rule,maxvalue) values('" + Guid.NewGuid().ToString("N") + "','" + escapeSql(rid) + "'," + (theBeginValue + codeValues.Count - 1) + ")");
 					}
 				}
 				dbs.commit();

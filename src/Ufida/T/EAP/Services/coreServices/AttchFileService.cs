@@ -54,21 +54,21 @@ namespace Ufida.T.EAP.Services.coreServices
     public void addFile(AttchFile aFile)
     {
       string sql;
-      sql="insert into sys_userfiles(id,filename,filetitle,filetype,creater,createdate,updatedate) values('"+
-        SqlText(aFile.FileID)+"','"+SqlText(aFile.FileName) +"','"+SqlText(aFile.Title) +"','"+SqlText(aFile.FileType) +"','"+SqlText(aFile.Creater)+"','"+
-        aFile.CreateDate+"',getdate())";
+      sql="insert into sys_userfile(id,objectid,filename,filetitle,filetype,userid,createdate,updatedate,filesize) values('"+
+        SqlText(aFile.FileID)+"','"+SqlText(aFile.ObjectID)+"','"+SqlText(aFile.FileName) +"','"+SqlText(aFile.Title) +"','"+SqlText(aFile.FileType) +"','"+SqlText(aFile.Creater)+"','"+
+        aFile.CreateDate+"',getdate(),"+aFile.FileSize+")";
       DBSessionFactory.getDBSession().execute(sql);
     }
 
     public void delFile(AttchFile aFile)
     {
-      DBSessionFactory.getDBSession().execute("delete sys_userfiles where id='"+SqlText(aFile.FileID)+"'");
+      DBSessionFactory.getDBSession().execute("delete sys_userfile where id='"+SqlText(aFile.FileID)+"'");
     }
 
     public void updateFile(AttchFile aFile)
     {
-      string sql="";
-      DBSessionFactory.getDBSession().execute(sql);
+      string sql="update sys_userfile set filename=@filename,filetitle=@filetitle,filetype=@filetype,filesize=@filesize,updatedate=getdate() where id=@id";
+      DBSessionFactory.getDBSession().execute(sql,"filename",aFile.FileName,"filetitle",aFile.Title,"filetype",aFile.FileType,"filesize",aFile.FileSize,"id",aFile.FileID);
     }
 
     private static string SqlText(string value)
