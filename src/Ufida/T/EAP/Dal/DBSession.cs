@@ -209,17 +209,7 @@ namespace Ufida.T.EAP.Dal
 
         public int executeNonQuery(string sql)
         {
-            try
-            {
-                using (DbCommand cmd = command(sql))
-                {
-                    return cmd.ExecuteNonQuery();
-                }
-            }
-            catch (DbException e)
-            {
-                throw error(e, sql);
-            }
+            return execute(sql, new object[0]);
         }
 
         /// <summary>
@@ -227,18 +217,7 @@ namespace Ufida.T.EAP.Dal
         /// </summary>
         public void executeNonQueryWithImage(string sql, string paramName, byte[] data)
         {
-            try
-            {
-                using (DbCommand cmd = command(sql))
-                {
-                    addParameter(cmd, paramName, data);
-                    cmd.ExecuteNonQuery();
-                }
-            }
-            catch (DbException e)
-            {
-                throw error(e, sql);
-            }
+            execute(sql, paramName, data);
         }
 
         private static void addParameter(DbCommand cmd, string name, object value)
