@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using Ufida.T.EAP.Aop.Session;
 using Ufida.T.EAP.Interface;
 using Xunit;
@@ -62,6 +63,7 @@ namespace Tests
             server.Call(a, "IGranuleLockService.EnterIntoOptimismLockCyc", "rec4");
             server.Call(b, "IGranuleLockService.EnterIntoOptimismLockCyc", "rec4");
             Assert.False((bool)server.Call(a, "IGranuleLockService.IsOptimismLocked", "rec4"));
+            Thread.Sleep(5); // a save counts when it comes after the entry, in milliseconds
 
             Assert.Null(server.Call(a, "IGranuleLockService.AddOptimismLock", "rec4"));
             Assert.True((bool)server.Call(b, "IGranuleLockService.IsOptimismLocked", "rec4"));
