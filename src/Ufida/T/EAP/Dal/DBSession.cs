@@ -187,6 +187,26 @@ namespace Ufida.T.EAP.Dal
             return executeNonQuery(sql);
         }
 
+        /// <summary>
+        /// Runs sql with each entry of parameters (name without the @, value) as a parameter.
+        /// </summary>
+        public int execute(string sql, IDictionary parameters)
+        {
+            try
+            {
+                using (DbCommand cmd = command(sql))
+                {
+                    foreach (DictionaryEntry p in parameters)
+                        addParameter(cmd, (string)p.Key, p.Value);
+                    return cmd.ExecuteNonQuery();
+                }
+            }
+            catch (DbException e)
+            {
+                throw error(e, sql);
+            }
+        }
+
         public int executeNonQuery(string sql)
         {
             try

@@ -68,7 +68,8 @@ namespace Ufida.T.EAP.Services
                 string sSql = "insert into sys_Object(name,title,MainTable,type,lMain)values('" + EscapeSql(oa.Name) + "','" + EscapeSql(oa.Title) + "' ,'" + EscapeSql(oa.MainTable) + "','" + EscapeSql(oa.Type) + "'," + oa.Main + ")";
                 dbSession.execute(sSql);
                 //多语
-                sSql = "insert into Sys_I18n(id,ResourceId,title,SourceTable,SourceID)vlaues()";
+                sSql = "insert into Sys_I18n(id,ResourceId,title,SourceTable,SourceID)values('" + TGuid.NewGuid() + "','" + EscapeSql(oa.Name) + "','" + EscapeSql(oa.Title)
+                    + "','sys_Object',(select id from sys_Object where name='" + EscapeSql(oa.Name) + "'))";
                 dbSession.execute(sSql);
                 //建表
                 string lang = session.getAttribute("lang").ToString();
@@ -120,6 +121,7 @@ namespace Ufida.T.EAP.Services
                 }
 
                 dbSession.commit();
+                Ufida.T.EAP.Entity.EntityCache.setObjectFieldsChanged(oa.Name);
 
                 // Sent after commit, so clients never reload a half-written definition.
                 BroadCastWorker.broadcast(null, oa.Name, "objectAttr_changed", BroadCastTarget.CS);
@@ -197,11 +199,12 @@ namespace Ufida.T.EAP.Services
                 dbSession.execute("delete from  Sys_RelationObject  where object = '" + name + "'  ");
                 dbSession.execute("delete from  Sys_ListViewColumn  where object = '" + name + "'  ");
 
-                dbSession.execute("delete from  Sys_Enum  where object = '" + name + "'  ");
                 dbSession.execute("DELETE Sys_EnumItem FROM Sys_EnumItem INNER JOIN       Sys_Enum ON Sys_Enum.id = Sys_EnumItem.idEnum WHERE Sys_Enum.object = '" + name + "'  ");
+                dbSession.execute("delete from  Sys_Enum  where object = '" + name + "'  ");
                 dbSession.execute("delete from   Sys_BoButton  where object = '" + name + "'  ");
 
                 dbSession.commit();
+                Ufida.T.EAP.Entity.EntityCache.setObjectFieldsChanged(oa.Name);
 
                 BroadCastWorker.broadcast(null, oa.Name, "objectAttr_changed", BroadCastTarget.CS);
             }

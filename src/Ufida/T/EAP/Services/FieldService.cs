@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using Ufida.T.EAP.Entity;
+using DBhelper = Ufida.T.EAP.Entity.DBhelper;
 using Ufida.T.EAP.Dal;
 using Ufida.T.EAP.ErrorInfo;
 using Ufida.T.EAP.Interface;
@@ -998,7 +999,7 @@ namespace Ufida.T.EAP.Services
             {
                 dbSession.beginTransaction();
 
-                dbSession.execute("update sys_ui_fieldgroup,title=gettitle  set lVisible=0,lPos=1000 where object='" + Esc(objectName) + "'");
+                dbSession.execute("update sys_ui_fieldgroup set title=gettitle, lVisible=0,lPos=1000 where object='" + Esc(objectName) + "'");
                 for (int i = 0; i < selectedFieldGroup.Length; i++)
                 {
                     dbSession.execute("update sys_ui_fieldgroup  set lVisible=1" +
