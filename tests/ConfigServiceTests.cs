@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Linq;
 using Ufida.T.EAP.Aop.Session;
@@ -120,7 +121,7 @@ namespace Tests
         public void TranslationsAreForUsersWhoseLanguageIsNotChinese()
         {
             server.Execute("insert into sys_statici18n(ID, resourceID, sourceUI) values ('cs1', 'btnOk', 'cfgForm'), ('cs2', 'btnNo', 'cfgOther')");
-            server.Execute("insert into sys_i18n(Sourceid, Language, title) values ('cs1', 'us_english', 'OK'), ('cs1', 'jp', N'はい'), ('cs2', 'us_english', 'No')");
+            server.Execute("insert into sys_i18n(id, Sourceid, Language, title) values ('" + Guid.NewGuid() + "', 'cs1', 'us_english', 'OK'), ('" + Guid.NewGuid() + "', 'cs1', 'jp', N'はい'), ('" + Guid.NewGuid() + "', 'cs2', 'us_english', 'No')");
             server.Execute("insert into sys_baseword(fromword, toword, language) values (N'客户', 'Customer', 'us_english'), (N'订单', N'注文', 'jp')");
             UserSession english = EnglishUser("cfgenglish");
 
