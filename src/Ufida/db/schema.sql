@@ -20,6 +20,28 @@ GO
 -- Records, bills and lists
 
 -- Reports
+CREATE TABLE Sys_ReportTemplateIndex (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    name nvarchar(100) NULL,
+    title nvarchar(200) NULL,
+    groupcode nvarchar(50) NULL,
+    dllname nvarchar(200) NULL,
+    classname nvarchar(200) NULL,
+    filterdllname nvarchar(200) NULL,
+    filterclassname nvarchar(200) NULL
+)
+GO
+CREATE TABLE Sys_ReportQueryIndex (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    idUser varchar(36) NULL,
+    idTemplate varchar(36) NULL,
+    title nvarchar(200) NULL,
+    isFirstShow char(1) NULL,
+    isDefault char(1) NULL
+)
+GO
+CREATE FUNCTION dbo.gettitle(@id varchar(36), @title nvarchar(200)) RETURNS nvarchar(200) AS BEGIN RETURN @title END
+GO
 
 -- Scheduling and database management
 

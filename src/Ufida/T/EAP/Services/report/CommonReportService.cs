@@ -43,7 +43,7 @@ namespace Ufida.T.EAP.Services.report
             string sql = "select a.id,a.name,a.title,a.groupcode,a.dllname,a.classname,b.id,b.idUser,b.idTemplate,"
                 + "dbo.gettitle(b.id,b.title),b.isFirstShow,b.isDefault,a.filterdllname,a.filterclassname from Sys_ReportTemplateIndex a inner join Sys_ReportQueryIndex b on a.id = b.idTemplate "
                 + "where a.groupcode = '" + Quote(paraGroupCode.Trim()) + "' and (b.idUser = '" + Quote(paraUserID.Trim())
-                + "' or b.idUser is null) order by a.groupcode";
+                + "' or b.idUser is null) order by a.groupcode, a.id";
 
             DBSession dbSession = DBSessionFactory.getDBSession();
 
@@ -77,15 +77,15 @@ namespace Ufida.T.EAP.Services.report
                         templateIndexVO.GroupCode = src[3].ToString();
                         templateIndexVO.DllName = src[4].ToString();
                         templateIndexVO.ClassName = src[5].ToString();
-                        templateIndexVO.FilterDllName = src[12].ToString();
-                        templateIndexVO.FilterClassName = src[13].ToString();
+                        templateIndexVO.FilterDllName = Convert.ToString(src[12]);
+                        templateIndexVO.FilterClassName = Convert.ToString(src[13]);
 
                         templateIndexID = src[0].ToString();
                     }
 
                     ReportQueryIndexVO q = new ReportQueryIndexVO();
                     q.ID = src[6].ToString();
-                    q.IdUser = src[7].ToString();
+                    q.IdUser = Convert.ToString(src[7]);
                     q.IdTemplate = src[8].ToString();
                     q.Title = src[9].ToString();
                     q.IsFirstShow = src[10].ToString();
