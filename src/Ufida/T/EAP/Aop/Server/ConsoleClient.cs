@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Xml;
@@ -125,10 +126,31 @@ namespace Ufida.T.EAP.Aop.Server
                 else if (type.IsPrimitive || type == typeof(decimal) || type == typeof(DateTime))
                     value = System.Convert.ChangeType(token.Text, type, CultureInfo.CurrentCulture);
                 else if (token.Text.StartsWith("<"))
-                    value = new XmlSerializer(SerializedType(type), new Type[] { typeof(ArrayList) }).Deserialize(new StringReader(token.Text));
+                    value = new XmlSerializer(SerializedType(type), KnownTypes).Deserialize(new StringReader(token.Text));
                 else
                     return false;
                 return type.IsInstanceOfType(value);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// What lists in XML may hold besides plain values: lists, and the value classes of the
+        /// ValueObject namespaces that XML can carry.
+        /// </summary>
+        private static readonly Type[] KnownTypes = typeof(ConsoleClient).Assembly.GetTypes()
+            .Where(t => t.IsPublic && t.Namespace != null && t.Namespace.StartsWith("Ufida.T.EAP.ValueObject") && Xml(t))
+            .Concat(new[] { typeof(ArrayList) }).ToArray();
+
+        private static bool Xml(Type type)
+        {
+            try
+            {
+                new XmlSerializer(type);
+                return true;
             }
             catch (Exception)
             {
@@ -175,7 +197,7 @@ namespace Ufida.T.EAP.Aop.Server
             namespaces.Add("", "");
             using (XmlWriter writer = XmlWriter.Create(xml, settings))
             {
-                new XmlSerializer(value.GetType(), new Type[] { typeof(ArrayList) }).Serialize(writer, value, namespaces);
+                new XmlSerializer(value.GetType(), KnownTypes).Serialize(writer, value, namespaces);
             }
             return xml.ToString();
         }
