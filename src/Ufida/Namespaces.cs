@@ -2,3 +2,4 @@
 namespace Util { }
 namespace Ufida.T.EAP.Entity.DBhelper { }
 namespace Ufida.T.EAP.Interface.Permission { }
+namespace Ufida.T.EAP.Dict { }

@@ -54,7 +54,7 @@ namespace Ufida.T.EAP.Services
 
             string directStr = Application.StartupPath;
             // str is the parent of the startup folder. For example, C:\App\bin gives C:\App.
-            string str = directStr.Substring(0, directStr.LastIndexOf("\\"));
+            string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
             fileName = str + "\\Admin\\" + fileName;
             fileName = fileName.Replace(" ", "-");
 
@@ -153,7 +153,7 @@ namespace Ufida.T.EAP.Services
 
 
             string directStr = Application.StartupPath;
-            string str = directStr.Substring(0, directStr.LastIndexOf("\\"));
+            string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
             string realFile = str + "\\Admin\\" + fileAddr;
 
             if (!IsUnderDirectory(realFile, str + "\\Admin"))
@@ -172,9 +172,9 @@ namespace Ufida.T.EAP.Services
             // outside the directory.
             try
             {
-                // The trailing backslash stops a sibling folder with the same prefix from passing.
+                // The trailing separator stops a sibling folder with the same prefix from passing.
                 // For example, C:\App\Admin2\x.bak does not start with "C:\App\Admin\".
-                string fullBase = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+                string fullBase = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(path);
                 return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
             }
@@ -569,7 +569,7 @@ namespace Ufida.T.EAP.Services
 
                 //变量初始化
                 string directStr = System.Windows.Forms.Application.StartupPath;
-                string str = directStr.Substring(0, directStr.LastIndexOf("\\"));
+                string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
                 string strDataDir = str + "\\Data\\";
 
                 string strLogicalDataFile = null;
@@ -823,6 +823,7 @@ namespace Ufida.T.EAP.Services
                         vo.ProjectID = projectID;
                         vo.ProjectName = projectName;
                         vo.TimeStr = time;
+                        vo.DbName = dbName;
                     }
                 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -160,6 +161,18 @@ namespace Ufida.T.EAP.Aop.Server
                 foreach (DictionaryEntry entry in (IDictionary)value)
                     entries.Add(Format(entry.Key) + "=" + Format(entry.Value));
                 return "{" + string.Join(", ", entries.ToArray()) + "}";
+            }
+            if (value is DataTable)
+            {
+                List<string> rows = new List<string>();
+                foreach (DataRow row in ((DataTable)value).Rows)
+                {
+                    List<string> fields = new List<string>();
+                    foreach (DataColumn column in row.Table.Columns)
+                        fields.Add(column.ColumnName + "=" + Format(row.IsNull(column) ? null : row[column]));
+                    rows.Add("{" + string.Join(", ", fields.ToArray()) + "}");
+                }
+                return "[" + string.Join(", ", rows.ToArray()) + "]";
             }
             if (value is ArrayList || (value is object[] && value.GetType() == typeof(object[])))
             {

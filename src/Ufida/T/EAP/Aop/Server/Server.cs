@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.IO;
 using System.Text;
@@ -9,6 +10,8 @@ using Ufida.T.EAP.Dal;
 using Ufida.T.EAP.ErrorInfo;
 using Ufida.T.EAP.Interface.login;
 using Ufida.T.EAP.Logging;
+using Ufida.T.EAP.Scheduling;
+using Ufida.T.EAP.Services;
 
 namespace Ufida.T.EAP.Aop.Server
 {
@@ -20,6 +23,11 @@ namespace Ufida.T.EAP.Aop.Server
         private static readonly ILog log = LogManager.GetLogger("EAPServer");
 
         /// <summary>
+        /// Runs the scheduled services again after each of their periods.
+        /// </summary>
+        private static readonly Scheduler scheduler = new Scheduler();
+
+        /// <summary>
         /// Starts the server on the root folder that holds config/ and files/.
         /// </summary>
         public static void Start(string root)
@@ -29,7 +37,24 @@ namespace Ufida.T.EAP.Aop.Server
             DBConnectionFactory.loadDBInfos(Constants.getAbsolutePath("/config/DataBaseConfig.xml"));
             foreach (string dsName in DBConnectionFactory.DBInfos.Keys)
                 installSchema(DBSessionFactory.getDBSession(dsName));
+            startSchedulingService(new DBRestoreSchedulingService(), TimeSpan.FromMinutes(5));
             log.Info("服务器启动: " + Constants.RootPath);
+        }
+
+        /// <summary>
+        /// Runs a scheduled service now, and again on the scheduler's thread after each period.
+        /// </summary>
+        private static void startSchedulingService(SchedulingUnit service, TimeSpan period)
+        {
+            try
+            {
+                service.run();
+            }
+            catch (Exception e)
+            {
+                log.Warn(service.GetType().Name + ".run: " + e);
+            }
+            scheduler.add(service, DateTime.Now + period, period);
         }
 
         /// <summary>
