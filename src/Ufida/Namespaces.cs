@@ -5,4 +5,4 @@ namespace Ufida.T.EAP.Util.UniqueCode { }
 namespace Ufida.T.EAP.Aop.Policy { }
 namespace Ufida.T.EAP.Interface.Entity { }
 namespace Ufida.T.EAP.Exceptions { }
-namespace Ufida.T.EAP.ValueObject { }
+namespace Ufida.T.EAP.Dict { }
