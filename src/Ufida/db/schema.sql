@@ -13,6 +13,29 @@ GO
 INSERT INTO Sys_LoginUser (id, loginID, name, language) VALUES ('00000000-0000-0000-0000-000000000001', N'admin', N'系统管理员', N'简体中文')
 GO
 
+-- CRM tables that several services read: the employees (the users' CRM_Employee.id is their
+-- Sys_LoginUser.id), and the customers' contact people
+CREATE TABLE CRM_Employee (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    code nvarchar(50) NULL,
+    name nvarchar(50) NULL,
+    idDepartment varchar(36) NULL,
+    mobileTeleNumber nvarchar(50) NULL,
+    email nvarchar(100) NULL
+)
+GO
+CREATE TABLE CRM_CustomerContactMan (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    idCustomer varchar(36) NULL,
+    name nvarchar(50) NULL,
+    contactManCallName nvarchar(50) NULL,
+    contactManGender nvarchar(10) NULL,
+    contactManBirthDay datetime NULL,
+    email nvarchar(100) NULL,
+    mobileTeleNumber nvarchar(50) NULL
+)
+GO
+
 -- Toolbar buttons, roles and rights, navigation, envelopes, attachments, code numbering
 CREATE TABLE sys_BoButton (
     id nvarchar(50) NOT NULL,
