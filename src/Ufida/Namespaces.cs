@@ -6,3 +6,4 @@ namespace Ufida.T.EAP.Aop.Policy { }
 namespace Ufida.T.EAP.Interface.Entity { }
 namespace Ufida.T.EAP.Exceptions { }
 namespace Ufida.T.EAP.Dict { }
+namespace Ufida.T.EAP.Interface.SoftService { }

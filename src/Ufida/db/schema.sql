@@ -399,5 +399,57 @@ GO
 -- Scheduling and database management
 
 -- Mail, birthday greetings, activity reminders
+-- The activities of the calendar: RemindSchedulingService reads CRM_Activity.* by position in
+-- this column order. Dates and times are text (yyyy-MM-dd, HH:mm:ss); remindTime is
+-- "unit-amount" (unit 01 minutes, 02 hours, 03 days); status 'Y' is done.
+CREATE TABLE CRM_Activity (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    name nvarchar(100) NULL,
+    code nvarchar(50) NULL,
+    type nvarchar(50) NULL,
+    startDate varchar(10) NULL,
+    startTime varchar(8) NULL,
+    duration nvarchar(50) NULL,
+    endDate varchar(10) NULL,
+    endTime varchar(8) NULL,
+    adress nvarchar(200) NULL,
+    PRI nvarchar(50) NULL,
+    IsRemind int NULL,
+    remindTime varchar(20) NULL,
+    IsFullDay int NULL,
+    description nvarchar(500) NULL,
+    status nvarchar(10) NULL,
+    fixedMode nvarchar(10) NULL,
+    fixedEndDate varchar(10) NULL,
+    IsEmail int NULL,
+    IsHistory int NULL,
+    ParentID varchar(36) NULL,
+    Created datetime NULL,
+    CreatedBy varchar(36) NULL,
+    Updated datetime NULL,
+    UpdatedBy varchar(36) NULL,
+    idDep varchar(36) NULL
+)
+GO
+CREATE TABLE CRM_Customer (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    name nvarchar(100) NULL
+)
+GO
+CREATE TABLE CRM_ActivityCustomer (
+    idactivity varchar(36) NOT NULL,
+    idcustomer varchar(36) NOT NULL
+)
+GO
+CREATE TABLE CRM_ActivityContact (
+    idactivity varchar(36) NOT NULL,
+    idCustomerContactMan varchar(36) NOT NULL
+)
+GO
+CREATE TABLE CRM_ActivityEmployee (
+    idActivity varchar(36) NOT NULL,
+    idEmployee varchar(36) NOT NULL
+)
+GO
 
 -- SMS

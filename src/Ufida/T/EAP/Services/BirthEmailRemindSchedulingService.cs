@@ -134,7 +134,7 @@ namespace Ufida.T.EAP.Services
                         // Example: a run on 30 March with before_day 2 targets 1 April.
                         getDateTime = DateTime.Now.AddDays(before_day);
                         //转换成查询格式的日期时间
-                        queryDay = String.Format("{0:MM/dd}", getDateTime);
+                        queryDay = String.Format("{0:MM-dd}", getDateTime);
                         //生日查询
                         string seachSql = "select email from CRM_CustomerContactMan where convert(char(5),contactManBirthDay,110) = '" + queryDay + "'";
                  

@@ -18,6 +18,8 @@ namespace Ufida.T.EAP.Services
 	internal class EMailService:IEMailService
 	{
 		private static readonly ILog log = LogManager.GetLogger("EMailService"); 
+		//SetupSTMPPOP3设定的邮箱：登录名、密码、smtp及pop3服务器（host或host:port）、发送者邮箱地址
+		private string mailUser, mailPassword, smtpHost, pop3Host, senderAddr;
 		#region IEMailService 成员
 
 		public EMailService()
@@ -27,11 +29,11 @@ namespace Ufida.T.EAP.Services
 		public void SendMail(string strReceive, string strSubject,string strBody)
 		{
 			//host可以为pop3邮箱地址或者smtp邮件服务器地址
-			string strMailHost = "mail.company.example";//邮件服务器地址
+			string strMailHost = smtpHost;//邮件服务器地址
             
-			string strMailSenderAddr = "mailuser@company.example";//发送者邮箱地址
-			string strMailUser = "smtpuser";//邮箱登录名
-			string strMailPW = "<smtp-password>";//邮箱登录密码
+			string strMailSenderAddr = senderAddr;//发送者邮箱地址
+			string strMailUser = mailUser;//邮箱登录名
+			string strMailPW = mailPassword;//邮箱登录密码
 
 			SMTP SendMail = new SMTP();
 			//发送邮件。在上面的参数已经配置就可以了。	
@@ -41,9 +43,9 @@ namespace Ufida.T.EAP.Services
 		public IList ReceiveMail()
 		{
 			//host可以为pop3邮箱地址或者smtp邮件服务器地址
-			string strMailHost = "mail.company.example";//邮件服务器地址
-			string strMailUser = "mailuser";//邮箱登录名
-			string strMailPW = "";//邮箱登录密码
+			string strMailHost = pop3Host;//邮件服务器地址
+			string strMailUser = mailUser;//邮箱登录名
+			string strMailPW = mailPassword;//邮箱登录密码
 
 			//创建邮件读取对象。
 			POP3 rm = new POP3(strMailHost,strMailUser,strMailPW);    
@@ -70,7 +72,11 @@ namespace Ufida.T.EAP.Services
 
 		public void SetupSTMPPOP3(string user, string password,string stmp,string pop3,string defaultMail)
 		{
-			
+			mailUser = user;
+			mailPassword = password;
+			smtpHost = stmp;
+			pop3Host = pop3;
+			senderAddr = defaultMail;
 		}
 
 		#endregion

@@ -78,6 +78,9 @@ namespace Ufida.T.EAP.Services
                     {
                         IList ii = (IList)ilist[i];
                         Activityid = ii[0].ToString();
+                        // The row of an activity without a customer adds none.
+                        if (ii[1] == null)
+                            continue;
                         // Groups the rows by activity id: the first row creates the list and later
                         // rows for the same activity append to it.
                         if (!CustomerHashtable.ContainsKey(Activityid))
@@ -108,6 +111,8 @@ namespace Ufida.T.EAP.Services
                     {
                         IList ii = (IList)ilist2[i];
                         Activityid = ii[0].ToString();
+                        if (ii[1] == null)
+                            continue;
                         // Same grouping as for customers, keyed by activity id, but for contacts.
                         if (!CustomerContactManHashtable.ContainsKey(Activityid))
                         {
@@ -164,7 +169,8 @@ namespace Ufida.T.EAP.Services
                             vo.IsFullDay = (iList[13].ToString() == "0" ? false : true);
                             vo.Description = iList[14].ToString();
 
-                            vo.Status = this.EnumInvert((iList)[15].ToString());
+                            // An open activity may have no status: CurValue stays null.
+                            vo.Status = this.EnumInvert((string)iList[15]);
 
                             // A null or unrecognised repeat mode falls back to 单次.
                             if (iList[16] == null)

@@ -203,6 +203,9 @@ namespace Ufida.T.EAP.Aop.Server
                     items.Add(Format(item));
                 return "[" + string.Join(", ", items.ToArray()) + "]";
             }
+            // A class that XML can't carry (a MailAddress, say) prints as its text.
+            if (!Xml(value.GetType()))
+                return value.ToString();
             StringBuilder xml = new StringBuilder();
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.OmitXmlDeclaration = true;

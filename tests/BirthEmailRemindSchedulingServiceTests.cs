@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using System.Text;
+using Ufida.T.EAP.Services;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("server")]
+    public class BirthEmailRemindSchedulingServiceTests
+    {
+        private readonly ServerFixture server;
+
+        public BirthEmailRemindSchedulingServiceTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void ContactsWhoseBirthdayIsTheSetDaysAheadGetTheGreeting()
+        {
+            DateTime ahead = DateTime.Today.AddDays(3);
+            using (MailPeer peer = new MailPeer("crm", "secret"))
+            {
+                Set("CRM065", "3");
+                Set("CRM067", "127.0.0.1");
+                Set("CRM068", peer.SmtpPort.ToString());
+                AddContact("c1", "王明", null, "Male", ahead, "wang@localhost");
+                AddContact("c2", "李红", "红姐", "Female", ahead, "li@localhost");
+                AddContact("c3", "赵强", null, "Male", ahead.AddDays(1), "zhao@localhost");
+                try
+                {
+                    new BirthEmailRemindSchedulingService().run();
+                }
+                finally
+                {
+                    server.Execute("delete from CRM_CustomerContactMan where id in ('c1','c2','c3')");
+                    Set("CRM065", "0");
+                    Set("CRM067", "localhost");
+                    Set("CRM068", "25");
+                }
+
+                Assert.Equal(new[] { "li@localhost", "wang@localhost" }, peer.Mails.SelectMany(m => m.To).OrderBy(a => a));
+                Assert.All(peer.Mails, m => Assert.Equal("crm@localhost", m.From));
+                Assert.Equal("王明先生:  生日祝福  祝您生日快乐！", Body(peer.Mails.Single(m => m.To[0] == "wang@localhost")));
+                Assert.Equal("红姐:  生日祝福  祝您生日快乐！", Body(peer.Mails.Single(m => m.To[0] == "li@localhost")));
+            }
+        }
+
+        /// <summary>
+        /// The text of a mail whose body is UTF-8 in base64, its last line.
+        /// </summary>
+        private static string Body(MailPeer.Mail mail)
+        {
+            string[] lines = mail.Data.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            return Encoding.UTF8.GetString(Convert.FromBase64String(lines[lines.Length - 1]));
+        }
+
+        private void Set(string code, string value)
+        {
+            server.Execute("update CRM_ParameterConfig set paraValue='" + value + "' where paraCode='" + code + "'");
+        }
+
+        private void AddContact(string id, string name, string callName, string gender, DateTime birthday, string email)
+        {
+            server.Execute("insert into CRM_CustomerContactMan(id, name, contactManCallName, contactManGender, contactManBirthDay, email) values ('"
+                + id + "', N'" + name + "', " + (callName == null ? "null" : "N'" + callName + "'") + ", '" + gender + "', '"
+                + new DateTime(2000, birthday.Month, birthday.Day).ToString("yyyy-MM-dd") + "', '" + email + "')");
+        }
+    }
+}
