@@ -6,3 +6,6 @@ namespace Ufida.T.EAP.Aop.Policy { }
 namespace Ufida.T.EAP.Interface.Entity { }
 namespace Ufida.T.EAP.Exceptions { }
 namespace Ufida.T.EAP.ValueObject { }
+namespace Ufida.T.EAP.AopBase { }
+namespace Ufida.T.EAP.DataStruct { }
+namespace Ufida.T.EAP.CommonService.Util { }

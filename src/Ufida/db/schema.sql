@@ -348,6 +348,52 @@ CREATE TABLE Sys_UserDefine (
 GO
 
 -- Records, bills and lists
+-- What refers to a table's records, for the checks before a delete.
+CREATE TABLE SYS_RefRule (
+    id uniqueidentifier NOT NULL PRIMARY KEY,
+    TableName nvarchar(100) NOT NULL,
+    TableFieldName nvarchar(50) NULL,
+    RefTableName nvarchar(100) NOT NULL,
+    RefTableFieldName nvarchar(50) NOT NULL,
+    title nvarchar(100) NULL,
+    getTitle AS (title)
+)
+GO
+CREATE TABLE crm_customerGroup (
+    id uniqueidentifier NOT NULL PRIMARY KEY,
+    name nvarchar(100) NULL,
+    pathID nvarchar(400) NULL
+)
+GO
+CREATE TABLE crm_customerGroupAssign (
+    idcustomer uniqueidentifier NOT NULL,
+    idcustomergroup uniqueidentifier NOT NULL
+)
+GO
+-- An employee's id is that of the login user (Sys_LoginUser.id); "select *" reads name third.
+CREATE TABLE CRM_Employee (
+    id uniqueidentifier NOT NULL PRIMARY KEY,
+    idDepartment uniqueidentifier NULL,
+    name nvarchar(50) NULL,
+    mobileTeleNumber nvarchar(50) NULL
+)
+GO
+CREATE TABLE CRM_Department (
+    id uniqueidentifier NOT NULL PRIMARY KEY,
+    name nvarchar(100) NULL
+)
+GO
+-- The heads of the departments.
+CREATE TABLE CRM_Principal (
+    idEmployee uniqueidentifier NOT NULL,
+    idDepartment uniqueidentifier NOT NULL
+)
+GO
+-- The objects that the standard fields of every business object refer to (CreatedBy,
+-- UpdatedBy: LoginUser; idDep: Department).
+INSERT INTO sys_Object (name, title, MainTable, type, lMain) VALUES ('LoginUser', N'用户', 'Sys_LoginUser', 'Base', 0)
+INSERT INTO sys_Object (name, title, MainTable, type, lMain) VALUES ('Department', N'部门', 'CRM_Department', 'Base', 0)
+GO
 
 -- Reports
 CREATE TABLE Sys_ReportTemplateIndex (

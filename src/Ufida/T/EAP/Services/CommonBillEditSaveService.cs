@@ -2,11 +2,13 @@ using System;
 using System.Collections;
 using System.Text;
 
+using Ufida.T.EAP.Aop.Session;
 using Ufida.T.EAP.Dal;
 using Ufida.T.EAP.ErrorInfo;
 using Ufida.T.EAP.Logging;
 
 using Ufida.T.EAP.Interface;
+using Ufida.T.EAP.Interface.login;
 using Ufida.T.EAP.Utils;
 
 namespace Ufida.T.EAP.Services
@@ -23,6 +25,7 @@ namespace Ufida.T.EAP.Services
 		{
 			//得到业务对象信息
 			ObjectAttr objAttr = new BusinessObjectService().getObjectByName(objectName);
+			LoginUser user = (LoginUser)SessionManager.getSession().getAttribute("user");
 		
 		
 			//得到主档对象字段集合
@@ -70,7 +73,7 @@ namespace Ufida.T.EAP.Services
 					}
 				}
 				insert.Append("Updated='").Append( DateTime.Now.ToString()).Append("',");
-				insert.Append("UpdatedBy='").Append( "").Append("' ");
+				insert.Append("UpdatedBy='").Append(user.UserID).Append("' ");
 				insert.Append(where);
 				//更新主档
 				db.execute(insert.ToString());
@@ -134,7 +137,7 @@ namespace Ufida.T.EAP.Services
 					
 					
 					sbValue.Append("'").Append( DateTime.Now.ToString()).Append("','");
-					sbValue.Append("").Append("','").Append(strId.Replace("'","''")).Append("')");
+					sbValue.Append(user.UserID).Append("','").Append(strId.Replace("'","''")).Append("')");
 					db.execute(sbValue.ToString());
 				}
 				//以上没有出错,提交事务

@@ -40,7 +40,7 @@ namespace Ufida.T.EAP.Services
         public IList findTree(string objectName)
         {
             BusinessObjectService service = new BusinessObjectService();
-            BusinessObject obj = service.getObjectByName(objectName);
+            ObjectAttr obj = service.getObjectByName(objectName);
             String sObject = obj.MainTable;
             UserSession session = SessionManager.getSession();
             string sql = "select name,id,pathid from " + sObject + " order by pathid";
@@ -53,7 +53,7 @@ namespace Ufida.T.EAP.Services
         public IList findTreeNew(string objectName)
         {
             BusinessObjectService service = new BusinessObjectService();
-            BusinessObject obj = service.getObjectByName(objectName);
+            ObjectAttr obj = service.getObjectByName(objectName);
             String sObject = obj.MainTable;
             UserSession session = SessionManager.getSession();
             string sql = "select name,id,pathid,isLeaf from " + sObject + " order by pathid";
@@ -66,7 +66,7 @@ namespace Ufida.T.EAP.Services
         [ServiceMethod(CompressionLevel = CompressionLevel.None)]
         public DataTable findTable(string objectName)
         {
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, "");
             return getTable(select, objectName);
@@ -79,7 +79,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, paraWhere);
             return getTable(select, objectName);
@@ -92,7 +92,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, paraWhere);
             IList list = null;
@@ -107,7 +107,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, paraWhere);
             object[] list = null;
@@ -133,7 +133,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, paraWhere);
             IList list = null;
@@ -158,7 +158,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSql(objectName, paraWhere);
             object[] list = new object[2];
@@ -229,7 +229,7 @@ namespace Ufida.T.EAP.Services
         {
             if (paraWhere == null || paraWhere.Trim().Length == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             string select = GetListSqlByAllField(objectName, paraWhere);
             IList list = null;
@@ -249,7 +249,7 @@ namespace Ufida.T.EAP.Services
         {
             if (fieldData == null || fieldData.Count == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             String sWhere = "";
             Field[] fields = FieldHelper.getAllFieldByObject(objectName);
@@ -262,7 +262,7 @@ namespace Ufida.T.EAP.Services
                     {
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -273,7 +273,7 @@ namespace Ufida.T.EAP.Services
                         }
                         else
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -306,7 +306,7 @@ namespace Ufida.T.EAP.Services
         {
             if (fieldData == null || fieldData.Count == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             String sWhere = "";
             Field[] fields = FieldHelper.getAllFieldByObject(objectName);
@@ -319,7 +319,7 @@ namespace Ufida.T.EAP.Services
                     {
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -330,7 +330,7 @@ namespace Ufida.T.EAP.Services
                         }
                         else
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -363,7 +363,7 @@ namespace Ufida.T.EAP.Services
         {
             if (fieldData == null || fieldData.Count == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             String sWhere = "";
             Field[] fields = FieldHelper.getAllFieldByObject(objectName);
@@ -376,7 +376,7 @@ namespace Ufida.T.EAP.Services
                     {
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -387,7 +387,7 @@ namespace Ufida.T.EAP.Services
                         }
                         else
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -436,7 +436,7 @@ namespace Ufida.T.EAP.Services
         {
             if (fieldData == null || fieldData.Count == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             String sWhere = "";
             Field[] fields = FieldHelper.getAllFieldByObject(objectName);
@@ -449,7 +449,7 @@ namespace Ufida.T.EAP.Services
                     {
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -460,7 +460,7 @@ namespace Ufida.T.EAP.Services
                         }
                         else
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -529,7 +529,7 @@ namespace Ufida.T.EAP.Services
         {
             if (fieldData == null || fieldData.Count == 0)
                 return null;
-            BusinessObject obj = new BusinessObjectService().getObjectByName(objectName);
+            ObjectAttr obj = new BusinessObjectService().getObjectByName(objectName);
             String sObject = obj.MainTable;
             String sWhere = "";
             Field[] fields = FieldHelper.getAllFieldByObject(objectName);
@@ -542,7 +542,7 @@ namespace Ufida.T.EAP.Services
                     {
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -553,7 +553,7 @@ namespace Ufida.T.EAP.Services
                         }
                         else
                         {
-                            if (fieldval[0] == null || fieldval[0].ToString().Length == 0)
+                            if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
                             {
                                 sWhere += sObject + "." + fieldval[0].ToString() + " is null";
                             }
@@ -593,7 +593,7 @@ namespace Ufida.T.EAP.Services
         public String GetListSql(string objectName, string strwhere)
         {
             BusinessObjectService service = new BusinessObjectService();
-            BusinessObject obj = service.getObjectByName(objectName);
+            ObjectAttr obj = service.getObjectByName(objectName);
             String sObject = obj.MainTable;
 
             //得到用户视图栏目定义
@@ -687,7 +687,7 @@ namespace Ufida.T.EAP.Services
         private String GetListSqlByAllField(string objectName, string strwhere)
         {
             BusinessObjectService service = new BusinessObjectService();
-            BusinessObject obj = service.getObjectByName(objectName);
+            ObjectAttr obj = service.getObjectByName(objectName);
             String sObject = obj.MainTable;
 
             //得到用户视图栏目定义
@@ -807,7 +807,7 @@ namespace Ufida.T.EAP.Services
         private String GetCustomerListSql(string objectName, string groupid)
         {
             BusinessObjectService service = new BusinessObjectService();
-            BusinessObject obj = service.getObjectByName(objectName);
+            ObjectAttr obj = service.getObjectByName(objectName);
             String sObject = obj.MainTable;
 
             //得到用户视图栏目定义

@@ -419,7 +419,9 @@ namespace Ufida.T.EAP.Services
                 {
                     sqlString += " nvarchar(" + field.FieldLenth + ") null";
                 }
-                else if (field.Type.Equals("Enum") || field.Type.Equals("Ref"))
+                else if (field.Type.Equals("Enum"))
+                    sqlString += " nvarchar(32) null";
+                else if (field.Type.Equals("Ref"))
                     sqlString += " uniqueidentifier ";
                 else if (field.Type.Equals("LongDate") || field.Type.Equals("Date"))
                 {

@@ -1,0 +1,7 @@
+namespace Ufida.T.EAP.Interface
+{
+    public interface ICommonBillDelService
+    {
+        void delete(string objectName, string id);
+    }
+}

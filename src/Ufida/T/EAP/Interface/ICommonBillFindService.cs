@@ -1,0 +1,7 @@
+namespace Ufida.T.EAP.Interface
+{
+    public interface ICommonBillFindService
+    {
+        BillData find(string objectName, string id);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ufida.T.EAP.Interface
+{
+    public interface ICommonEditSaveService
+    {
+        void Save(string objectName, Field[] fsInput);
+    }
+}
