@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.IO;
 using System.Linq;
+using Ufida.T.EAP.Aop.Server;
 using Ufida.T.EAP.Aop.Session;
 using Ufida.T.EAP.Data;
 using Ufida.T.EAP.Interface;
@@ -171,6 +173,21 @@ namespace Tests
             Assert.Equal(" 5 ", Text(server.Call(admin, S + "findRelationDataBySql", "LrOrder", "LrOrderLine", "T_LrOrderLine.qty>4")));
             Assert.Empty((IList)server.Call(admin, S + "findRelationData", "LrOrder", "LrOrderLine", ""));
             Assert.Equal(2, ((UFDataTable)server.Call(admin, S + "findRelationDataTable", "LrOrder", "LrOrderLine", head)).Count);
+        }
+        [Fact]
+        public void ConsoleCarriesSearchPairsAndPrintsListTables()
+        {
+            string tag;
+            Items("LcItem", out tag);
+            const string X = "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"";
+            StringWriter output = new StringWriter();
+            new ConsoleClient(output).Serve(new StringReader("login admin\n"
+                + "ICommonFindListService.find LcItem <ArrayOfAnyType " + X + "><anyType xsi:type=\"ArrayOfAnyType\">"
+                + "<anyType xsi:type=\"xsd:string\">code</anyType><anyType xsi:type=\"xsd:string\">B</anyType></anyType></ArrayOfAnyType>\n"
+                + "ICommonFindListService.findTable LcItem\n"));
+            string[] lines = output.ToString().Split('\n');
+            Assert.Equal("[[B1, null, null, null]]", lines[1].Trim());
+            Assert.StartsWith("<DataTable>", lines[2]);
         }
     }
 }

@@ -132,6 +132,9 @@ namespace Ufida.T.EAP.Dal
             return read(sql, null, null, page * pageSize, pageSize, null);
         }
 
+        /// <summary>
+        /// The rows of the query in a table named "Table", as a data adapter names it.
+        /// </summary>
         public DataTable findDataTable(string sql)
         {
             try
@@ -139,7 +142,7 @@ namespace Ufida.T.EAP.Dal
                 using (DbCommand cmd = command(sql))
                 using (DbDataReader reader = cmd.ExecuteReader())
                 {
-                    DataTable table = new DataTable();
+                    DataTable table = new DataTable("Table");
                     table.Load(reader);
                     return table;
                 }

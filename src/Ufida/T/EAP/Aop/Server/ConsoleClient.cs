@@ -139,11 +139,11 @@ namespace Ufida.T.EAP.Aop.Server
 
         /// <summary>
         /// What lists in XML may hold besides plain values: lists, and the value classes of the
-        /// ValueObject namespaces that XML can carry.
+        /// ValueObject namespaces that XML can carry. ArrayList comes first, so that a list in a
+        /// list is read back as an ArrayList.
         /// </summary>
-        private static readonly Type[] KnownTypes = typeof(ConsoleClient).Assembly.GetTypes()
-            .Where(t => t.IsPublic && t.Namespace != null && t.Namespace.StartsWith("Ufida.T.EAP.ValueObject") && Xml(t))
-            .Concat(new[] { typeof(ArrayList) }).ToArray();
+        private static readonly Type[] KnownTypes = new[] { typeof(ArrayList) }.Concat(typeof(ConsoleClient).Assembly.GetTypes()
+            .Where(t => t.IsPublic && t.Namespace != null && t.Namespace.StartsWith("Ufida.T.EAP.ValueObject") && Xml(t))).ToArray();
 
         private static bool Xml(Type type)
         {
