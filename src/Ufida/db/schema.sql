@@ -401,3 +401,73 @@ GO
 -- Mail, birthday greetings, activity reminders
 
 -- SMS
+-- The orders of messages to send at willSendTime; the send box (issended 0 unsent, 1 sent), the
+-- receive box (senderType 0 contact, 1 employee, 2 unknown), each employee's extension serial
+-- (the data source's id of SMSConfig.xml and three digits), the sent counts, the templates.
+-- The services insert by position: the column order counts.
+CREATE TABLE Sys_SmsUserOrder (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    receiver1 nvarchar(1000) NULL,
+    content nvarchar(1000) NULL,
+    receiver2 nvarchar(1000) NULL,
+    orderEmployee varchar(36) NULL,
+    willSendTime datetime NULL,
+    ordertime datetime NULL,
+    CustomerContactMan nvarchar(1000) NULL,
+    OtherContactManNOs nvarchar(1000) NULL,
+    isSended int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE Sys_SmsSendBox (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    CustomerContactMan nvarchar(1000) NULL,
+    OtherContactManNOs nvarchar(1000) NULL,
+    idEmployee varchar(36) NULL,
+    smsContents nvarchar(1000) NULL,
+    sendDatetime datetime NULL,
+    issended int NULL,
+    smsSerial nvarchar(50) NULL,
+    smsMsgID nvarchar(50) NULL
+)
+GO
+CREATE TABLE Sys_SmsReceiveBox (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    idCustomerContactMan nvarchar(50) NULL,
+    idEmployee varchar(36) NULL,
+    receiveDataTime datetime NULL,
+    smsContents nvarchar(1000) NULL,
+    isReaded int NULL,
+    smsMsgID nvarchar(50) NULL,
+    senderType int NULL
+)
+GO
+CREATE TABLE Sys_SmsSerialNumber_Employee (
+    idEmployee varchar(36) NOT NULL,
+    smsSerialNumber nvarchar(20) NOT NULL
+)
+GO
+CREATE TABLE Sys_SmsEmployeeSendDetail (
+    employeeid varchar(36) NULL,
+    senddate datetime NULL,
+    sendcount int NULL
+)
+GO
+CREATE TABLE sys_SmsTemplate (
+    id varchar(36) NOT NULL PRIMARY KEY,
+    content nvarchar(1000) NULL
+)
+GO
+-- The SMS gateway: CRM040 the company id (Base64, 22B7715AC000 for none), CRM041 the password,
+-- CRM042 "proxy" to go through a proxy, CRM043 the gateway's URL, CRM044-CRM047 the proxy's
+-- server, port, user and password (Base64), CRM048 the clients' receive interval. No gateway is
+-- set up at first.
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM040', '22B7715AC000')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM041', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM042', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM043', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM044', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM045', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM046', '')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM047', '22B7715AC000')
+INSERT INTO CRM_ParameterConfig (paraCode, paraValue) VALUES ('CRM048', '5')
+GO

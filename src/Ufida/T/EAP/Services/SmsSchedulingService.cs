@@ -204,9 +204,10 @@ namespace Ufida.T.EAP.Services
                         sms.SetAgentParam(needProxy, proxyIP, port, proxyName, proxyPassword);
                     }
 
-                    // CRM041 must hold an integer. It is passed as Login's third argument.
-                    int length = int.Parse(smsUserPasswd);
-                    int loginResult = sms.Login(smsUserName, chatName, length);//帐号登录
+                    // As in SmsServices: CRM041 is the password, and CRM040 the company id, which
+                    // must hold an integer.
+                    int length = int.Parse(chatName);
+                    int loginResult = sms.Login(smsUserName, smsUserPasswd, length);//帐号登录
                     if (loginResult < 0)
                     {
                         return;
@@ -292,7 +293,7 @@ namespace Ufida.T.EAP.Services
                         string destinationReceivedAdress = null;
                         for (int i = 0; i < pulledSmsCount; i++)
                         {
-                            int readResult = sms.ReadSms(ref messageReceived, ref sourceAdress, ref svrReceivedLocalTime, ref smsReceivedID, ref destinationReceivedAdress);
+                            int readResult = sms.ReadSms(ref sourceAdress, ref destinationReceivedAdress, ref svrReceivedLocalTime, ref smsReceivedID, ref messageReceived);
                             if (readResult == RET_NO_SMS)
                             {
                                 continue;
@@ -301,13 +302,13 @@ namespace Ufida.T.EAP.Services
                             else
                             {
                                 // Entries are stored by position and read by index in
-                                // getNewSmsByDsName and saveNewSms: 0 svrReceivedLocalTime, 1
-                                // message, 2 source, 3 destination, 4 smsReceivedID.
+                                // getNewSmsByDsName and saveNewSms: 0 destination (the serial),
+                                // 1 source, 2 svrReceivedLocalTime, 3 message, 4 smsReceivedID.
                                 IList subs = new ArrayList();
-                                subs.Add(svrReceivedLocalTime);//收取该条短信的SN编号
-                                subs.Add(messageReceived);
+                                subs.Add(destinationReceivedAdress);//收取该条短信的SN编号
                                 subs.Add(sourceAdress);
-                                subs.Add(destinationReceivedAdress);
+                                subs.Add(svrReceivedLocalTime);
+                                subs.Add(messageReceived);
                                 subs.Add(smsReceivedID);
                                 allDsNewSmsList.Add(subs);
                             }
@@ -541,10 +542,10 @@ namespace Ufida.T.EAP.Services
                 // falls in the current minute or earlier.
                 string smsUserOrderText = "select * from sys_smsUserOrder where datediff(minute,getdate(),willSendTime)<1 and isSended=0";
                 IList smsUserOrderIL = session.find(smsUserOrderText);
-                // Null here, as on any exception below, makes the caller skip both sending and
-                // receiving for this database.
+                // No due order gives no IDs, and the caller goes on to receive; null, on any
+                // exception below, makes it skip both sending and receiving for this database.
                 if (smsUserOrderIL == null || smsUserOrderIL.Count == 0)
-                    return null;
+                    return new string[0];
                 // Holds one order ID per row, in query order.
                 string[] subs = new string[smsUserOrderIL.Count];
                 int iRow = 0;
@@ -606,12 +607,10 @@ namespace Ufida.T.EAP.Services
                 //不存在，则注册新员工，先获取最后一个
                 IList lastOne = (IList)allEmployeeSmsSerial[allEmployeeSmsSerial.Count - 1];
                 string lastSerial = lastOne[1].ToString();
-                // The next serial is the dbID text followed by the final cached row's serial read
-                // as an integer plus one, e.g. dbID "01" and last serial "5" give "016". That
-                // serial must parse as an int.
+                // As in SmsServices, the next serial is the final cached row's serial plus one,
+                // five digits: "01001" gives "01002". That serial must parse as an int.
                 int curSerial = int.Parse(lastSerial) + 1;
-                string dbID = getDBidByName(dsName);
-                string newSerial = dbID + curSerial.ToString();
+                string newSerial = curSerial.ToString().PadLeft(5, '0');
                 string insertSql = "insert into Sys_SmsSerialNumber_Employee values('" + escapeSql(idEmployee) + "','" + escapeSql(newSerial) + "')";
                 // This insert runs on the caller's session, inside the transaction begun in
                 // autoDealWithSms.

@@ -38,6 +38,7 @@ namespace Ufida.T.EAP.Aop.Server
             foreach (string dsName in DBConnectionFactory.DBInfos.Keys)
                 installSchema(DBSessionFactory.getDBSession(dsName));
             startSchedulingService(new DBRestoreSchedulingService(), TimeSpan.FromMinutes(5));
+            startSchedulingService(new SmsSchedulingService(), TimeSpan.FromMinutes(1));
             log.Info("服务器启动: " + Constants.RootPath);
         }
 

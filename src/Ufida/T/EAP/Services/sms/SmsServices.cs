@@ -119,15 +119,15 @@ namespace Ufida.T.EAP.Services.sms
                 string sql;
                 if (objectName == "TempSendBox")
                 {
-                    sql = "select id,CustomerContactMan,OtherContactManNOs,idEmployee,sendDatetime,smsContents from Sys_SmsSendBox where issend=0 and id='" + escapeSql(ID) + "'";
+                    sql = "select id,CustomerContactMan,OtherContactManNOs,idEmployee,sendDatetime,smsContents from Sys_SmsSendBox where issended=0 and id='" + escapeSql(ID) + "'";
                 }
                 else if (objectName == "SendedBox")
                 {
-                    sql = "select id,CustomerContactMan,OtherContactManNOs,idEmployee,sendDatetime,smsContents from Sys_SmsSendBox where issend=1 and id='" + escapeSql(ID) + "'";
+                    sql = "select id,CustomerContactMan,OtherContactManNOs,idEmployee,sendDatetime,smsContents from Sys_SmsSendBox where issended=1 and id='" + escapeSql(ID) + "'";
                 }
                 else
                 {
-                    sql = "select id,idCustomerContactMan,idemployee,receiveDataTime,isReaded,smsContents from Sys_SmsReceiveBox from Sys_SmsReceiveBox where id='" + escapeSql(ID) + "'";
+                    sql = "select id,idCustomerContactMan,idemployee,receiveDataTime,isReaded,smsContents from Sys_SmsReceiveBox where id='" + escapeSql(ID) + "'";
                 }
                 IList targetList = session.find(sql);
                 if (targetList.Count != 0)
@@ -164,7 +164,7 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 else if (objectName=="ReceiveBox")
                 {
-                    sql = " select a.id,b.name, c.name,a.receiveDataTime,case isreaded when 0 then '已读' else '未读' end   as state,senderType= '业务员' , a.smsContents from Sys_SmsReceiveBox a left join CRM_Employee b  on a.idCustomerContactMan=b.id inner join CRM_Employee c on a.idemployee=c.id   where a.senderType=1 and idEmployee='" + escapeSql(CurUserID) + "'  union  select a.id,b.name, c.name,a.receiveDataTime,case isreaded when 0 then '已读' else '未读' end   as state, senderType='联系人',a.smsContents from Sys_SmsReceiveBox a inner join CRM_CustomerContactMan   b on a.idCustomerContactMan=b.id inner join CRM_Employee c on   a.idemployee=c.id where a.senderType=0 and idEmployee='" + escapeSql(CurUserID) + "'  union   select a.id,a.idCustomerContactMan ,c.name,a.receiveDataTime,case isreaded when 0 then '已读' else '未读' end   as state, senderType= '未知' ,a.smsContents from Sys_SmsReceiveBox a   left join CRM_Employee c on   a.idemployee=c.id where a.senderType=2 and idEmployee='" + escapeSql(CurUserID) + "' ";
+                    sql = " select a.id,b.name, c.name,a.receiveDataTime,case isreaded when 0 then '未读' else '已读' end   as state,senderType= '业务员' , a.smsContents from Sys_SmsReceiveBox a left join CRM_Employee b  on a.idCustomerContactMan=b.id inner join CRM_Employee c on a.idemployee=c.id   where a.senderType=1 and idEmployee='" + escapeSql(CurUserID) + "'  union  select a.id,b.name, c.name,a.receiveDataTime,case isreaded when 0 then '未读' else '已读' end   as state, senderType='联系人',a.smsContents from Sys_SmsReceiveBox a inner join CRM_CustomerContactMan   b on a.idCustomerContactMan=b.id inner join CRM_Employee c on   a.idemployee=c.id where a.senderType=0 and idEmployee='" + escapeSql(CurUserID) + "'  union   select a.id,a.idCustomerContactMan ,c.name,a.receiveDataTime,case isreaded when 0 then '未读' else '已读' end   as state, senderType= '未知' ,a.smsContents from Sys_SmsReceiveBox a   left join CRM_Employee c on   a.idemployee=c.id where a.senderType=2 and idEmployee='" + escapeSql(CurUserID) + "' ";
                 }
                 else
                 {
@@ -932,7 +932,7 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 else
                 {
-                    string dbMaxSerialNumber = curUserSerialNumberInfo[0].ToString();
+                    string dbMaxSerialNumber = Convert.ToString(curUserSerialNumberInfo[0]);
                     if (dbMaxSerialNumber.Trim().Length == 0)
                     {
                         string curDsSerialBlock = this.getCurDsID(curDsName);
