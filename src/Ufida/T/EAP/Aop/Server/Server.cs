@@ -40,6 +40,7 @@ namespace Ufida.T.EAP.Aop.Server
             startSchedulingService(new DBRestoreSchedulingService(), TimeSpan.FromMinutes(5));
             startSchedulingService(new BirthEmailRemindSchedulingService(), TimeSpan.FromDays(1));
             startSchedulingService(new RemindSchedulingService(), TimeSpan.FromMinutes(1));
+            startSchedulingService(new SmsSchedulingService(), TimeSpan.FromMinutes(1));
             log.Info("服务器启动: " + Constants.RootPath);
         }
 
