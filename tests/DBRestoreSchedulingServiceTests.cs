@@ -25,9 +25,10 @@ namespace Tests
             DateTime now = DateTime.Now;
             string[][] entries =
             {
-                new[] { "s1", "eap", At(now.AddSeconds(2)) },
-                new[] { "s2", "unknown", At(now.AddSeconds(1)) },
-                new[] { "s3", "cancelled", At(now.AddSeconds(1)) },
+                // Times are written to the second: +3 s is at least 2 s ahead.
+                new[] { "s1", "eap", At(now.AddSeconds(4)) },
+                new[] { "s2", "unknown", At(now.AddSeconds(3)) },
+                new[] { "s3", "cancelled", At(now.AddSeconds(3)) },
                 new[] { "s4", "past", At(now.AddDays(-1)) },
                 new[] { "s5", "notime", "" },
             };
