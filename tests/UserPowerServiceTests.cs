@@ -29,6 +29,12 @@ namespace Tests
             Assert.Equal("营业员", roles.Single(r => r.id == "upr1").name);
             Assert.DoesNotContain(roles, r => r.id == "upr2");
             Assert.Equal("admin", ((LoginUser)server.Call(admin, "IUserPowerService.getCurUser")).LoginID);
+
+            server.Login("upclerk");
+            LoginUser[] users = (LoginUser[])server.Call(admin, "IUserPowerService.getAllUsers");
+            LoginUser clerk = users.Single(u => u.LoginID == "upclerk");
+            Assert.Equal(new[] { "upclerk", "简体中文" }, new[] { clerk.UserName, clerk.Language });
+            Assert.Equal("00000000-0000-0000-0000-000000000001", users.Single(u => u.LoginID == "admin").UserID);
         }
 
         [Fact]

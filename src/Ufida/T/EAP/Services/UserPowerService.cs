@@ -105,7 +105,21 @@ namespace Ufida.T.EAP.Services
         /// 列出所有用户
         public LoginUser[] getAllUsers()
         {
-            return null;
+            string sql = "SELECT id AS UserID, loginID, name AS UserName, language FROM Sys_LoginUser";
+            IList rs = DBSessionFactory.getDBSession().find(sql);
+
+            LoginUser[] result = new LoginUser[rs.Count];
+            for (int i = 0; i < rs.Count; i++)
+            {
+                IList r = rs[i] as IList;
+
+                result[i] = new LoginUser();
+                result[i].UserID = r[0].ToString();
+                result[i].LoginID = r[1].ToString();
+                result[i].UserName = Convert.ToString(r[2]);
+                result[i].Language = Convert.ToString(r[3]);
+            }
+            return result;
         }
         //取角色用户
         private LoginUser[] getRoleUsers(string RoleID)
