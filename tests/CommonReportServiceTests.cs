@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using Ufida.T.EAP.Aop.Session;
 using Ufida.T.EAP.Dal;
 using Ufida.T.EAP.Interface.report;
@@ -57,6 +58,7 @@ namespace Tests
             Query("k4", "u2", "c1", "Y", "N");
             Query("k5", "u1", "c2", "N", "N");
             Query("k6", null, "c3", "Y", "Y");
+            Query("k7", (string)s.getAttribute("userid"), "c2", "N", "N");
 
             IList index = (IList)server.Call(s, R + "GetReportIndex", "sales", "u1");
             Assert.Equal(2, index.Count);
@@ -74,7 +76,14 @@ namespace Tests
 
             Assert.Null(server.Call(s, R + "GetReportIndex", "sales", ""));
             Assert.Null(server.Call(s, R + "GetReportIndex", "none", "u1"));
-            Assert.Null(server.Call(s, R + "GetReportCustomIndex"));
+
+            // Without arguments: every group for the session's user; his own queries alone.
+            IList all = (IList)server.Call(s, R + "GetReportIndex");
+            Assert.Equal(new[] { "c1", "c2", "c3" }, all.Cast<ReportTemplateIndexVO>().Select(t => t.ID).Where(id => id.StartsWith("c")));
+            Assert.Equal(2, all.Cast<ReportTemplateIndexVO>().Single(t => t.ID == "c2").QueryIndex.Count);
+            ReportTemplateIndexVO own = (ReportTemplateIndexVO)Assert.Single((IList)server.Call(s, R + "GetReportCustomIndex"));
+            Assert.Equal("c2", own.ID);
+            Assert.Equal("k7", ((ReportQueryIndexVO)Assert.Single(own.QueryIndex)).ID);
         }
 
         [Fact]

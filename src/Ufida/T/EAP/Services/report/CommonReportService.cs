@@ -30,7 +30,15 @@ namespace Ufida.T.EAP.Services.report
         /// </summary>
         public IList GetReportIndex()
         {
-            return GetReportIndex(null, null);
+            string userID = (string)SessionManager.getSession().getAttribute("userid");
+            ArrayList result = new ArrayList();
+            foreach (IList group in DBSessionFactory.getDBSession().find("select distinct groupcode from Sys_ReportTemplateIndex order by groupcode"))
+            {
+                IList index = GetReportIndex(Convert.ToString(group[0]), userID);
+                if (index != null)
+                    result.AddRange(index);
+            }
+            return result;
         }
 
         public IList GetReportIndex(string paraGroupCode, string paraUserID)
@@ -140,7 +148,23 @@ namespace Ufida.T.EAP.Services.report
         /// </summary>
         public IList GetReportCustomIndex()
         {
-            return null;
+            string userID = (string)SessionManager.getSession().getAttribute("userid");
+            IList result = new ArrayList();
+            foreach (ReportTemplateIndexVO templateIndexVO in GetReportIndex())
+            {
+                IList queryIndex = new ArrayList();
+                foreach (ReportQueryIndexVO q in templateIndexVO.QueryIndex)
+                {
+                    if (q.IdUser == userID)
+                        queryIndex.Add(q);
+                }
+                if (queryIndex.Count > 0)
+                {
+                    templateIndexVO.QueryIndex = queryIndex;
+                    result.Add(templateIndexVO);
+                }
+            }
+            return result;
         }
 
         // 转义SQL字符串中的单引号
