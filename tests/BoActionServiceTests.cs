@@ -56,26 +56,27 @@ namespace Tests
                 new[] { Button("c1", "buttonnew", "新增"), Button("c2", "buttonaudit", "审核"), Button("c3", "buttondel", "删除") });
             server.Execute("insert into Sys_ShortCutMenu(object, name, title, lLevel, lPos) values "
                 + "('BoaCustomer', 'view', N'查看', 0, 0), ('BoaCustomer', 'buttonnew', N'新增', 0, 1), "
-                + "('BoaCustomer', 'buttondel', N'删除', 0, 2), ('BoaCustomer', 'mail', N'邮件', 0, 3)");
+                + "('BoaCustomer', 'buttondel', N'删除', 0, 2), ('BoaCustomer', 'mail', N'邮件', 0, 3), ('BoaCustomer', 'buttonprint', N'打印', 0, 4)");
             server.Login("boaclerk");
             server.Execute("update Sys_LoginUser set language='us_english' where loginID='boaclerk'");
             UserSession clerk = server.Login("boaclerk");
             string userID = ((LoginUser)clerk.getAttribute("user")).UserID;
-            server.Execute("insert into SYS_UserButtons(userid, objectname, buttons) values ('" + userID + "', 'BoaCustomer', 'buttonnew,buttonaudit')");
+            server.Execute("insert into SYS_UserButtons(userid, objectname, buttons) values ('" + userID + "', 'BoaCustomer', 'buttonnew,buttonaudit,buttonprintcard')");
 
-            Assert.Equal("buttonnew,buttonaudit,", server.Call(clerk, "IBoActionService.getUserButtons", "BoaCustomer"));
+            Assert.Equal("buttonnew,buttonaudit,buttonprintcard,", server.Call(clerk, "IBoActionService.getUserButtons", "BoaCustomer"));
             BoButton[] buttons = (BoButton[])server.Call(clerk, "IBoActionService.getBoButtonByObjectName", "BoaCustomer");
             Assert.Equal(new[] { "buttonnew", "buttonaudit", "buttonrefresh", "buttoncancel" }, buttons.Select(b => b.Name));
             Assert.Equal("Refresh", buttons[2].Title);
             TMenuItem[] menu = (TMenuItem[])server.Call(clerk, "IBoActionService.GetShortCutMenuByObject", "BoaCustomer");
+            // Granted buttonprintcard is no right to the buttonprint shortcut.
             Assert.Equal(new[] { "buttonnew", "mail" }, menu.Select(m => m.Name));
 
             Assert.Equal(3, ((BoButton[])server.Call(admin, "IBoActionService.getBoButtonByObjectName", "BoaCustomer")).Length);
-            Assert.Equal(4, ((TMenuItem[])server.Call(admin, "IBoActionService.GetShortCutMenuByObject", "BoaCustomer")).Length);
+            Assert.Equal(5, ((TMenuItem[])server.Call(admin, "IBoActionService.GetShortCutMenuByObject", "BoaCustomer")).Length);
 
             server.Execute("insert into SYS_UserButtons(userid, objectname, buttons) values ('" + userID + "', 'BoaCustomer', 'AllButtons')");
             Assert.Equal(5, ((BoButton[])server.Call(clerk, "IBoActionService.getBoButtonByObjectName", "BoaCustomer")).Length);
-            Assert.Equal(4, ((TMenuItem[])server.Call(clerk, "IBoActionService.GetShortCutMenuByObject", "BoaCustomer")).Length);
+            Assert.Equal(5, ((TMenuItem[])server.Call(clerk, "IBoActionService.GetShortCutMenuByObject", "BoaCustomer")).Length);
         }
     }
 }

@@ -158,7 +158,7 @@ namespace Ufida.T.EAP.Services
         string notAuthButtons="";
         foreach(string name in shortKyes)
         {
-          if(!buttons.Contains(name))
+          if(!("','"+buttons).Contains("','"+name+"','"))
             notAuthButtons=notAuthButtons+name+",";
         }
         notAuthButtons=notAuthButtons.Replace(",","','");
