@@ -119,6 +119,11 @@ namespace Tests
             server.Call(s, "ISmsService.modifyReadState", received[0], 1);
             Assert.Equal(1, ((IList)server.Call(s, "ISmsService.getSmsByID", "ReceiveBox", received[0]))[4]);
             Assert.Equal("已读", ((IList)((IList)server.Call(s, "ISmsService.getAllSms", "ReceiveBox", me))[0])[4]);
+
+            // A short number such as a bank's is kept whole.
+            gateway.Incoming("95588", serial, "余额");
+            Assert.Equal(1, server.Call(s, "ISmsService.receiveNewSms", "eap", me));
+            Assert.Equal(1, server.Query("select * from Sys_SmsReceiveBox where idEmployee='" + me + "' and idCustomerContactMan='95588' and senderType=2").Count);
         }
 
         [Fact]
@@ -201,13 +206,14 @@ namespace Tests
             Assert.Equal(1, server.Query("select * from Sys_SmsSendBox where idEmployee='" + c + "' and smsContents=N'报价已发' and issended=1").Count);
 
             gateway.Incoming("13800000106", serialB, "好");
-            gateway.Incoming("13900000106", serialC, "收到");
+            gateway.Incoming("8613900000106", serialC, "收到");
             gateway.Incoming("13700000107", serialC, "是谁");
+            gateway.Incoming("95588", serialC, "余额");
             new SmsSchedulingService().run();
             Assert.Equal(new[] { "你有1条新短信!" }, Reminders(sb));
-            Assert.Equal(new[] { "你有2条新短信!" }, Reminders(sc));
-            IList filed = server.Query("select idCustomerContactMan, senderType, smsContents from Sys_SmsReceiveBox where idEmployee='" + c + "' order by senderType");
-            Assert.Equal(new object[] { b, 1, "收到", "13700000107", 2, "是谁" }, filed.Cast<IList>().SelectMany(r => r.Cast<object>()));
+            Assert.Equal(new[] { "你有3条新短信!" }, Reminders(sc));
+            IList filed = server.Query("select idCustomerContactMan, senderType, smsContents from Sys_SmsReceiveBox where idEmployee='" + c + "' order by senderType, idCustomerContactMan");
+            Assert.Equal(new object[] { b, 1, "收到", "13700000107", 2, "是谁", "95588", 2, "余额" }, filed.Cast<IList>().SelectMany(r => r.Cast<object>()));
         }
 
         private void Order(string id, string employee, string to, string text, string time)

@@ -377,12 +377,12 @@ namespace Ufida.T.EAP.Services
                     string nowTime = subs[4].ToString();
                     if (sender.Length > 11)
                     {
-                        phoneNumber = sender.Substring(sender.Length - 12);
+                        phoneNumber = sender.Substring(sender.Length - 11);
 
                     }
                     else
                     {
-                        phoneNumber = sender.Substring(0, 11);
+                        phoneNumber = sender;
                     }
 
                     // A customer contact with this mobile number wins (type 0), otherwise an

@@ -581,7 +581,7 @@ namespace Ufida.T.EAP.Services.sms
                     }
                     else
                     {
-                        fromNumber11 = fromNumber.Substring(0, 11);
+                        fromNumber11 = fromNumber;
                     }
 
                     string getSenderIDSql = "if exists(select * from CRM_CustomerContactMan where mobileTeleNumber='" + escapeSql(fromNumber11) + "') select id,0 as senderType from CRM_CustomerContactMan where mobileTeleNumber='" + escapeSql(fromNumber11) + "'else select id,1 as senderType from CRM_Employee where mobileTeleNumber='" + escapeSql(fromNumber11) + "'";
