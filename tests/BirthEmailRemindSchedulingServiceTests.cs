@@ -28,13 +28,15 @@ namespace Tests
                 AddContact("c1", "王明", null, "Male", ahead, "wang@localhost");
                 AddContact("c2", "李红", "红姐", "Female", ahead, "li@localhost");
                 AddContact("c3", "赵强", null, "Male", ahead.AddDays(1), "zhao@localhost");
+                // A contact with no e-mail is skipped, and stops no other greeting.
+                AddContact("c4", "孙丽", null, "Female", ahead, null);
                 try
                 {
                     new BirthEmailRemindSchedulingService().run();
                 }
                 finally
                 {
-                    server.Execute("delete from CRM_CustomerContactMan where id in ('c1','c2','c3')");
+                    server.Execute("delete from CRM_CustomerContactMan where id in ('c1','c2','c3','c4')");
                     Set("CRM065", "0");
                     Set("CRM067", "localhost");
                     Set("CRM068", "25");
@@ -65,7 +67,7 @@ namespace Tests
         {
             server.Execute("insert into CRM_CustomerContactMan(id, name, contactManCallName, contactManGender, contactManBirthDay, email) values ('"
                 + id + "', N'" + name + "', " + (callName == null ? "null" : "N'" + callName + "'") + ", '" + gender + "', '"
-                + new DateTime(2000, birthday.Month, birthday.Day).ToString("yyyy-MM-dd") + "', '" + email + "')");
+                + new DateTime(2000, birthday.Month, birthday.Day).ToString("yyyy-MM-dd") + "', " + (email == null ? "null" : "'" + email + "'") + ")");
         }
     }
 }

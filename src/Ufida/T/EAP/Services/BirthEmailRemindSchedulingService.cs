@@ -245,7 +245,7 @@ namespace Ufida.T.EAP.Services
                             for (int i = 0; i < ilfrom.Count; i++)
                             {
                                 IList ill = (IList)ilfrom[i];
-                                toEmails[i] = ill[0].ToString();
+                                toEmails[i] = Convert.ToString(ill[0]);
                             }
                         }
                         else continue;
