@@ -34,6 +34,8 @@ namespace Tests
             server.Execute("insert into CRM_Employee(id, name) values ('" + userid + "', N'张伟')");
             AddActivity("a1", "拜访客户", DateTime.Now.AddSeconds(62), "N", userid);
             AddActivity("a2", "电话回访", DateTime.Now.AddSeconds(-58), null, userid);
+            // Never updated: its NULL columns keep no reminder from going out.
+            server.Execute("update CRM_Activity set Updated=null, UpdatedBy=null where id='a2'");
             AddActivity("a3", "已完成的拜访", DateTime.Now.AddSeconds(62), "Y", userid);
             employee.takeMessages();
             other.takeMessages();

@@ -195,16 +195,16 @@ namespace Ufida.T.EAP.Services
 
                             // Created and Updated are set only when the column is non-empty, and
                             // are cut down to the date part.
-                            if (iList[21].ToString() != "")
+                            if (System.Convert.ToString(iList[21]) != "")
                             {
                                 vo.Created = System.DateTime.Parse(iList[21].ToString()).ToString("yyyy-MM-dd");
                             }
-                            vo.CreatedBy = iList[26].ToString();
-                            if (iList[23].ToString() != "")
+                            vo.CreatedBy = System.Convert.ToString(iList[26]);
+                            if (System.Convert.ToString(iList[23]) != "")
                             {
                                 vo.Updated = System.DateTime.Parse(iList[23].ToString()).ToString("yyyy-MM-dd");
                             }
-                            vo.UpdatedBy = iList[27].ToString();
+                            vo.UpdatedBy = System.Convert.ToString(iList[27]);
 
 
                             // Stays null when the activity has no entry in the table.
