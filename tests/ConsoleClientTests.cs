@@ -24,6 +24,8 @@ namespace Tests
                 "IRemoteFileSerivce.getStr c.bin\n" +
                 "IRemoteFileSerivce.GetFileName null\n" +
                 "IGranuleLockService.nothing\n" +
+                "login admin\n" +
+                "IGranuleLockService.GetDeviantLocks\n" +
                 "quit\n" +
                 "IGranuleLockService.IsLocked x\n"));
             string[] lines = output.ToString().TrimEnd().Split('\n');
@@ -32,7 +34,11 @@ namespace Tests
             Assert.Equal(new[] { "ok", "true", "true", "hi" }, new[] { lines[2].Trim(), lines[3].Trim(), lines[4].Trim(), lines[5].Trim() });
             Assert.Contains("c.bin</string>", lines[6]);
             Assert.StartsWith("error: MissingMethodException", lines[7]);
-            Assert.Equal(8, lines.Length);
+            // A second login leaves the first session's client gone, and its lock deviant.
+            Assert.StartsWith("ok ", lines[8]);
+            Assert.Contains("LOCK_console lock</Key>", lines[9]);
+            Assert.Contains("<Conned>false</Conned>", lines[9]);
+            Assert.Equal(10, lines.Length);
         }
     }
 }

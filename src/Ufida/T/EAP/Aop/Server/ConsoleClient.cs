@@ -52,7 +52,11 @@ namespace Ufida.T.EAP.Aop.Server
             {
                 if (command == "login")
                 {
-                    session = Server.Login(tokens[1].Text, "127.0.0.1");
+                    // The new session replaces the client's previous one for good.
+                    UserSession next = Server.Login(tokens[1].Text, "127.0.0.1");
+                    if (session != null)
+                        Server.Disconnect(session);
+                    session = next;
                     output.WriteLine("ok " + session.ID);
                     return;
                 }
