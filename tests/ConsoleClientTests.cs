@@ -26,6 +26,8 @@ namespace Tests
                 "IGranuleLockService.nothing\n" +
                 "login admin\n" +
                 "IGranuleLockService.GetDeviantLocks\n" +
+                "login nobody\n" +
+                "IGranuleLockService.IsLocked x\n" +
                 "quit\n" +
                 "IGranuleLockService.IsLocked x\n"));
             string[] lines = output.ToString().TrimEnd().Split('\n');
@@ -38,7 +40,10 @@ namespace Tests
             Assert.StartsWith("ok ", lines[8]);
             Assert.Contains("LOCK_console lock</Key>", lines[9]);
             Assert.Contains("<Conned>false</Conned>", lines[9]);
-            Assert.Equal(10, lines.Length);
+            // A failed login has ended the previous session all the same.
+            Assert.StartsWith("error: ServiceError", lines[10]);
+            Assert.StartsWith("error: InvalidOperationException", lines[11]);
+            Assert.Equal(12, lines.Length);
         }
     }
 }

@@ -52,11 +52,11 @@ namespace Ufida.T.EAP.Aop.Server
             {
                 if (command == "login")
                 {
-                    // The new session replaces the client's previous one for good.
-                    UserSession next = Server.Login(tokens[1].Text, "127.0.0.1");
+                    // The new login replaces the client's previous session for good.
                     if (session != null)
                         Server.Disconnect(session);
-                    session = next;
+                    session = null;
+                    session = Server.Login(tokens[1].Text, "127.0.0.1");
                     output.WriteLine("ok " + session.ID);
                     return;
                 }
