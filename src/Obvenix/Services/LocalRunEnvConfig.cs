@@ -59,7 +59,7 @@ namespace Obvenix.Services
         /// <param name="localEnvPath">环境安装目录</param>
         public void StartLocalRunEnv(string localEnvPath)
         {
-            StartLocalRunEnv(localEnvPath, new Uri("http://runtime.example/data/runtime.zip"));
+            StartLocalRunEnv(localEnvPath, new Uri("https://runtime.example/data/runtime.zip"));
         }
 
         /// <summary>
@@ -201,18 +201,20 @@ namespace Obvenix.Services
         {
             try
             {
-                ServiceController serviceController = new ServiceController();
-                serviceController.ServiceName = serviceName;
-                ServiceControllerStatus status = serviceController.Status;
+                using (ServiceController serviceController = new ServiceController())
+                {
+                    serviceController.ServiceName = serviceName;
+                    ServiceControllerStatus status = serviceController.Status;
 
-                //启动服务如果发生异常一定是服务未安装
-                if (ServiceControllerStatus.Running == status)
-                {
-                    return EnumServiceStatus.Running;
-                }
-                else
-                {
-                    return EnumServiceStatus.Stop;
+                    //启动服务如果发生异常一定是服务未安装
+                    if (ServiceControllerStatus.Running == status)
+                    {
+                        return EnumServiceStatus.Running;
+                    }
+                    else
+                    {
+                        return EnumServiceStatus.Stop;
+                    }
                 }
             }
             catch (Exception)
@@ -231,7 +233,7 @@ namespace Obvenix.Services
 
         void httpDownloader_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
-            int progress = 15 + (50 * e.ProgressPercentage) / 100;
+            int progress = 15 + (25 * e.ProgressPercentage) / 100;
             if (OnStartRunTimeProgressChanged != null)
             {
                 OnStartRunTimeProgressChanged(this, new InitRunTimeProgressChangedEventArgs(EnumInitRunTimeProgress.DOWNLOADING_RUNTIME_PACKAGE, "正在下载运行环境包……", progress, 70));
@@ -383,12 +385,14 @@ namespace Obvenix.Services
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = fileName;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            Process process = Process.Start(startInfo);
-            while (true)
+            using (Process process = Process.Start(startInfo))
             {
-                if (process.HasExited == true) break;
+                while (true)
+                {
+                    if (process.HasExited == true) break;
 
-                Thread.Sleep(10); //处理批命令，10毫秒间隔
+                    Thread.Sleep(10); //处理批命令，10毫秒间隔
+                }
             }
         }
 
