@@ -506,7 +506,7 @@ namespace Ufida.T.EAP.Services.sms
                     string strErr = "";
                     smsClient.GetLastError(ref strErr);
 
-                    if (iCount < 0) return 0;
+                    if (iCount < 0) return ret;
 
                     ret = ret + iCount;
 
@@ -535,9 +535,10 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 return ret;
             }
-            catch (Exception)
+            catch (Exception errorException)
             {
-                return 0;
+                this.log.Warn(errorException.Message);
+                return ret;
             }
             finally
             {
