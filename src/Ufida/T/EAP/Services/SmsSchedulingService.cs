@@ -82,7 +82,7 @@ namespace Ufida.T.EAP.Services
                     }
                     //保存新短信，并通知相关的员工
                     saveNewSms(curDsName, allNewSmsByDsName, ref employeeAllSms);
-                    if (employeeAllSms.Length == 0)
+                    if (employeeAllSms == null || employeeAllSms.Length == 0)
                     {
                         continue;
                     }

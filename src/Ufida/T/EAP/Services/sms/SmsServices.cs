@@ -381,7 +381,7 @@ namespace Ufida.T.EAP.Services.sms
                     }
                     string[][] employeeAllSms = null;
                     this.saveNewSms(dsName, allNewSmsByDsName, ref employeeAllSms);
-                    if (employeeAllSms.Length == 0)
+                    if (employeeAllSms == null || employeeAllSms.Length == 0)
                     {
                         continue;
                     }
