@@ -121,10 +121,10 @@ namespace Ufida.T.EAP.Services
         {
 
             DBSession curSession = DBSessionFactory.getDBSession(dsName);
+            if (curSession == null) return;
             curSession.beginTransaction();
             try
             {
-                if (curSession == null) return;
                 //遍历预定短信
                 //当前账套中预定短信的序号  以登录短信平台 并清除
                 IList customBuiltSms = new ArrayList();
