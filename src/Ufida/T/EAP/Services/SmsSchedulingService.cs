@@ -370,10 +370,11 @@ namespace Ufida.T.EAP.Services
                     int senderType = 0;
                     //短信SN
                     string senderSN = subs[0].ToString();
-                    //短信内容
-                    string senderMsg = subs[2].ToString();
-                    string senderNameRecord = subs[3].ToString();
                     //接收时间
+                    string senderMsg = subs[2].ToString();
+                    //短信内容
+                    string senderNameRecord = subs[3].ToString();
+                    //短信ID
                     string nowTime = subs[4].ToString();
                     if (sender.Length > 11)
                     {
