@@ -113,6 +113,7 @@ namespace Tests
             Assert.Equal("周五开会", ((IList)server.Call(s, "ISmsService.getSmsByID", "SendedBox", box[0]))[5]);
 
             gateway.Incoming("13800000101", serial, "收到");
+            gateway.Incoming("13800000109", "", "没有分机号");
             Assert.Equal(1, server.Call(s, "ISmsService.receiveNewSms", "eap", me));
             IList received = (IList)((IList)server.Call(s, "ISmsService.getAllSms", "ReceiveBox", me))[0];
             Assert.Equal(new object[] { "王五", "员工smsa", "未读", "联系人", "收到" }, new[] { received[1], received[2], received[4], received[5], received[6] });
@@ -209,6 +210,7 @@ namespace Tests
             gateway.Incoming("8613900000106", serialC, "收到");
             gateway.Incoming("13700000107", serialC, "是谁");
             gateway.Incoming("95588", serialC, "余额");
+            gateway.Incoming("13800000109", "", "没有分机号");
             new SmsSchedulingService().run();
             Assert.Equal(new[] { "你有1条新短信!" }, Reminders(sb));
             Assert.Equal(new[] { "你有3条新短信!" }, Reminders(sc));

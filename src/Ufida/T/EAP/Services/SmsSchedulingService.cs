@@ -480,8 +480,9 @@ namespace Ufida.T.EAP.Services
             {
                 string sn = subs[0].ToString();
                 // The database ID is the first two of the last five characters, e.g. "01001" gives
-                // "01". A value shorter than five characters makes Substring throw, which ends the
-                // whole run in scheduingTasks.
+                // "01". A value shorter than five characters, such as a message sent without an
+                // extension serial, names no database and is filed nowhere.
+                if (sn.Length < 5) continue;
                 string lastsn = sn.Substring(sn.Length - 5, 5);
                 string sn_db_id = lastsn.Substring(0, 2);
                 if (sn_db_id == smsDBID)

@@ -684,7 +684,7 @@ namespace Ufida.T.EAP.Services.sms
             foreach (IList onoreNewSms in allNewSms)
             {
                 string serialNumer = onoreNewSms[0].ToString();
-                if (serialNumer.Substring(0, 2) == nowDBSMSBlockStr)
+                if (serialNumer.Length >= 2 && serialNumer.Substring(0, 2) == nowDBSMSBlockStr)
                 {
                     newSmsList.Add(onoreNewSms);
                 }
