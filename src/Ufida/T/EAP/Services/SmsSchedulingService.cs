@@ -82,7 +82,7 @@ namespace Ufida.T.EAP.Services
                     }
                     //保存新短信，并通知相关的员工
                     saveNewSms(curDsName, allNewSmsByDsName, ref employeeAllSms);
-                    if (employeeAllSms.Length == 0)
+                    if (employeeAllSms == null || employeeAllSms.Length == 0)
                     {
                         continue;
                     }
@@ -121,10 +121,10 @@ namespace Ufida.T.EAP.Services
         {
 
             DBSession curSession = DBSessionFactory.getDBSession(dsName);
+            if (curSession == null) return;
             curSession.beginTransaction();
             try
             {
-                if (curSession == null) return;
                 //遍历预定短信
                 //当前账套中预定短信的序号  以登录短信平台 并清除
                 IList customBuiltSms = new ArrayList();
@@ -370,10 +370,11 @@ namespace Ufida.T.EAP.Services
                     int senderType = 0;
                     //短信SN
                     string senderSN = subs[0].ToString();
-                    //短信内容
-                    string senderMsg = subs[2].ToString();
-                    string senderNameRecord = subs[3].ToString();
                     //接收时间
+                    string senderMsg = subs[2].ToString();
+                    //短信内容
+                    string senderNameRecord = subs[3].ToString();
+                    //短信ID
                     string nowTime = subs[4].ToString();
                     if (sender.Length > 11)
                     {
@@ -479,8 +480,9 @@ namespace Ufida.T.EAP.Services
             {
                 string sn = subs[0].ToString();
                 // The database ID is the first two of the last five characters, e.g. "01001" gives
-                // "01". A value shorter than five characters makes Substring throw, which ends the
-                // whole run in scheduingTasks.
+                // "01". A value shorter than five characters, such as a message sent without an
+                // extension serial, names no database and is filed nowhere.
+                if (sn.Length < 5) continue;
                 string lastsn = sn.Substring(sn.Length - 5, 5);
                 string sn_db_id = lastsn.Substring(0, 2);
                 if (sn_db_id == smsDBID)

@@ -381,7 +381,7 @@ namespace Ufida.T.EAP.Services.sms
                     }
                     string[][] employeeAllSms = null;
                     this.saveNewSms(dsName, allNewSmsByDsName, ref employeeAllSms);
-                    if (employeeAllSms.Length == 0)
+                    if (employeeAllSms == null || employeeAllSms.Length == 0)
                     {
                         continue;
                     }
@@ -506,7 +506,7 @@ namespace Ufida.T.EAP.Services.sms
                     string strErr = "";
                     smsClient.GetLastError(ref strErr);
 
-                    if (iCount < 0) return 0;
+                    if (iCount < 0) return ret;
 
                     ret = ret + iCount;
 
@@ -535,9 +535,10 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 return ret;
             }
-            catch (Exception)
+            catch (Exception errorException)
             {
-                return 0;
+                this.log.Warn(errorException.Message);
+                return ret;
             }
             finally
             {
@@ -683,7 +684,7 @@ namespace Ufida.T.EAP.Services.sms
             foreach (IList onoreNewSms in allNewSms)
             {
                 string serialNumer = onoreNewSms[0].ToString();
-                if (serialNumer.Substring(0, 2) == nowDBSMSBlockStr)
+                if (serialNumer.Length >= 2 && serialNumer.Substring(0, 2) == nowDBSMSBlockStr)
                 {
                     newSmsList.Add(onoreNewSms);
                 }
