@@ -32,11 +32,13 @@ namespace Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, server.Call(s, f + "get", "docs/b.bin"));
 
             Assert.True((bool)server.Call(s, f + "rename", "docs/a.txt", "docs/c.txt"));
+            Assert.False((bool)server.Call(s, f + "exist", "docs/a.txt"));
+            Assert.Equal("你好", server.Call(s, f + "getStr", "docs/c.txt"));
             Assert.False((bool)server.Call(s, f + "rename", "docs/a.txt", "docs/c.txt"));
-            Assert.Equal(3, ((string[])server.Call(s, f + "GetFileName", "docs")).Length);
+            Assert.Equal(2, ((string[])server.Call(s, f + "GetFileName", "docs")).Length);
 
             Assert.Throws<IOException>(() => server.Call(s, f + "rm", "docs"));
-            foreach (string name in new[] { "docs/a.txt", "docs/b.bin", "docs/c.txt" })
+            foreach (string name in new[] { "docs/b.bin", "docs/c.txt" })
                 server.Call(s, f + "del", name);
             Assert.False((bool)server.Call(s, f + "exist", "docs/a.txt"));
             Assert.True((bool)server.Call(s, f + "rm", "docs"));

@@ -292,10 +292,10 @@ namespace Ufida.T.EAP.Services
         {
             try
             {
-                // Copies rather than moves, so the old file remains. An existing target makes Copy
-                // throw. Every error, including a path outside the base, returns false instead of
-                // being rethrown.
-                File.Copy(getFullPath(filenameold), getFullPath(filenamenew));
+                // Moves the file, so the old name is gone. An existing target makes Move throw.
+                // Every error, including a path outside the base, returns false instead of being
+                // rethrown.
+                File.Move(getFullPath(filenameold), getFullPath(filenamenew));
                 return true;
             }
             catch (Exception)
