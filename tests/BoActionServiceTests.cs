@@ -49,6 +49,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SavingNoButtonsRemovesThemAll()
+        {
+            UserSession admin = server.Login("admin");
+            server.Call(admin, "IBoActionService.saveBoButton", "BoaNone", new[] { Button("n1", "buttonnew", "新增") });
+            server.Call(admin, "IBoActionService.saveBoButton", "BoaNone", new BoButton[0]);
+            Assert.Empty((BoButton[])server.Call(admin, "IBoActionService.getBoButtonByObjectName", "BoaNone"));
+        }
+
+        [Fact]
         public void AUserGetsOnlyTheGrantedButtonsAndShortcutsPlusRefreshAndCancel()
         {
             UserSession admin = server.Login("admin");

@@ -43,8 +43,9 @@ namespace Ufida.T.EAP.Services
           session.execute(cmdtotal);
           id=id+"'"+SqlText(btn[i].ID)+"'"+",";
         }
-        id= id.Remove(id.Length-1);
-        session.execute("delete from sys_BoButton where object='"+SqlText(objectName)+"' and id not in("+id+")");
+        if(id.Length>0)
+          id= id.Remove(id.Length-1);
+        session.execute("delete from sys_BoButton where object='"+SqlText(objectName)+"'"+(id.Length>0?" and id not in("+id+")":""));
         session.commit();
         Ufida.T.EAP.Aop.Imp.BroadCastWorker.broadcast(null,objectName,"buttons_changed",Ufida.T.EAP.Aop.Imp.BroadCastTarget.ABC);
       }
@@ -52,6 +53,7 @@ namespace Ufida.T.EAP.Services
       {
         log.Warn(e.Message);
         session.rollback();
+        throw;
       }
       finally
       {
