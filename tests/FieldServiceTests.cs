@@ -99,6 +99,31 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlyTheListedColumnsAreImported()
+        {
+            server.Execute("create table T_FdPick(memo nvarchar(10) null, memox nvarchar(10) null)");
+            UserSession admin = Register("FdPick", "T_FdPick");
+            server.Call(admin, S + "AddFieldInfo", "FdPick", "memox");
+            Assert.Equal(new[] { "memox" }, ((Field[])server.Call(admin, S + "getAllFieldByObject", "FdPick")).Select(f => f.Name));
+        }
+
+        [Fact]
+        public void FormLayoutOfAnObjectWithoutIdFieldHasNoIdEntry()
+        {
+            server.Execute("create table T_FgNoId(code nvarchar(10) null)");
+            UserSession admin = Register("FgNoId", "T_FgNoId");
+            server.Call(admin, S + "CreateField", "FgNoId", Meta.Fld("note", "备注", "Text", 20));
+            string g = Guid.NewGuid().ToString();
+            Field note = Get(admin, "FgNoId", "note");
+            note.IdGroup = g;
+            server.Call(admin, S + "saveUIFieldOfObject", "FgNoId", new[] { note }, new[] { new[] { g, "基本" } });
+
+            Field[] ui = (Field[])server.Call(admin, S + "getUIFieldByObject", "FgNoId");
+            Assert.Null(ui[0]);
+            Assert.Equal("note", ui[1].Name);
+        }
+
+        [Fact]
         public void FormLayoutKeepsGroupsFieldsAndTemplate()
         {
             UserSession admin = Register("FgObj", "T_FgObj");

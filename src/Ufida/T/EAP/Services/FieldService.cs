@@ -205,7 +205,7 @@ namespace Ufida.T.EAP.Services
                     DataRow dr = table.Rows[i];
                     fields[i].Name = dr["ColumnName"].ToString();
 
-                    if (!fieldlist.ToLower().Contains(fields[i].Name.ToLower()))
+                    if (!("," + fieldlist.ToLower() + ",").Contains("," + fields[i].Name.ToLower() + ","))
                         continue;
 
                     fields[i].Type = dr["DataTypeName"].ToString();
@@ -1098,7 +1098,7 @@ namespace Ufida.T.EAP.Services
             if (result2[0] != null)
                 result2[0].Visible = false;
 
-            if (result.Length > 0)
+            if (result2[0] != null && result.Length > 0)
                 result2[0].IdGroup = result[0].IdGroup;
 
             for (int i = 0; i < fieldIDs.Count; i++)
@@ -1145,7 +1145,7 @@ namespace Ufida.T.EAP.Services
                 if (idgroups.Length > 1)
                     idgroups = idgroups.Remove(idgroups.Length - 1);
                 dbSession.execute("delete from Sys_UI_FieldGroup where object ='" + Esc(objectName)
-                                + "' and id not in(" + idgroups + ")");
+                                + "'" + (idgroups.Length > 0 ? " and id not in(" + idgroups + ")" : ""));
 
                 dbSession.execute("delete from Sys_UI_FieldGroupField where object ='" + Esc(objectName) + "'");
 
