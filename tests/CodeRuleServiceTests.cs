@@ -64,6 +64,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ABlankParentGivesTopLevelCodes()
+        {
+            UserSession s = server.Login("admin");
+            string r = NewRule(s);
+            Assert.Equal(new ArrayList { "D01", "D02" }, (IList)server.Call(s, C + "getCodeValues", r, " ", 2));
+        }
+
+        [Fact]
         public void RulesAreAddedUpdatedListedAndDeleted()
         {
             UserSession s = server.Login("admin");

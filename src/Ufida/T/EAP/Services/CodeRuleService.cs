@@ -31,7 +31,7 @@ namespace Ufida.T.EAP.Services
 
 		// key:rulename; value:UFDataRow
 		[NonSerialized]
-		private static Hashtable rules = CollectionsUtil.CreateCaseInsensitiveHashtable();
+		private static Hashtable rules = Hashtable.Synchronized(CollectionsUtil.CreateCaseInsensitiveHashtable());
 
 		// key:rulename; value:Arraylist
 		private Hashtable persistCodeValues = CollectionsUtil.CreateCaseInsensitiveHashtable();
@@ -433,10 +433,10 @@ namespace Ufida.T.EAP.Services
 					if (dt != null && dt.Count > 0)
 					{
 						row = dt.getRowsArray()[0];
-						rules.Add(ruleName, row);
+						rules[ruleName] = row;
 					}
 				}
-				if (row == null) return null;
+				if (row == null) throw new Exception("编码规则[" + ruleName + "]不存在");
 
 				String rulecodex = (String)row["rulecodex"];
 
@@ -510,6 +510,10 @@ namespace Ufida.T.EAP.Services
 						dbs.executeNonQuery(" insert into code_recorder(id,idcode_rule,maxvalue) values('" + Guid.NewGuid().ToString("N") + "','" + escapeSql(rid) + "'," + (theBeginValue + codeValues.Count - 1) + ")");
 					}
 				}
+				if (codeValues.Count == 0)
+				{
+					throw new Exception("第[" + level + "]级的编号已用完,请重新设定编码规则[" + name + "]");
+				}
 				dbs.commit();
 				return codeValues;
 			}
@@ -576,7 +580,7 @@ namespace Ufida.T.EAP.Services
 		private String innerGetCodeValue(String fatherCodeValue, String prefix, int level, int digiNum, long theValue)
 		{
 			String codeValue = "";
-			if (fatherCodeValue != null)
+			if (fatherCodeValue != null && !fatherCodeValue.Trim().Equals(""))
 			{
 				codeValue += fatherCodeValue;
 			}
@@ -599,7 +603,7 @@ namespace Ufida.T.EAP.Services
 			// A child code extends the whole father code, which already carries the prefix, so the
 			// prefix is added only at level 0 with no father.
 			String codeValue = "";
-			if (fatherCodeValue != null)
+			if (fatherCodeValue != null && !fatherCodeValue.Trim().Equals(""))
 			{
 				codeValue += fatherCodeValue;
 			}
