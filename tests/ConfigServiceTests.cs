@@ -115,6 +115,10 @@ namespace Tests
             Assert.Equal(new[] { "工具甲", "工具乙" }, read.Select(t => t.Text));
             Assert.Equal(new[] { true, false }, read.Select(t => t.Visible));
             Assert.Null(server.Call(admin, "IConfigService.getUserToolbar"));
+
+            // A button whose menu entry is gone reads with an empty text.
+            server.Execute("delete from Sys_TopMenu where id='cfb2'");
+            Assert.Equal(new[] { "工具甲", "" }, ((UserToolbar[])server.Call(user, "IConfigService.getUserToolbar")).Select(t => t.Text));
         }
 
         [Fact]

@@ -342,10 +342,12 @@ namespace Ufida.T.EAP.Services
             catch (BaseError e)
             {
                 log.Warn(e.Message);
+                throw;
             }
             catch (Exception ex)
             {
                 log.Warn(ex.Message);
+                throw;
             }
         }
 
@@ -367,7 +369,7 @@ namespace Ufida.T.EAP.Services
                 tols[i].MenuName = r[3].ToString();
                 tols[i].lPos = Int32.Parse(r[4].ToString());
                 tols[i].Visible = r[5].ToString()=="1"?true:false;
-                tols[i].Text = r[6].ToString();
+                tols[i].Text = r[6] == null ? "" : r[6].ToString();
             }
             return tols;
         }
