@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq;
 using Ufida.T.EAP.Aop.Session;
 using Ufida.T.EAP.Entity.DBhelper;
+using Ufida.T.EAP.ErrorInfo;
 using Ufida.T.EAP.Interface;
 using Xunit;
 
@@ -62,6 +63,10 @@ namespace Tests
             Assert.Equal("创建时间", ((IList)server.Query("select title_cn from sys_field where object='BoReg' and name='Created'")[0])[0]);
             IList i18n = (IList)server.Query("select title, SourceID from Sys_I18n where ResourceId='BoReg'")[0];
             Assert.Equal(new object[] { "登记", oa.ID }, i18n.Cast<object>().Select(v => v.ToString()));
+
+            // A second object of the same name is refused, not taken as saved.
+            Assert.Throws<DatabaseError>(() => server.Call(admin, S + "SaveBO", Meta.Obj("BoReg", "再登记", "T_BoReg2", 1)));
+            Assert.Equal("登记", ((ObjectAttr)server.Call(admin, S + "getObjectByName", "BoReg")).Title);
 
             VOORM orm = (VOORM)server.Call(admin, S + "GetVOORMByObject", "BoReg");
             Assert.Equal("T_BoReg", orm.TableName);

@@ -53,8 +53,8 @@ namespace Ufida.T.EAP.Services
 
         /// <summary>
         /// Registers the object and, when its main table does not exist yet, creates the table and
-        /// its standard audit-field definitions. Failures are logged and rolled back, not rethrown,
-        /// so the caller sees no error.
+        /// its standard audit-field definitions. Failures are logged, rolled back and rethrown, so
+        /// the caller sees the error.
         /// </summary>
         public void SaveBO(ObjectAttr oa)
         {
@@ -130,6 +130,7 @@ namespace Ufida.T.EAP.Services
             {
                 log.Warn(ex.Message);
                 dbSession.rollback();
+                throw;
             }
             finally
             {
@@ -212,6 +213,7 @@ namespace Ufida.T.EAP.Services
             {
                 log.Warn(ex.Message);
                 dbSession.rollback();
+                throw;
             }
             finally
             {
@@ -373,8 +375,7 @@ namespace Ufida.T.EAP.Services
             {
                 log.Warn(ex.Message);
                 dbSession.rollback();
-                // Unlike the other writers, this one rethrows after rollback, so the caller sees
-                // the failure.
+                // Rethrown after rollback, so the caller sees the failure.
                 throw ex;
             }
             finally
@@ -451,6 +452,7 @@ namespace Ufida.T.EAP.Services
             {
                 log.Warn(ex.Message);
                 dbSession.rollback();
+                throw;
             }
             finally
             {
