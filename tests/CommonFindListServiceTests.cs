@@ -144,6 +144,9 @@ namespace Tests
             Assert.Equal(" where 1=0 ", server.Call(clerk, S + "getUserCondition", "LdItem", clerkId));
             server.Execute("insert into sys_userdata(userid,data) values ('" + clerkId + "',1)");
             Assert.Equal(new[] { "byClerk" }, codes(clerk));
+            // The user's condition is one term: its "or" doesn't reach past his data right.
+            IList either = (IList)server.Call(clerk, S + "find", "LdItem", "T_LdItem.code='byClerk' or T_LdItem.code='byAdmin'");
+            Assert.Contains("byClerk", ((IList)Assert.Single(either)).Cast<object>());
             Assert.Equal(" Where createdby='" + clerkId + "' ", server.Call(clerk, S + "getUserCondition", "LdItem", clerkId));
             server.Execute("insert into sys_userdata(userid,data) values ('" + bossId + "',2)");
             Assert.Equal(new[] { "byClerk" }, codes(boss));

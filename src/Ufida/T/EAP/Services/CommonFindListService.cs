@@ -31,6 +31,15 @@ namespace Ufida.T.EAP.Services
             return value == null ? null : value.Replace("'", "''");
         }
 
+        // 调用者的条件括为一项，数据权限条件不被其中的 or 绕过；条件后的 order by 留在括号外
+        private static string WhereTerm(string strwhere)
+        {
+            int order = strwhere.LastIndexOf("order by");
+            if (order == -1 || strwhere.IndexOf(')', order) != -1)
+                return "(" + strwhere + ")";
+            return "(" + strwhere.Substring(0, order) + ") " + strwhere.Substring(order);
+        }
+
         #region 代码区域-通过对象内容查询对象-
 
         /// <summary>
@@ -661,7 +670,7 @@ namespace Ufida.T.EAP.Services
                 {
                     sql = sql + "   where   " + dataPowerWhere;
                     if (strwhere != null && strwhere != "")
-                        sql = sql + " and " + strwhere + " ";
+                        sql = sql + " and " + WhereTerm(strwhere) + " ";
                 }
                 else
                 {
@@ -754,7 +763,7 @@ namespace Ufida.T.EAP.Services
             }
 
             if (strwhere != null && strwhere != "")
-                sql = sql + " and " + strwhere + " ";
+                sql = sql + " and " + WhereTerm(strwhere) + " ";
 
             if (sql.IndexOf("order by") == 0)
                 sql += endsql;
