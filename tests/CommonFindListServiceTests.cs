@@ -72,6 +72,12 @@ namespace Tests
             Assert.Equal("A1 5 甲 " + tag + "|A2 15  ", Text(server.Call(admin, S + "find", "LqItem", Pairs("code", "a", "qty", "5"))));
             Assert.Equal("B1   ", Text(server.Call(admin, S + "find", "LqItem", Pairs("qty", ""))));
             Assert.Equal(1, ((DataTable)server.Call(admin, S + "findTable", "LqItem", Pairs("tag", tag))).Rows.Count);
+
+            // An assistant field is in the dictionary alone and reads as empty text.
+            Field link = Meta.Fld("link", "链接", "Text", 20);
+            link.AssistantField = true;
+            server.Call(admin, "IFieldService.CreateField", "LqItem", link);
+            Assert.Contains("A2", ((IList)Assert.Single((IList)server.Call(admin, S + "findAll", "LqItem", "T_LqItem.code='A2'"))).Cast<object>());
         }
 
         [Fact]

@@ -714,7 +714,7 @@ namespace Ufida.T.EAP.Services
             {
                 if (theColumn.AssistantField)
                 {
-                    selectColumn.Append(theColumn.Name).Append("=''");
+                    selectColumn.Append(theColumn.Name).Append("='',");
                 }
                 else if (theColumn.Type.Equals("Ref"))
                 {
