@@ -269,6 +269,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -291,8 +293,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -326,6 +326,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -348,8 +350,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -383,6 +383,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -405,8 +407,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -456,6 +456,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -478,8 +480,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -549,6 +549,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -571,8 +573,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
