@@ -142,6 +142,11 @@ namespace Tests
             Assert.Equal(new object[] { "(idTemplate='r1')  and ( isDefault = 'N' )" }, ((ArrayList)server.Call(s, R + "GetReportHeaderData")).ToArray());
             Assert.Equal(new object[] { 3 }, ((ArrayList)server.Call(s, R + "GetReportFooterData")).ToArray());
             Assert.Null(server.Call(server.Login("other"), R + "GetReportFooterData"));
+
+            // A text value is quoted.
+            XMLReportFilterVO text = new XMLReportFilterVO { LinkSymbol = "and", FieldType = ReportFieldTypeEnum.VARCHAR_FILED, FiledName = "idUser", FieldSymbol = "=", FieldValue = "u2" };
+            grid = (IList)server.Call(s, R + "GetReportBodyData", report.DllName, report.ClassName, new ArrayList { template, text }, new ArrayList { user, title });
+            Assert.Equal(new object[] { "u2", 2 }, ((ArrayList)Assert.Single(grid.Cast<ArrayList>().Skip(1))).ToArray());
         }
 
         [Fact]

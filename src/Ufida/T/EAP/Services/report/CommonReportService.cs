@@ -207,7 +207,7 @@ namespace Ufida.T.EAP.Services.report
                 else if (filterVO.FieldType == ReportFieldTypeEnum.VARCHAR_FILED)
                 {
                     result = result + " (" + filterVO.FiledName + filterVO.FieldSymbol
-                        + filterVO.FieldValue.Trim() + ") ";
+                        + "'" + Quote(filterVO.FieldValue.Trim()) + "') ";
                 }
                 else if (filterVO.FieldType == ReportFieldTypeEnum.SQL_FILED)
                     result = result + " ( " + filterVO.FieldValue + " ) ";
