@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Reflection;
 using System.Xml;
 
@@ -222,7 +223,11 @@ namespace Ufida.T.EAP.Services.report
 
         private string GetServicePath(string paraDll)
         {
-            return Constants.getAbsolutePath("\\server\\") + paraDll.Substring(2, paraDll.Length - 2);
+            string folder = Path.GetFullPath(Constants.getAbsolutePath("\\server\\"));
+            string path = Path.GetFullPath(folder + paraDll.Substring(2, paraDll.Length - 2));
+            if (!path.StartsWith(folder))
+                throw new ArgumentException("报表组件不在服务目录下：" + paraDll);
+            return path;
         }
 
         /// <summary>
