@@ -72,6 +72,12 @@ namespace Tests
             Assert.Equal("A1 5 甲 " + tag + "|A2 15  ", Text(server.Call(admin, S + "find", "LqItem", Pairs("code", "a", "qty", "5"))));
             Assert.Equal("B1   ", Text(server.Call(admin, S + "find", "LqItem", Pairs("qty", ""))));
             Assert.Equal(1, ((DataTable)server.Call(admin, S + "findTable", "LqItem", Pairs("tag", tag))).Rows.Count);
+
+            // An assistant field is in the dictionary alone and reads as empty text.
+            Field link = Meta.Fld("link", "链接", "Text", 20);
+            link.AssistantField = true;
+            server.Call(admin, "IFieldService.CreateField", "LqItem", link);
+            Assert.Contains("A2", ((IList)Assert.Single((IList)server.Call(admin, S + "findAll", "LqItem", "T_LqItem.code='A2'"))).Cast<object>());
         }
 
         [Fact]
@@ -144,6 +150,9 @@ namespace Tests
             Assert.Equal(" where 1=0 ", server.Call(clerk, S + "getUserCondition", "LdItem", clerkId));
             server.Execute("insert into sys_userdata(userid,data) values ('" + clerkId + "',1)");
             Assert.Equal(new[] { "byClerk" }, codes(clerk));
+            // The user's condition is one term: its "or" doesn't reach past his data right.
+            IList either = (IList)server.Call(clerk, S + "find", "LdItem", "T_LdItem.code='byClerk' or T_LdItem.code='byAdmin'");
+            Assert.Contains("byClerk", ((IList)Assert.Single(either)).Cast<object>());
             Assert.Equal(" Where createdby='" + clerkId + "' ", server.Call(clerk, S + "getUserCondition", "LdItem", clerkId));
             server.Execute("insert into sys_userdata(userid,data) values ('" + bossId + "',2)");
             Assert.Equal(new[] { "byClerk" }, codes(boss));

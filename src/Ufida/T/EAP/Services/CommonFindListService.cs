@@ -31,6 +31,15 @@ namespace Ufida.T.EAP.Services
             return value == null ? null : value.Replace("'", "''");
         }
 
+        // 调用者的条件括为一项，数据权限条件不被其中的 or 绕过；条件后的 order by 留在括号外
+        private static string WhereTerm(string strwhere)
+        {
+            int order = strwhere.LastIndexOf("order by");
+            if (order == -1 || strwhere.IndexOf(')', order) != -1)
+                return "(" + strwhere + ")";
+            return "(" + strwhere.Substring(0, order) + ") " + strwhere.Substring(order);
+        }
+
         #region 代码区域-通过对象内容查询对象-
 
         /// <summary>
@@ -260,6 +269,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -282,8 +293,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -317,6 +326,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -339,8 +350,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -374,6 +383,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -396,8 +407,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -447,6 +456,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -469,8 +480,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -540,6 +549,8 @@ namespace Ufida.T.EAP.Services
                 {
                     if (fieldval[0].ToString().ToLower().Equals(field.Name.ToLower()))
                     {
+                        if (sWhere != "")
+                            sWhere += " and ";
                         if (field.Type.Equals("Money") || field.Type.Equals("Int") || field.Type.Equals("Double") || field.Type.Equals("Bool"))
                         {
                             if (fieldval[1] == null || fieldval[1].ToString().Length == 0)
@@ -562,8 +573,6 @@ namespace Ufida.T.EAP.Services
                                 sWhere += sObject + "." + fieldval[0].ToString() + " like '%" + SqlEscape(fieldval[1].ToString()) + "%'";
                             }
                         }
-                        if (k != fieldData.Count - 1)
-                            sWhere += " and ";
                         break;
                     }
                 }
@@ -661,7 +670,7 @@ namespace Ufida.T.EAP.Services
                 {
                     sql = sql + "   where   " + dataPowerWhere;
                     if (strwhere != null && strwhere != "")
-                        sql = sql + " and " + strwhere + " ";
+                        sql = sql + " and " + WhereTerm(strwhere) + " ";
                 }
                 else
                 {
@@ -705,7 +714,7 @@ namespace Ufida.T.EAP.Services
             {
                 if (theColumn.AssistantField)
                 {
-                    selectColumn.Append(theColumn.Name).Append("=''");
+                    selectColumn.Append(theColumn.Name).Append("='',");
                 }
                 else if (theColumn.Type.Equals("Ref"))
                 {
@@ -754,7 +763,7 @@ namespace Ufida.T.EAP.Services
             }
 
             if (strwhere != null && strwhere != "")
-                sql = sql + " and " + strwhere + " ";
+                sql = sql + " and " + WhereTerm(strwhere) + " ";
 
             if (sql.IndexOf("order by") == 0)
                 sql += endsql;
