@@ -49,6 +49,30 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void AnAddressThatCannotBeSentToStopsNoOtherGreeting()
+        {
+            using (MailPeer peer = new MailPeer("crm", "secret"))
+            {
+                Set("CRM067", "127.0.0.1");
+                Set("CRM068", peer.SmtpPort.ToString());
+                AddContact("c1", "赵强", null, "Male", DateTime.Today, "zhao.localhost");
+                AddContact("c2", "王明", null, "Male", DateTime.Today, "wang@localhost");
+                try
+                {
+                    new BirthEmailRemindSchedulingService().run();
+                }
+                finally
+                {
+                    server.Execute("delete from CRM_CustomerContactMan where id in ('c1','c2')");
+                    Set("CRM067", "localhost");
+                    Set("CRM068", "25");
+                }
+
+                Assert.Equal(new[] { "wang@localhost" }, peer.Mails.SelectMany(m => m.To));
+            }
+        }
+
         /// <summary>
         /// The text of a mail whose body is UTF-8 in base64, its last line.
         /// </summary>

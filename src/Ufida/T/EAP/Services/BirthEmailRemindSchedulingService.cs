@@ -366,7 +366,15 @@ namespace Ufida.T.EAP.Services
                                 }
 
                              //定义发件人邮箱 邮件地址 以及邮箱授权码
-                                SendSMTPEMail(smtpServer, port, fromemail,  dayStr[i] + ":  " + message, smtpUser, smtpPassword, Email);
+                                // A failed send is logged, and the other recipients still go on.
+                                try
+                                {
+                                    SendSMTPEMail(smtpServer, port, fromemail,  dayStr[i] + ":  " + message, smtpUser, smtpPassword, Email);
+                                }
+                                catch (Exception e)
+                                {
+                                    log.Warn("BirthEmailRemindSchedulingService Error : " + e.Message);
+                                }
 
                          
                          
