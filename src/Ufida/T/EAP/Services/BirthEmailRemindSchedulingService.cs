@@ -347,8 +347,8 @@ namespace Ufida.T.EAP.Services
                                 //启动调度任务，设置时间点和任务
                                 EmailRemindTask emailTask = new EmailRemindTask();
                                 // The recipient address is the task id, so the table keeps one
-                                // task per address. A repeated address is still loaded into the
-                                // scheduler again.
+                                // task per address. A repeated address is loaded into the
+                                // scheduler only once.
                                 emailTask.Id = Email[0].ToString();
                                 emailTask.SmtpServer = smtpServer;   //smtpServer
                                 emailTask.Port = port;  //port端口
@@ -359,9 +359,9 @@ namespace Ufida.T.EAP.Services
                                 emailTask.ToEmails = Email;
                                 
                                 log.Info("EmailRemind scheduling task 生日邮件提醒  time:" + cfgTime);
-                                SchedulingLoadWorker.loadTaskToScheduingPool(scheduler, emailTask, cfgTime);
                                 if (!tasks.Contains(emailTask.Id))
                                 {
+                                    SchedulingLoadWorker.loadTaskToScheduingPool(scheduler, emailTask, cfgTime);
                                     tasks.Add(emailTask.Id, emailTask);
                                 }
 
@@ -424,14 +424,16 @@ namespace Ufida.T.EAP.Services
                 {
                     if (!string.IsNullOrEmpty(strto[i]))
                     {
-                        SmtpClient client = new SmtpClient(strSmtpServer, strPort);
-                        MailMessage msg = new MailMessage(strFrom, strto[i]);
-                        msg.Subject = "生日祝贺！";
-                        msg.Body = strBody;
-                        msg.BodyEncoding = System.Text.Encoding.UTF8;
-                        msg.IsBodyHtml = true;
-                        client.Credentials = new NetworkCredential(strUser, strPwd);
-                        client.Send(msg);
+                        using (SmtpClient client = new SmtpClient(strSmtpServer, strPort))
+                        using (MailMessage msg = new MailMessage(strFrom, strto[i]))
+                        {
+                            msg.Subject = "生日祝贺！";
+                            msg.Body = strBody;
+                            msg.BodyEncoding = System.Text.Encoding.UTF8;
+                            msg.IsBodyHtml = true;
+                            client.Credentials = new NetworkCredential(strUser, strPwd);
+                            client.Send(msg);
+                        }
                     }
                 }
             }
