@@ -81,11 +81,11 @@ namespace Ufida.T.EAP.Services
                 //数据源
                 for (int i = 0; i < dbServer.Count; i++)
                 {
-                    // A missing attribute throws outside the inner try. The outer catch then skips
-                    // every remaining service, not just this one.
-                    string dbName = ((XmlElement)(dbServer[i])).Attributes["dbName"].Value;
-                    string time = ((XmlElement)(dbServer[i])).Attributes["time"].Value;
-                    string projectID = ((XmlElement)(dbServer[i])).Attributes["projectID"].Value;
+                    // A missing attribute reads as empty text, so the remaining services are still
+                    // scheduled; a service without a time loads nothing.
+                    string dbName = ((XmlElement)(dbServer[i])).GetAttribute("dbName");
+                    string time = ((XmlElement)(dbServer[i])).GetAttribute("time");
+                    string projectID = ((XmlElement)(dbServer[i])).GetAttribute("projectID");
                     try
                     {
 
@@ -95,11 +95,13 @@ namespace Ufida.T.EAP.Services
                         log.Info("DBBackupSchedulingService Load DBName:" + dbName);
                         // If loading throws, the task is never added to tasks, so cancelTask
                         // cannot reach it.
-                        Ufida.T.EAP.Scheduling.SchedulingLoadWorker.loadTaskToScheduingPool(scheduler, task, time);
-                        // With a duplicate projectID, the later task is still scheduled but only
-                        // the first stays in the table.
+                        // With a duplicate projectID, only the first task is scheduled and kept in
+                        // the table, so a rerun cancels every task it loaded.
                         if (!tasks.Contains(task.Id))
+                        {
+                            Ufida.T.EAP.Scheduling.SchedulingLoadWorker.loadTaskToScheduingPool(scheduler, task, time);
                             tasks.Add(task.Id, task);
+                        }
 
                     }
                     catch (Exception ex)
