@@ -91,14 +91,15 @@ namespace Ufida.T.EAP.Services
 
                 //数据库脚本文件处理
                 fileName = fileName.Remove(0, fileName.LastIndexOf("\\"));
-                fileName = "\\Admin" + fileName.Remove(fileName.IndexOf('.')) + "]";
+                fileName = "\\Admin" + fileName.Remove(fileName.LastIndexOf('.'));
 
                 String sourceDir = str + "\\files";  //源目录
                 String fileDir = str + fileName;    //目标目录
 
-                // billTemplates is shared by all databases, so it is copied without a database
-                // subfolder. The other folders are copied from files\<folder>\<dbName> into the
-                // backup folder without the name.
+                // billTemplates and envelopTemplates are shared by all databases, so they are
+                // copied without a database subfolder. The other folders are copied from
+                // files\<folder>\<dbName> into the backup folder without the name. The backup
+                // folder is named as the .bak file without its extension, where DbRestore looks.
                 DirUtils.CopyDirectory(sourceDir + "\\billTemplates", fileDir + "\\billTemplates");
 
                 DirUtils.CopyDirectory(sourceDir + "\\product\\" + dbName, fileDir + "\\product");
@@ -113,7 +114,7 @@ namespace Ufida.T.EAP.Services
                 DirUtils.CopyDirectory(sourceDir + "\\CustomerDocument\\" + dbName, fileDir + "\\CustomerDocument");
 
                 //信封
-                DirUtils.CopyDirectory(sourceDir + "\\envelopTemplates\\" + dbName, fileDir + "\\envelopTemplates");
+                DirUtils.CopyDirectory(sourceDir + "\\envelopTemplates", fileDir + "\\envelopTemplates");
 
 
                 //自定义查询报表
@@ -647,15 +648,16 @@ namespace Ufida.T.EAP.Services
                     String strNewFileDir = str + "\\files";
                     String strNewDestDir = str + dbInstance;
 
-                    // billTemplates goes into the shared folder. The other folders go into
-                    // per-database folders named after dbInstance.
+                    // billTemplates and envelopTemplates go into the shared folders. The other
+                    // folders go into per-database folders named after the dsname, as DbBackup
+                    // takes them.
                     DirUtils.CopyDirectory(strFileDir + "\\billTemplates", strNewFileDir + "\\billTemplates");
-                    DirUtils.CopyDirectory(strFileDir + "\\product\\", strNewFileDir + "\\product\\" + dbInstance);
-                    DirUtils.CopyDirectory(strFileDir + "\\QueryXML\\", strNewFileDir + "\\QueryXML\\" + dbInstance);
-                    DirUtils.CopyDirectory(strFileDir + "\\DocumentTemplate\\", strNewFileDir + "\\DocumentTemplate\\"+dbInstance);
-                    DirUtils.CopyDirectory(strFileDir + "\\CustomerDocument\\", strNewFileDir + "\\CustomerDocument\\"+ dbInstance);
+                    DirUtils.CopyDirectory(strFileDir + "\\product\\", strNewFileDir + "\\product\\" + DBInfo.DataSource);
+                    DirUtils.CopyDirectory(strFileDir + "\\QueryXML\\", strNewFileDir + "\\QueryXML\\" + DBInfo.DataSource);
+                    DirUtils.CopyDirectory(strFileDir + "\\DocumentTemplate\\", strNewFileDir + "\\DocumentTemplate\\"+DBInfo.DataSource);
+                    DirUtils.CopyDirectory(strFileDir + "\\CustomerDocument\\", strNewFileDir + "\\CustomerDocument\\"+ DBInfo.DataSource);
                     DirUtils.CopyDirectory(strFileDir + "\\envelopTemplates\\", strNewFileDir + "\\envelopTemplates");
-                    DirUtils.CopyDirectory(strFileDir + "\\CustomReportTemplate\\", strNewFileDir + "\\CustomReportTemplate\\" + dbInstance);
+                    DirUtils.CopyDirectory(strFileDir + "\\CustomReportTemplate\\", strNewFileDir + "\\CustomReportTemplate\\" + DBInfo.DataSource);
                 }
                 #endregion 
 
