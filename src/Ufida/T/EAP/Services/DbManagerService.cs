@@ -340,6 +340,7 @@ namespace Ufida.T.EAP.Services
             {
                 if (conn != null)
                     conn.Close();
+                sqlserver.DisConnect();
             }
 
 
