@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Ufida.T.CRM.ValueObject.Common;
 using Ufida.T.EAP.Aop.Imp;
 using Ufida.T.EAP.Aop.Session;
+using Ufida.T.EAP.Dal;
 using Ufida.T.EAP.Services;
 using Xunit;
 
@@ -63,6 +65,30 @@ namespace Tests
             Assert.Equal(new[] { "拜访客户", "电话回访" }, reached.Cast<BroadCastMessage>().Select(m => (string)m.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal("a1", ((ActivityVO)reached.Cast<BroadCastMessage>().First(m => (string)m.Name == "拜访客户").Data).ID);
             Assert.Empty(other.takeMessages());
+        }
+
+        /// <summary>
+        /// A data source whose database holds no activity tables can't be read: that is logged.
+        /// </summary>
+        [Fact]
+        public void ADatabaseWhoseRemindersCannotBeReadIsLogged()
+        {
+            DBInfo eap = (DBInfo)DBConnectionFactory.DBInfos["eap"];
+            DBInfo empty = new DBInfo { DataSource = "empty", DbType = eap.DbType, DbServer = eap.DbServer, DbInstance = server.Database + "_empty", User = eap.User, Password = eap.Password };
+            server.Execute("create database " + empty.DbInstance);
+            DBConnectionFactory.DBInfos.Add(empty.DataSource, empty);
+            try
+            {
+                new RemindSchedulingService().run();
+            }
+            finally
+            {
+                DBConnectionFactory.DBInfos.Remove(empty.DataSource);
+                server.Execute("drop database " + empty.DbInstance);
+            }
+
+            using (FileStream file = new FileStream(Path.Combine(server.Root, "log/server.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                Assert.Contains("WARN [提醒调度服务] Table '" + empty.DbInstance + ".crm_activity' doesn't exist", new StreamReader(file).ReadToEnd());
         }
 
         private void AddActivity(string id, string name, DateTime start, string status, string userid)

@@ -268,8 +268,9 @@ namespace Ufida.T.EAP.Services
 
                     session.commit();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    log.Warn(ex.Message);
                     session.rollback();
                 }
                 finally
