@@ -147,6 +147,19 @@ namespace Tests
         }
 
         [Fact]
+        public void EmptyMultiReferenceAndEnumAreSavedAsNone()
+        {
+            UserSession admin = Customers("ReCust", "ReTag");
+            string t = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "ReTag", "ID", t, "name", "甲");
+            Rec.New(server, admin, "ReCust", "ID", id, "code", "C1", "level", null, "tags", null);
+            server.Call(admin, "ICommonEditSaveService.Save", "ReCust", Rec.Input(server, admin, "ReCust", "ID", id, "code", "C2", "level", "gold", "tags", t + ";"));
+            server.Call(admin, "ICommonEditSaveService.Save", "ReCust", Rec.Input(server, admin, "ReCust", "ID", id, "code", "C3", "level", null, "tags", null));
+            Field[] rec = (Field[])server.Call(admin, "ICommonFindService.find", "ReCust", id);
+            Assert.Equal(new object[] { "C3", "", null }, new[] { "code", "level", "tags" }.Select(n => Meta.Named(rec, n).Value));
+        }
+
+        [Fact]
         public void ReferencesAreCheckedBeforeRecordsAndTreesAreDeleted()
         {
             UserSession admin = Customers("RdCust", "RdTag");

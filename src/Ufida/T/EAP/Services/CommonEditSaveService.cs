@@ -115,7 +115,7 @@ namespace Ufida.T.EAP.Services
                             {
                                 string table = f_s.MulRefTable;
                                 ses.execute("delete " + table + " where id" + objectName + "=" + idvalue);
-                                string[] ids = f_s.Value.ToString().Split(';');
+                                string[] ids = Convert.ToString(f_s.Value).Split(';');
                                 for (int i = 0; i < ids.Length; i++)
                                 {
                                     if (ids[i].Trim() != "")
@@ -126,7 +126,7 @@ namespace Ufida.T.EAP.Services
                             {
                                 if (f_s.AllowEditEnum)
                                 {
-                                    FieldHelper.insertEnumItem(f_s.Value.ToString(), f_s.IDEnum);
+                                    FieldHelper.insertEnumItem(Convert.ToString(f_s.Value), f_s.IDEnum);
                                 }
                             }
  

@@ -98,7 +98,7 @@ namespace Ufida.T.EAP.Services
                 string mulTable=fld.MulRefTable;
 
                 session.execute("delete "+mulTable+" where id"+objectName+"="+strID);
-                string[] ids=fld.Value.ToString().Split(';');
+                string[] ids=Convert.ToString(fld.Value).Split(';');
                 for(int i=0;i<ids.Length;i++)
                 {
                   if(ids[i].Trim()!="")
@@ -113,7 +113,7 @@ namespace Ufida.T.EAP.Services
               #region 枚举值
               if(fld.Type=="Enum" && fld.AllowEditEnum)
               {
-                FieldHelper.insertEnumItem(fld.Value.ToString(),fld.IDEnum);
+                FieldHelper.insertEnumItem(Convert.ToString(fld.Value),fld.IDEnum);
               }
               #endregion
             }
