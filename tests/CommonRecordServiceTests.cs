@@ -160,6 +160,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ValueBreakingTheFieldLimitIsRefused()
+        {
+            UserSession admin = server.Login("admin");
+            Field qty = Meta.Fld("qty", "数量", "Int", 0);
+            qty.Limited = "qty>0";
+            Rec.Object(server, admin, "RlCust", qty);
+            string id = Rec.Id();
+            Rec.New(server, admin, "RlCust", "ID", id, "qty", 1);
+            Assert.Equal("limitederr", Record.Exception(() => Rec.New(server, admin, "RlCust", "ID", Rec.Id(), "qty", 0)).Message);
+            ServiceError limit = Assert.IsType<ServiceError>(Record.Exception(() => server.Call(admin, "ICommonEditSaveService.Save", "RlCust", Rec.Input(server, admin, "RlCust", "ID", id, "qty", -1))));
+            Assert.Equal("qty", limit.FieldName);
+            Assert.Equal(new object[] { 1 }, server.Query("select qty from T_RlCust").Cast<IList>().Select(r => r[0]));
+        }
+
+        [Fact]
         public void ReferencesAreCheckedBeforeRecordsAndTreesAreDeleted()
         {
             UserSession admin = Customers("RdCust", "RdTag");

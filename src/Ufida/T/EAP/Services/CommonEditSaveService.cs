@@ -85,7 +85,7 @@ namespace Ufida.T.EAP.Services
                             }
                             if (f_s.Limited != null&&f_s.Limited!="")
                             {
-                                if (ses.find("select 1 from " + objs.MainTable + " where " + f_s.Limited.Replace(f_s.Name, fvalue)) == null)
+                                if (ses.find("select 1 from " + objs.MainTable + " where " + f_s.Limited.Replace(f_s.Name, fvalue)).Count == 0)
                                 {
                                     throw new ServiceError(ErrorLibrary.CommonSaveServiceLimitedError, new string[] { f.Name, f_s.Limited }) { ObjectName = objectName, FieldName = f.Name };
 

@@ -68,7 +68,7 @@ namespace Ufida.T.EAP.Services
               }
               if(fld.Limited!=null && fld.Limited!="")
               {
-                if(session.find("select 1 from "+obj.MainTable+" where "+fld.Limited.Replace(fld.Name,strValue))==null)
+                if(session.find("select 1 where "+fld.Limited.Replace(fld.Name,strValue)).Count==0)
                 {
                   throw (new Exception("limitederr"));
                 }

@@ -453,7 +453,7 @@ namespace Ufida.T.EAP.Services
                                     }
                                     if (f1.Limited != null && f1.Limited != "")
                                     {
-                                        if (session1.find("select 1 from " + oa.MainTable + " where " + f1.Limited.Replace(f1.Name, FieldValue)) == null)
+                                        if (session1.find("select 1 where " + f1.Limited.Replace(f1.Name, FieldValue)).Count == 0)
                                         {
                                             throw new Exception("limitederr");
                                         }
