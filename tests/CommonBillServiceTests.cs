@@ -55,6 +55,20 @@ namespace Tests
             Assert.Empty(server.Query("select id from T_BlOrderLine"));
         }
         [Fact]
+        public void BillRowsWithAMultiReferenceColumnAreSaved()
+        {
+            UserSession admin = Rec.Bill(server, "BmOrder");
+            server.Call(admin, "IFieldService.CreateField", "BmOrderLine", Rec.Ref("tags", "MulRef", "BmOrderProd"));
+            string p1 = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "BmOrderProd", "ID", p1, "name", "螺丝");
+            Field[] columns = { new Field { Name = "ID" }, new Field { Name = "product" }, new Field { Name = "tags" }, new Field { Name = "qty" } };
+            server.Call(admin, "ICommonBillNewSaveService.Save", "BmOrder", Rec.Input(server, admin, "BmOrder", "ID", id, "code", "M1"), columns, Rows(new object[] { null, p1, p1 + ";", 3 }));
+            server.Call(admin, "ICommonBillEditSaveService.Save", "BmOrder", Rec.Input(server, admin, "BmOrder", "ID", id, "code", "M2"), columns, Rows(new object[] { null, p1, p1 + ";", 5 }));
+            BillData bill = (BillData)server.Call(admin, "ICommonBillFindService.find", "BmOrder", id);
+            Assert.Equal(new[] { "螺丝 5 " + p1 }, bill.LBody.Cast<IList>().Select(r => string.Join(" ", r.Cast<object>())));
+        }
+
+        [Fact]
         public void BillWithAnUnknownColumnIsRefusedWhole()
         {
             UserSession admin = Rec.Bill(server, "BfOrder");

@@ -106,7 +106,8 @@ namespace Ufida.T.EAP.Services
 						}
 					}
 					//对于系统字段，默认给值
-					sbTemp.Append(f.Name).Append(",");
+					if(f.Type!="MulRef"&&f.Type!="Fun"&&!f.AssistantField)
+						sbTemp.Append(f.Name).Append(",");
 				}
 				sbTemp.Append("Created,CreatedBy,").Append(objAttrBill.BillItemRefField).Append(")values(");
 				for(int i=0;i<lBody.Count;i++)

@@ -499,7 +499,8 @@ namespace Ufida.T.EAP.Services
                         if (!known)
                             throw new Exception("fielderror");
                     }
-                    sbMain.Append(f.Name).Append(",");
+                    if (f.Type != "MulRef" && f.Type != "Fun" && !f.AssistantField)
+                        sbMain.Append(f.Name).Append(",");
                 }
                 sbMain.Append("Created,CreatedBy,").Append(bioa.BillItemRefField).Append(")values(");
                 for (int i = 0; i < lBody.Count; i++)
