@@ -69,6 +69,23 @@ namespace Tests
         }
 
         [Fact]
+        public void BillHeadBreakingItsLimitIsRefusedAndItsReferenceWithNoNameReadsEmpty()
+        {
+            UserSession admin = Rec.Bill(server, "BhOrder");
+            Field amount = Meta.Fld("amount", "金额", "Int", 0);
+            amount.Limited = "amount>0";
+            server.Call(admin, "IFieldService.CreateField", "BhOrder", amount);
+            server.Call(admin, "IFieldService.CreateField", "BhOrder", Rec.Ref("buyer", "Ref", "BhOrderProd"));
+            string p = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "BhOrderProd", "ID", p);
+            server.Call(admin, "ICommonBillNewSaveService.Save", "BhOrder", Rec.Input(server, admin, "BhOrder", "ID", id, "amount", 1, "buyer", p), Columns(), Rows());
+            Assert.Equal("limitederr", Record.Exception(() => server.Call(admin, "ICommonBillNewSaveService.Save", "BhOrder",
+                Rec.Input(server, admin, "BhOrder", "ID", Rec.Id(), "amount", 0), Columns(), Rows())).Message);
+            Assert.Single(server.Query("select id from T_BhOrder"));
+            Assert.Equal("", Meta.Named(((BillData)server.Call(admin, "ICommonBillFindService.find", "BhOrder", id)).HeadField, "buyer").RefDispFieldValue);
+        }
+
+        [Fact]
         public void BillWithAnUnknownColumnIsRefusedWhole()
         {
             UserSession admin = Rec.Bill(server, "BfOrder");

@@ -147,6 +147,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ReferenceToARowWithNoDisplayTextReadsEmpty()
+        {
+            UserSession admin = Customers("RnCust", "RnTag");
+            string t = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "RnTag", "ID", t);
+            Rec.New(server, admin, "RnCust", "ID", id, "code", "C1", "tag", t);
+            Assert.Equal("", Meta.Named((Field[])server.Call(admin, "ICommonFindService.find", "RnCust", id), "tag").RefDispFieldValue);
+        }
+
+        [Fact]
         public void EmptyMultiReferenceAndEnumAreSavedAsNone()
         {
             UserSession admin = Customers("ReCust", "ReTag");

@@ -202,7 +202,7 @@ namespace Ufida.T.EAP.Services
 				return null;
 			}
 			IList record = (IList)list[0];
-			return record[0].ToString();
+			return record[0] == null ? "" : record[0].ToString();
 		}
 
 		private string getMulRefDispFieldValue(string linkObject, string refDispField, string ids)

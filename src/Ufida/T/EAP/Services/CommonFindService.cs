@@ -137,7 +137,7 @@ namespace Ufida.T.EAP.Services
 			if (temp.Count == 0) return null;
 			
 			IList result = (IList)temp[0];
-			return result[0].ToString ();
+			return result[0] == null ? "" : result[0].ToString ();
 		}
 
 		private String getMulRefDispFieldValue(String linkObject, String refDispField , String ids)
