@@ -348,10 +348,6 @@ namespace Ufida.T.EAP.Services
                     ei.ParentID = "'+null+'";
                 if (ei.IdEnum == null || ei.IdEnum == "")
                     ei.IdEnum = "' + Null + '";
-                string sql = "select id from Sys_EnumItem where idEnum='" + SqlText(ei.IdEnum) + "' and  (keyvalue = '" + SqlText(ei.Key) + "' or name = '" + SqlText(ei.Name) + "')";
-                IList list = session.find(sql);
-                if (list.Count > 0)
-                    throw new Ufida.T.EAP.ErrorInfo.ServiceError("RepeatError");
                 if (ei.Visible && ei.Key.StartsWith("xt."))
                 {
                     ei.Key = ei.Key.Substring(3, ei.Key.Length - 3);
@@ -360,6 +356,10 @@ namespace Ufida.T.EAP.Services
                 {
                     ei.Key = "xt." + ei.Key;
                 }
+                string sql = "select id from Sys_EnumItem where idEnum='" + SqlText(ei.IdEnum) + "' and  (keyvalue = '" + SqlText(ei.Key) + "' or name = '" + SqlText(ei.Name) + "')";
+                IList list = session.find(sql);
+                if (list.Count > 0)
+                    throw new Ufida.T.EAP.ErrorInfo.ServiceError("RepeatError");
                 sql = " insert into Sys_EnumItem(id,keyvalue,name,idEnum,tip,ldefault,parentid,visible,enumorder)values("
                       + "'" + SqlText(ei.ID) + "','" + SqlText(ei.Key) + "','" + SqlText(ei.Name) + "','" + SqlText(ei.IdEnum) + "','"
                       + SqlText(ei.Tip) + "'," + (ei.isDefault ? 1 : 0) + ",'" + SqlText(ei.ParentID) + "'," + (ei.Visible ? 1 : 0) + "," + ei.EnumOrder + ")";
