@@ -147,6 +147,44 @@ namespace Tests
         }
 
         [Fact]
+        public void ReferenceToARowWithNoDisplayTextReadsEmpty()
+        {
+            UserSession admin = Customers("RnCust", "RnTag");
+            string t = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "RnTag", "ID", t);
+            Rec.New(server, admin, "RnCust", "ID", id, "code", "C1", "tag", t);
+            Assert.Equal("", Meta.Named((Field[])server.Call(admin, "ICommonFindService.find", "RnCust", id), "tag").RefDispFieldValue);
+        }
+
+        [Fact]
+        public void EmptyMultiReferenceAndEnumAreSavedAsNone()
+        {
+            UserSession admin = Customers("ReCust", "ReTag");
+            string t = Rec.Id(), id = Rec.Id();
+            Rec.New(server, admin, "ReTag", "ID", t, "name", "甲");
+            Rec.New(server, admin, "ReCust", "ID", id, "code", "C1", "level", null, "tags", null);
+            server.Call(admin, "ICommonEditSaveService.Save", "ReCust", Rec.Input(server, admin, "ReCust", "ID", id, "code", "C2", "level", "gold", "tags", t + ";"));
+            server.Call(admin, "ICommonEditSaveService.Save", "ReCust", Rec.Input(server, admin, "ReCust", "ID", id, "code", "C3", "level", null, "tags", null));
+            Field[] rec = (Field[])server.Call(admin, "ICommonFindService.find", "ReCust", id);
+            Assert.Equal(new object[] { "C3", "", null }, new[] { "code", "level", "tags" }.Select(n => Meta.Named(rec, n).Value));
+        }
+
+        [Fact]
+        public void ValueBreakingTheFieldLimitIsRefused()
+        {
+            UserSession admin = server.Login("admin");
+            Field qty = Meta.Fld("qty", "数量", "Int", 0);
+            qty.Limited = "qty>0";
+            Rec.Object(server, admin, "RlCust", qty);
+            string id = Rec.Id();
+            Rec.New(server, admin, "RlCust", "ID", id, "qty", 1);
+            Assert.Equal("limitederr", Record.Exception(() => Rec.New(server, admin, "RlCust", "ID", Rec.Id(), "qty", 0)).Message);
+            ServiceError limit = Assert.IsType<ServiceError>(Record.Exception(() => server.Call(admin, "ICommonEditSaveService.Save", "RlCust", Rec.Input(server, admin, "RlCust", "ID", id, "qty", -1))));
+            Assert.Equal("qty", limit.FieldName);
+            Assert.Equal(new object[] { 1 }, server.Query("select qty from T_RlCust").Cast<IList>().Select(r => r[0]));
+        }
+
+        [Fact]
         public void ReferencesAreCheckedBeforeRecordsAndTreesAreDeleted()
         {
             UserSession admin = Customers("RdCust", "RdTag");
