@@ -106,7 +106,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-              
+                session.close();
             }
         }
 
@@ -144,7 +144,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-               
+                session.close();
             }
         }
 
@@ -181,7 +181,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-              
+                session.close();
             }
         }
 
@@ -201,7 +201,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-                
+                session.close();
             }
         }
 
@@ -421,6 +421,7 @@ namespace Ufida.T.EAP.Services.sms
                 DBSession session = DBSessionFactory.getDBSession(dsName);
                 if (session == null) return 0;
                 IList temp = session.find(sql);
+                session.close();
 
                 //用户名固定写admin
                 string smsUserName = "admin";
@@ -646,7 +647,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-               
+                session.close();
             }
         }
 
@@ -730,6 +731,7 @@ namespace Ufida.T.EAP.Services.sms
                 if (session == null) return 0;
 
                 IList temp = session.find(sql);
+                session.close();
 
                 IList smsPWDList = (IList)temp[1];
                 string curSmsPassword = smsPWDList[0].ToString();
