@@ -285,7 +285,10 @@ namespace Ufida.T.EAP.Services
 			{
 				return true;
 			}
-            if (DBSessionFactory.getDBSession().getCount("code_rule", "name='" + escapeSql(ruleName) + "'") > 0)
+            DBSession dbs = DBSessionFactory.getDBSession();
+            int count = dbs.getCount("code_rule", "name='" + escapeSql(ruleName) + "'");
+            dbs.close();
+            if (count > 0)
 			{
 				return true;
 			}
@@ -400,6 +403,7 @@ namespace Ufida.T.EAP.Services
 			DBSession dbs = DBSessionFactory.getDBSession();
 			String sql = "select * from code_rule";
 			UFDataTable dt = dbs.search(sql);
+			dbs.close();
 
 			return dt;
 		}

@@ -141,6 +141,10 @@ namespace Ufida.T.EAP.Services.report
                 log.Warn(ex.Message);
                 throw ex;
             }
+            finally
+            {
+                dbSession.close();
+            }
             return result;
         }
 
