@@ -635,8 +635,9 @@ namespace Ufida.T.EAP.Services.sms
                             employeeAllSms[index][1] = temp;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception errorException)
                     {
+                        this.log.Warn(errorException.Message);
                     }
                 }
 
