@@ -51,10 +51,9 @@ namespace Ufida.T.EAP.Services
             // Enumerating a clone means other callers can add or remove entries during the scan
             // without breaking this Hashtable enumeration.
             System.Collections.Hashtable clo = (System.Collections.Hashtable)GSDCContent.Values.Clone();
-            System.Collections.ICollection cuids = clo.Keys;
             // Every key in the store is cast to ShareKey, so the store must hold no other key
             // type.
-            foreach (ShareKey sk in cuids)
+            foreach (ShareKey sk in clo.Keys)
             {
                 string cuid = sk.Cuid;
                 object k = sk.Key;
@@ -109,8 +108,7 @@ namespace Ufida.T.EAP.Services
         {
             IList<LockObj> lis = new List<LockObj>();
             System.Collections.Hashtable clo = (System.Collections.Hashtable)GSDCContent.Values.Clone();
-            System.Collections.ICollection cuids = clo.Keys;
-            foreach (ShareKey sk in cuids)
+            foreach (ShareKey sk in clo.Keys)
             {
                 string cuid = sk.Cuid;
                 object k = sk.Key;
@@ -166,9 +164,8 @@ namespace Ufida.T.EAP.Services
         public void ReleaseDeviantLock(string cuid, Object id)
         {
             System.Collections.Hashtable clo = (System.Collections.Hashtable)GSDCContent.Values.Clone();
-            System.Collections.ICollection cuids = clo.Keys;
             // Iterating the clone is what lets Values.Remove run inside this loop.
-            foreach (ShareKey sk in cuids)
+            foreach (ShareKey sk in clo.Keys)
             {
                 if (sk.Cuid.Equals(cuid) && sk.Key.Equals(id))
                 {
@@ -275,9 +272,8 @@ namespace Ufida.T.EAP.Services
                         GSMCContent.getAttributeByUserKey(OPTIMISMLOCKSTRING + id);
                     if (ops.Count > 0)
                     {
-                        foreach (Object item in ops)
+                        foreach (OptimismLockObject op in ops)
                         {
-                            OptimismLockObject op = (OptimismLockObject)item;
                             if (op.SavePointTime == oo.SavePointTime)
                             {
                                 GSMCContent.clearKeyAndValueByUserValue(op);
@@ -292,9 +288,8 @@ namespace Ufida.T.EAP.Services
                         GSMCContent.getAttributeByUserKey(OPTIMISMLOCKSTRING + id);
                     if (ops.Count > 0)
                     {
-                        foreach (Object item in ops)
+                        foreach (OptimismLockObject op in ops)
                         {
-                            OptimismLockObject op = (OptimismLockObject)item;
                             if (op.SavePointTime == oo.SavePointTime)
                             {
                                 op.SavePoint = false;
@@ -303,7 +298,6 @@ namespace Ufida.T.EAP.Services
                     }
                 }
             }
-            oo = null;
         }
 
         /// <summary>
