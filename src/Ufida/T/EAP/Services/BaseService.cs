@@ -15,8 +15,7 @@ namespace Ufida.T.EAP.Services
         public LoginUser GetUser()
         {
             UserSession session = SessionManager.getSession();
-            LoginUser user = (LoginUser)session.getAttribute("user");
-            return user;
+            return (LoginUser)session.getAttribute("user");
         }
     }
 }
