@@ -549,22 +549,22 @@ namespace Ufida.T.EAP.Services
 
                 ObjectAttr ob = new BusinessObjectService().getObjectByName(objectName);
                 DataTable table = dbSession.TableFieldInfo(ob.MainTable);
-                FieldInfo[] fields2 = new FieldInfo[table.Rows.Count];
-                for (int i = 0; i < fields2.Length; i++)
+                FieldInfo[] columns = new FieldInfo[table.Rows.Count];
+                for (int i = 0; i < columns.Length; i++)
                 {
-                    fields2[i] = new FieldInfo();
+                    columns[i] = new FieldInfo();
 
                     DataRow dr = table.Rows[i];
-                    fields2[i].Name = dr["ColumnName"].ToString();
-                    fields2[i].Type = dr["DataTypeName"].ToString();
-                    fields2[i].ColumnSize = StringUtils.object2int(dr["ColumnSize"]);
-                    fields2[i].NumericPrecision = StringUtils.object2int(dr["NumericPrecision"]);
-                    fields2[i].NumericScale = StringUtils.object2int(dr["NumericScale"]);
+                    columns[i].Name = dr["ColumnName"].ToString();
+                    columns[i].Type = dr["DataTypeName"].ToString();
+                    columns[i].ColumnSize = StringUtils.object2int(dr["ColumnSize"]);
+                    columns[i].NumericPrecision = StringUtils.object2int(dr["NumericPrecision"]);
+                    columns[i].NumericScale = StringUtils.object2int(dr["NumericScale"]);
                 }
 
-                bool empty = false;
+                bool tooLong = false;
                 String showString = "";
-                foreach (FieldInfo fi in fields2)
+                foreach (FieldInfo fi in columns)
                 {
                     bool used = false;
                     foreach (Field f in fields)
@@ -585,7 +585,7 @@ namespace Ufida.T.EAP.Services
                                 if (field.FieldLenth > fi.ColumnSize)
                                 {
                                     showString = "字段长度太长!";
-                                    empty = true;
+                                    tooLong = true;
                                 }
                                 else
                                 {
@@ -598,12 +598,12 @@ namespace Ufida.T.EAP.Services
                                 if (field.FieldLenth > fi.NumericPrecision)
                                 {
                                     showString = "字段小数位前长度太长!";
-                                    empty = true;
+                                    tooLong = true;
                                 }
                                 else if (field.FielddeciLenth > fi.NumericScale)
                                 {
                                     showString = "字段小数位后长度太长!";
-                                    empty = true;
+                                    tooLong = true;
                                 }
                                 else
                                 {
@@ -618,7 +618,7 @@ namespace Ufida.T.EAP.Services
 
                 if (field.Name == null || field.Name.Equals(""))
                 {
-                    if (empty)
+                    if (tooLong)
                         throw new Exception(showString);
                     throw new Exception("数据库表没有可用的字段了！");
                 }
@@ -1043,7 +1043,7 @@ namespace Ufida.T.EAP.Services
             sql += "order by fgf.lPos ";
 
             IList list = DBSessionFactory.getDBSession().find(sql);
-            IList fieldIDs = new System.Collections.ArrayList();
+            IList fieldList = new System.Collections.ArrayList();
             for (int i = 0; i < list.Count; i++)
             {
                 IList row = (IList)list[i];
@@ -1087,11 +1087,11 @@ namespace Ufida.T.EAP.Services
                 f.AllowEditEnum = row[21] == null ? false : (row[21].ToString().Equals("1") ? true : false);
                 f.MulRefTable = row[22] == null ? "" : row[22].ToString();
                 f.Visible = row[23] == null ? false : (row[23].Equals(1) ? true : false);
-                fieldIDs.Add(f);
+                fieldList.Add(f);
             }
 
-            Field[] result = new Field[fieldIDs.Count];
-            fieldIDs.CopyTo(result, 0);
+            Field[] result = new Field[fieldList.Count];
+            fieldList.CopyTo(result, 0);
 
             Field[] result2 = new Field[result.Length + 1];
             result2[0] = DBhelper.FieldHelper.getIDbyObject(objectName);
@@ -1101,7 +1101,7 @@ namespace Ufida.T.EAP.Services
             if (result2[0] != null && result.Length > 0)
                 result2[0].IdGroup = result[0].IdGroup;
 
-            for (int i = 0; i < fieldIDs.Count; i++)
+            for (int i = 0; i < fieldList.Count; i++)
             {
                 result2[i + 1] = result[i];
             }
@@ -1286,7 +1286,7 @@ namespace Ufida.T.EAP.Services
 
 
                 string insert = " insert into Sys_ListViewColumn(id,object,parentobject,idEmployee,idField,columWidth,lPos) values(";
-                StringBuilder xmlSqlBuffer = new StringBuilder();
+                StringBuilder sqlBuffer = new StringBuilder();
 
                 int i = 0;
 
@@ -1304,20 +1304,20 @@ namespace Ufida.T.EAP.Services
                 foreach (Field f in FieldArray)
                 {
 
-                    xmlSqlBuffer.Append(insert);
-                    xmlSqlBuffer.Append("'").Append(TGuid.NewGuid()).Append("',");
-                    xmlSqlBuffer.Append("'").Append(Esc(objectName)).Append("',");
-                    xmlSqlBuffer.Append("'").Append(Esc(parentObject)).Append("',");
-                    xmlSqlBuffer.Append("'").Append(Esc(user.UserID)).Append("',");
-                    xmlSqlBuffer.Append("'").Append(Esc(f.ID)).Append("',");
-                    xmlSqlBuffer.Append(" ").Append(width[i]).Append(" ,");
-                    xmlSqlBuffer.Append(" ").Append(i++).Append(" )");
+                    sqlBuffer.Append(insert);
+                    sqlBuffer.Append("'").Append(TGuid.NewGuid()).Append("',");
+                    sqlBuffer.Append("'").Append(Esc(objectName)).Append("',");
+                    sqlBuffer.Append("'").Append(Esc(parentObject)).Append("',");
+                    sqlBuffer.Append("'").Append(Esc(user.UserID)).Append("',");
+                    sqlBuffer.Append("'").Append(Esc(f.ID)).Append("',");
+                    sqlBuffer.Append(" ").Append(width[i]).Append(" ,");
+                    sqlBuffer.Append(" ").Append(i++).Append(" )");
 
                     //如果相应的业务对象、签入人的自定义列数目相同，就只删除当前字段重新构造
                     dbSession.execute("delete from Sys_ListViewColumn where object='" + Esc(objectName) + "' and idEmployee='"
                                                                        + Esc(user.UserID) + "' " + whereString + " and idfield='" + Esc(f.ID) + "'");
-                    dbSession.execute(xmlSqlBuffer.ToString());
-                    xmlSqlBuffer.Length = 0;//清空
+                    dbSession.execute(sqlBuffer.ToString());
+                    sqlBuffer.Length = 0;//清空
                 }
                 dbSession.commit();
 
