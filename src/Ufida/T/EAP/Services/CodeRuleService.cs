@@ -94,10 +94,10 @@ namespace Ufida.T.EAP.Services
 			ArrayList values = (ArrayList)persistCodeValues[uniqueKey];
 			ArrayList valuesNoCommit = (ArrayList)persistCodeValuesNoCommit[uniqueKey];
 
-			// Here level is only the batch size passed to innerGetCodeValues: 3 codes for a
+			// The batch size passed to innerGetCodeValues: 3 codes for a
 			// top-level key and 5 under a father. The first is returned and the rest stay in the
 			// pool.
-			int level = (fatherCodeValue == null || fatherCodeValue.Trim().Equals("")) ? 3 : 5;
+			int batchSize = (fatherCodeValue == null || fatherCodeValue.Trim().Equals("")) ? 3 : 5;
 			String value = null;
 			if (values != null)
 			{
@@ -108,7 +108,7 @@ namespace Ufida.T.EAP.Services
 				}
 				else
 				{
-					ArrayList ivalues = (ArrayList)this.innerGetCodeValues(ruleName, fatherCodeValue, level);
+					ArrayList ivalues = (ArrayList)this.innerGetCodeValues(ruleName, fatherCodeValue, batchSize);
 					values.AddRange(ivalues);
 					value = (String)values[0];
 					values.RemoveAt(0);
@@ -117,7 +117,7 @@ namespace Ufida.T.EAP.Services
 			else
 			{
 				values = new ArrayList();
-				ArrayList ivalues = (ArrayList)this.innerGetCodeValues(ruleName, fatherCodeValue, level);
+				ArrayList ivalues = (ArrayList)this.innerGetCodeValues(ruleName, fatherCodeValue, batchSize);
 				values.AddRange(ivalues);
 				value = (String)values[0];
 				values.RemoveAt(0);
@@ -546,16 +546,16 @@ namespace Ufida.T.EAP.Services
 			// digit counts. With prefix "AB" and rulecodex "234", "AB12345" leaves 5 characters,
 			// which is 2 + 3, so the level is 1. A length that matches no sum yields 0.
 			if (code == null || code.Trim().Equals("")) return 0;
-			int[] level = this.getRuleCodex(rulecodex);
+			int[] rulecodexs = this.getRuleCodex(rulecodex);
 			String destcode = code;
 			if (prefix != null && !prefix.Trim().Equals(""))
 			{
 				destcode = code.Substring(prefix.Length, code.Length - prefix.Length);
 			}
 			int leng = 0;
-			for (int i = 0; i < level.Length; i++)
+			for (int i = 0; i < rulecodexs.Length; i++)
 			{
-				leng += level[i];
+				leng += rulecodexs[i];
 				if (leng == destcode.Length)
 				{
 					return i;
