@@ -147,8 +147,6 @@ namespace Ufida.T.EAP.Services
         {
             UserSession session = SessionManager.getSession();
 
-            StringBuilder sb = new StringBuilder();
-
             DBSession dbSession = DBSessionFactory.getDBSession();
             dbSession.beginTransaction();
             //业务对象主表
