@@ -145,17 +145,17 @@ namespace Ufida.T.EAP.Services
                     // 6 CRM046, 7 CRM047. A missing code shifts every later index.
                     IList smsUserPasswdIL = (IList)allSmsConfig[1];
                     string smsUserPasswd = smsUserPasswdIL[0].ToString();
-                    IList worldChatName = (IList)allSmsConfig[0];
-                    string chatName = worldChatName[0].ToString();
+                    IList smsRegIDIL = (IList)allSmsConfig[0];
+                    string smsRegID = smsRegIDIL[0].ToString();
                     // A stored value equal to this fixed string is treated like an empty one.
                     // Anything else is Base64-decoded.
-                    if (chatName == null || chatName.Length == 0 || chatName.Equals("22B7715AC000"))
+                    if (smsRegID == null || smsRegID.Length == 0 || smsRegID.Equals("22B7715AC000"))
                     {
-                        chatName = string.Empty;
+                        smsRegID = string.Empty;
                     }
                     else
                     {
-                        chatName = EncryptUtils.DecodeBase64(chatName);
+                        smsRegID = EncryptUtils.DecodeBase64(smsRegID);
                     }
                     IList smsUrlIL = (IList)allSmsConfig[3];
                     string sms_url = smsUrlIL[0].ToString();
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
                     string proxyName = proxyNameIL[0].ToString();
                     IList proxyPasswordIL = (IList)allSmsConfig[7];
                     string proxyPassword = proxyPasswordIL[0].ToString();
-                    // Same rule as for the chat name.
+                    // Same rule as for the company id.
                     if (proxyPassword == null || proxyPassword.Length == 0 || proxyPassword.Equals("22B7715AC000"))
                     {
                         proxyPassword = string.Empty;
@@ -206,8 +206,8 @@ namespace Ufida.T.EAP.Services
 
                     // As in SmsServices: CRM041 is the password, and CRM040 the company id, which
                     // must hold an integer.
-                    int length = int.Parse(chatName);
-                    int loginResult = sms.Login(smsUserName, smsUserPasswd, length);//帐号登录
+                    int companyID = int.Parse(smsRegID);
+                    int loginResult = sms.Login(smsUserName, smsUserPasswd, companyID);//帐号登录
                     if (loginResult < 0)
                     {
                         return;
