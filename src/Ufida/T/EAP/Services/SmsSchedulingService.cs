@@ -371,11 +371,11 @@ namespace Ufida.T.EAP.Services
                     //短信SN
                     string senderSN = subs[0].ToString();
                     //接收时间
-                    string senderMsg = subs[2].ToString();
+                    string receivedTime = subs[2].ToString();
                     //短信内容
-                    string senderNameRecord = subs[3].ToString();
+                    string content = subs[3].ToString();
                     //短信ID
-                    string nowTime = subs[4].ToString();
+                    string smsID = subs[4].ToString();
                     if (sender.Length > 11)
                     {
                         phoneNumber = sender.Substring(sender.Length - 11);
@@ -419,7 +419,7 @@ namespace Ufida.T.EAP.Services
                     try
                     {
                         //该员工接收的短信 //插入到接收箱中
-                        string insertText = " insert into sys_SmsReceiveBox values ('" + uid + "','" + escapeSql(phoneNumber) + "','" + escapeSql(notifyEmployee) + "','" + escapeSql(senderMsg) + "','" + escapeSql(senderNameRecord) + "',0,'" + escapeSql(nowTime) + "'," + senderType + ")";
+                        string insertText = " insert into sys_SmsReceiveBox values ('" + uid + "','" + escapeSql(phoneNumber) + "','" + escapeSql(notifyEmployee) + "','" + escapeSql(receivedTime) + "','" + escapeSql(content) + "',0,'" + escapeSql(smsID) + "'," + senderType + ")";
                         // A failed insert is swallowed, so it skips only this message and its
                         // count.
                         session.execute(insertText);
