@@ -231,8 +231,8 @@ namespace Ufida.T.EAP.Services
 
                                 //'假设用接口做账套的DB_ID为001,那么该接口序列为001002,用员工做账套的DB_ID为001,那么该接口序列为001003'
                                 string idEmployee = curCustomBuiltSms[2].ToString();
-                                string sendTime = curCustomBuiltSms[4].ToString();
-                                string pullSerial = curCustomBuiltSms[5].ToString();
+                                string customerContactMan = curCustomBuiltSms[4].ToString();
+                                string otherContactManNOs = curCustomBuiltSms[5].ToString();
                                 string idSmsUserOrder = curCustomBuiltSms[6].ToString();
                                 //发送时间
                                 string sendLocalTime = DateTime.Now.ToString();
@@ -250,7 +250,7 @@ namespace Ufida.T.EAP.Services
                                 {
                                     //插入到 SendBox 已发送的短信
                                     string uid = TGuid.NewGuid();
-                                    string insertSql = "insert into Sys_SmsSendBox values('" + uid + "','" + escapeSql(sendTime) + "','" + escapeSql(pullSerial) + "','" + escapeSql(idEmployee) + "','" + escapeSql(messages) + "','" + sendLocalTime + "'," + sendTimes + ",'" + escapeSql(smsUuid) + "','" + escapeSql(smsSerial) + "')";
+                                    string insertSql = "insert into Sys_SmsSendBox values('" + uid + "','" + escapeSql(customerContactMan) + "','" + escapeSql(otherContactManNOs) + "','" + escapeSql(idEmployee) + "','" + escapeSql(messages) + "','" + sendLocalTime + "'," + sendTimes + ",'" + escapeSql(smsUuid) + "','" + escapeSql(smsSerial) + "')";
 
                                     curSession.execute(insertSql);
                                     //插入到发送明细表 
@@ -563,8 +563,8 @@ namespace Ufida.T.EAP.Services
                     //短信内容
                     string curSmsContent = sms[2].ToString().Trim();
                     string curEmployID = sms[4].ToString();
-                    string sn = sms[7].ToString();
-                    string pullSerial = sms[8].ToString();
+                    string customerContactMan = sms[7].ToString();
+                    string otherContactManNOs = sms[8].ToString();
                     //根据的业务员ID获取其员工序列号
                     string curEmployeeSerial = findEmployeeSerial(curEmployID, allEmployeeSmsSerial, session, name);
                     //获取id-- sn 短信内容
@@ -573,8 +573,8 @@ namespace Ufida.T.EAP.Services
                     curOrder.Add(curSmsContent);
                     curOrder.Add(curEmployID);
                     curOrder.Add(curEmployeeSerial);
-                    curOrder.Add(sn);
-                    curOrder.Add(pullSerial);
+                    curOrder.Add(customerContactMan);
+                    curOrder.Add(otherContactManNOs);
 
                     curOrder.Add(sms[0].ToString());
                     curDsCustomBuiltSms.Add(curOrder);
