@@ -454,7 +454,7 @@ namespace Ufida.T.EAP.Services.sms
                 string agentServer = agentServerList[0].ToString();
 
                 IList nAgentPortList = (IList)temp[5];
-                string nAgentPortIndex = nAgentPortList[0].ToString();
+                string agentPort = nAgentPortList[0].ToString();
 
                 IList agentUserList = (IList)temp[6];
                 string agentUser = agentUserList[0].ToString();
@@ -476,7 +476,7 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 if (isUseAgent == 1)
                 {
-                    if (agentServer.Length == 0 || nAgentPortIndex.Length == 0)
+                    if (agentServer.Length == 0 || agentPort.Length == 0)
                     {
                         return -1;
                     }
@@ -486,7 +486,7 @@ namespace Ufida.T.EAP.Services.sms
 
                 if (isUseAgent == 1)
                 {
-                    int nAgentPort = int.Parse(nAgentPortIndex);
+                    int nAgentPort = int.Parse(agentPort);
                     smsClient.SetAgentParam(isUseAgent, agentServer, nAgentPort, agentUser, agentPWD);
                 }
                 int i_comppanyID = int.Parse(smsRegID);
@@ -514,10 +514,10 @@ namespace Ufida.T.EAP.Services.sms
                     for (int i = 0; i < iCount; i++)
                     {
                         string fm = "", to = "", time = "", msgID = "", msg = "";
-                        int type = smsClient.ReadSms(ref fm, ref to, ref time, ref msgID, ref msg);
+                        int readResult = smsClient.ReadSms(ref fm, ref to, ref time, ref msgID, ref msg);
 
-                        if (type == -1) continue;
-                        if (type == -3) break;
+                        if (readResult == -1) continue;
+                        if (readResult == -3) break;
 
                         IList newSmsInfo = new ArrayList();
                         newSmsInfo.Add(to);
@@ -576,7 +576,7 @@ namespace Ufida.T.EAP.Services.sms
                     string serialNumer = newSms[0].ToString();
                     string toTime = newSms[2].ToString();
                     string msg = newSms[3].ToString();
-                    string currentDate = newSms[4].ToString();
+                    string msgID = newSms[4].ToString();
                     if(fromNumber.Length>11)
                     {
                         fromNumber11 = fromNumber.Substring(fromNumber.Length - 11);
@@ -622,7 +622,7 @@ namespace Ufida.T.EAP.Services.sms
                                          + escapeSql(serialNumerMadeBy) + @"','"
                                          + escapeSql(toTime) + @"','"
                                          + escapeSql(msg) + @"',0,'"
-                                         + escapeSql(currentDate) + @"',"
+                                         + escapeSql(msgID) + @"',"
                                          + senderType + @")";
                         session.execute(insertSql);
 
@@ -683,12 +683,12 @@ namespace Ufida.T.EAP.Services.sms
 
             if (nowDBSMSBlockStr.Trim().Length > 2) return null;
 
-            foreach (IList onoreNewSms in allNewSms)
+            foreach (IList newSms in allNewSms)
             {
-                string serialNumer = onoreNewSms[0].ToString();
+                string serialNumer = newSms[0].ToString();
                 if (serialNumer.Length >= 2 && serialNumer.Substring(0, 2) == nowDBSMSBlockStr)
                 {
-                    newSmsList.Add(onoreNewSms);
+                    newSmsList.Add(newSms);
                 }
             }
             return newSmsList;
@@ -762,7 +762,7 @@ namespace Ufida.T.EAP.Services.sms
                 string agentServer = agentServerList[0].ToString();
 
                 IList nAgentPortList = (IList)temp[5];
-                string nAgentPortIndex = nAgentPortList[0].ToString();
+                string agentPort = nAgentPortList[0].ToString();
 
                 IList agentUserList = (IList)temp[6];
                 string agentUser = agentUserList[0].ToString();
@@ -784,7 +784,7 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 if (isUseAgent == 1)
                 {
-                    if (agentServer.Length == 0 || nAgentPortIndex.Length == 0)
+                    if (agentServer.Length == 0 || agentPort.Length == 0)
                     {
                         return -1;
                     }
@@ -794,7 +794,7 @@ namespace Ufida.T.EAP.Services.sms
 
                 if (isUseAgent == 1)
                 {
-                    int nAgentPort = int.Parse(nAgentPortIndex);
+                    int nAgentPort = int.Parse(agentPort);
                     sms.SetAgentParam(isUseAgent, agentServer, nAgentPort, agentUser, agentPWD);
                 }
 
@@ -887,7 +887,7 @@ namespace Ufida.T.EAP.Services.sms
                         toCustomerID = ((IList)smsCustomerList[i])[0].ToString();
                     }
                     string sendMsgContentID = TGuid.NewGuid();
-                    string receiveTime = System.DateTime.Now.ToString();
+                    string sendTime = System.DateTime.Now.ToString();
                     int issend = 1;
                     if (!issucess)
                     {
@@ -896,11 +896,11 @@ namespace Ufida.T.EAP.Services.sms
                     #region 保存当前发送消息
                     string saveSql = "insert into Sys_SmsSendBox values('" + sendMsgContentID + "','" + escapeSql(toCustomerID) + "','"
                         + escapeSql(employeeID) + "','" + escapeSql(curUserID) + "','" + escapeSql(smsContents) + "','"
-                        + escapeSql(receiveTime) + "'," + issend + ",'','" + escapeSql(sendMsgID) + "')";
+                        + escapeSql(sendTime) + "'," + issend + ",'','" + escapeSql(sendMsgID) + "')";
                     this.createBySql(saveSql);
                     #endregion
                     #region 个人消息发送统计
-                    saveSql = " insert into Sys_SmsEmployeeSendDetail (employeeid,senddate,sendcount) values ('" + escapeSql(curUserID) + "','" + escapeSql(receiveTime) + "'," + successedCount.ToString() + ")";
+                    saveSql = " insert into Sys_SmsEmployeeSendDetail (employeeid,senddate,sendcount) values ('" + escapeSql(curUserID) + "','" + escapeSql(sendTime) + "'," + successedCount.ToString() + ")";
                     this.createBySql(saveSql);
                     #endregion
                 }
