@@ -321,7 +321,7 @@ namespace Ufida.T.EAP.Services
                 {
                     // Logout runs on every path once the client object exists, including the early
                     // returns above.
-                    int ret = sms.Logout();
+                    sms.Logout();
                 }
                 //交给客户端，当前账套的所有新定短信	
             }
@@ -630,7 +630,7 @@ namespace Ufida.T.EAP.Services
                 string dbID = getDBidByName(dsName);
                 // An empty table seeds the first serial as dbID + "001", e.g. "01" gives "01001".
                 // Its last five characters carry the ID that getNewSmsByDsName reads back.
-                string newSerial = dbID.ToString() + "001";
+                string newSerial = dbID + "001";
                 //直接插入种子员工 员工
                 string insertSql = "insert into Sys_SmsSerialNumber_Employee values('" + escapeSql(idEmployee) + "','" + escapeSql(newSerial) + "')";
                 session.execute(insertSql);

@@ -256,7 +256,6 @@ namespace Ufida.T.EAP.Services.sms
 
         public void delSmsTemplateByID(string TemplateID)
         {
-            string ID = TGuid.NewGuid().ToString();
             DBSession session = DBSessionFactory.getDBSession();
             try
             {
@@ -543,7 +542,7 @@ namespace Ufida.T.EAP.Services.sms
             }
             finally
             {
-                int iRet = smsClient.Logout();
+                smsClient.Logout();
             }
         }
 
@@ -824,7 +823,7 @@ namespace Ufida.T.EAP.Services.sms
                 }
                 finally
                 {
-                    int iret = sms.Logout();
+                    sms.Logout();
                 }
 
                 //计算序列号
@@ -837,7 +836,7 @@ namespace Ufida.T.EAP.Services.sms
                 {
                     try
                     {
-                        int iret = sms.Login(curSmsUserName, curSmsPassword, i_comppanyID);
+                        sms.Login(curSmsUserName, curSmsPassword, i_comppanyID);
                         foreach (string sendContent in smsContentList)
                         {
                             string willSendMobile = willSendMobiles.Substring(0, willSendMobiles.Length - 1);
@@ -855,7 +854,7 @@ namespace Ufida.T.EAP.Services.sms
                     }
                     finally
                     {
-                        int iret = sms.Logout();
+                        sms.Logout();
                     }
                 }
                 string smsContents = string.Empty;
