@@ -145,17 +145,17 @@ namespace Ufida.T.EAP.Services
                     // 6 CRM046, 7 CRM047. A missing code shifts every later index.
                     IList smsUserPasswdIL = (IList)allSmsConfig[1];
                     string smsUserPasswd = smsUserPasswdIL[0].ToString();
-                    IList worldChatName = (IList)allSmsConfig[0];
-                    string chatName = worldChatName[0].ToString();
+                    IList smsRegIDIL = (IList)allSmsConfig[0];
+                    string smsRegID = smsRegIDIL[0].ToString();
                     // A stored value equal to this fixed string is treated like an empty one.
                     // Anything else is Base64-decoded.
-                    if (chatName == null || chatName.Length == 0 || chatName.Equals("22B7715AC000"))
+                    if (smsRegID == null || smsRegID.Length == 0 || smsRegID.Equals("22B7715AC000"))
                     {
-                        chatName = string.Empty;
+                        smsRegID = string.Empty;
                     }
                     else
                     {
-                        chatName = EncryptUtils.DecodeBase64(chatName);
+                        smsRegID = EncryptUtils.DecodeBase64(smsRegID);
                     }
                     IList smsUrlIL = (IList)allSmsConfig[3];
                     string sms_url = smsUrlIL[0].ToString();
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
                     string proxyName = proxyNameIL[0].ToString();
                     IList proxyPasswordIL = (IList)allSmsConfig[7];
                     string proxyPassword = proxyPasswordIL[0].ToString();
-                    // Same rule as for the chat name.
+                    // Same rule as for the company id.
                     if (proxyPassword == null || proxyPassword.Length == 0 || proxyPassword.Equals("22B7715AC000"))
                     {
                         proxyPassword = string.Empty;
@@ -206,8 +206,8 @@ namespace Ufida.T.EAP.Services
 
                     // As in SmsServices: CRM041 is the password, and CRM040 the company id, which
                     // must hold an integer.
-                    int length = int.Parse(chatName);
-                    int loginResult = sms.Login(smsUserName, smsUserPasswd, length);//帐号登录
+                    int companyID = int.Parse(smsRegID);
+                    int loginResult = sms.Login(smsUserName, smsUserPasswd, companyID);//帐号登录
                     if (loginResult < 0)
                     {
                         return;
@@ -231,8 +231,8 @@ namespace Ufida.T.EAP.Services
 
                                 //'假设用接口做账套的DB_ID为001,那么该接口序列为001002,用员工做账套的DB_ID为001,那么该接口序列为001003'
                                 string idEmployee = curCustomBuiltSms[2].ToString();
-                                string sendTime = curCustomBuiltSms[4].ToString();
-                                string pullSerial = curCustomBuiltSms[5].ToString();
+                                string customerContactMan = curCustomBuiltSms[4].ToString();
+                                string otherContactManNOs = curCustomBuiltSms[5].ToString();
                                 string idSmsUserOrder = curCustomBuiltSms[6].ToString();
                                 //发送时间
                                 string sendLocalTime = DateTime.Now.ToString();
@@ -250,7 +250,7 @@ namespace Ufida.T.EAP.Services
                                 {
                                     //插入到 SendBox 已发送的短信
                                     string uid = TGuid.NewGuid();
-                                    string insertSql = "insert into Sys_SmsSendBox values('" + uid + "','" + escapeSql(sendTime) + "','" + escapeSql(pullSerial) + "','" + escapeSql(idEmployee) + "','" + escapeSql(messages) + "','" + sendLocalTime + "'," + sendTimes + ",'" + escapeSql(smsUuid) + "','" + escapeSql(smsSerial) + "')";
+                                    string insertSql = "insert into Sys_SmsSendBox values('" + uid + "','" + escapeSql(customerContactMan) + "','" + escapeSql(otherContactManNOs) + "','" + escapeSql(idEmployee) + "','" + escapeSql(messages) + "','" + sendLocalTime + "'," + sendTimes + ",'" + escapeSql(smsUuid) + "','" + escapeSql(smsSerial) + "')";
 
                                     curSession.execute(insertSql);
                                     //插入到发送明细表 
@@ -321,7 +321,7 @@ namespace Ufida.T.EAP.Services
                 {
                     // Logout runs on every path once the client object exists, including the early
                     // returns above.
-                    int ret = sms.Logout();
+                    sms.Logout();
                 }
                 //交给客户端，当前账套的所有新定短信	
             }
@@ -371,11 +371,11 @@ namespace Ufida.T.EAP.Services
                     //短信SN
                     string senderSN = subs[0].ToString();
                     //接收时间
-                    string senderMsg = subs[2].ToString();
+                    string receivedTime = subs[2].ToString();
                     //短信内容
-                    string senderNameRecord = subs[3].ToString();
+                    string content = subs[3].ToString();
                     //短信ID
-                    string nowTime = subs[4].ToString();
+                    string smsID = subs[4].ToString();
                     if (sender.Length > 11)
                     {
                         phoneNumber = sender.Substring(sender.Length - 11);
@@ -419,7 +419,7 @@ namespace Ufida.T.EAP.Services
                     try
                     {
                         //该员工接收的短信 //插入到接收箱中
-                        string insertText = " insert into sys_SmsReceiveBox values ('" + uid + "','" + escapeSql(phoneNumber) + "','" + escapeSql(notifyEmployee) + "','" + escapeSql(senderMsg) + "','" + escapeSql(senderNameRecord) + "',0,'" + escapeSql(nowTime) + "'," + senderType + ")";
+                        string insertText = " insert into sys_SmsReceiveBox values ('" + uid + "','" + escapeSql(phoneNumber) + "','" + escapeSql(notifyEmployee) + "','" + escapeSql(receivedTime) + "','" + escapeSql(content) + "',0,'" + escapeSql(smsID) + "'," + senderType + ")";
                         // A failed insert is swallowed, so it skips only this message and its
                         // count.
                         session.execute(insertText);
@@ -563,8 +563,8 @@ namespace Ufida.T.EAP.Services
                     //短信内容
                     string curSmsContent = sms[2].ToString().Trim();
                     string curEmployID = sms[4].ToString();
-                    string sn = sms[7].ToString();
-                    string pullSerial = sms[8].ToString();
+                    string customerContactMan = sms[7].ToString();
+                    string otherContactManNOs = sms[8].ToString();
                     //根据的业务员ID获取其员工序列号
                     string curEmployeeSerial = findEmployeeSerial(curEmployID, allEmployeeSmsSerial, session, name);
                     //获取id-- sn 短信内容
@@ -573,8 +573,8 @@ namespace Ufida.T.EAP.Services
                     curOrder.Add(curSmsContent);
                     curOrder.Add(curEmployID);
                     curOrder.Add(curEmployeeSerial);
-                    curOrder.Add(sn);
-                    curOrder.Add(pullSerial);
+                    curOrder.Add(customerContactMan);
+                    curOrder.Add(otherContactManNOs);
 
                     curOrder.Add(sms[0].ToString());
                     curDsCustomBuiltSms.Add(curOrder);
@@ -630,7 +630,7 @@ namespace Ufida.T.EAP.Services
                 string dbID = getDBidByName(dsName);
                 // An empty table seeds the first serial as dbID + "001", e.g. "01" gives "01001".
                 // Its last five characters carry the ID that getNewSmsByDsName reads back.
-                string newSerial = dbID.ToString() + "001";
+                string newSerial = dbID + "001";
                 //直接插入种子员工 员工
                 string insertSql = "insert into Sys_SmsSerialNumber_Employee values('" + escapeSql(idEmployee) + "','" + escapeSql(newSerial) + "')";
                 session.execute(insertSql);
