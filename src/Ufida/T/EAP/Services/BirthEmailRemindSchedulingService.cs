@@ -62,18 +62,18 @@ namespace Ufida.T.EAP.Services
    
 
                 // The clone keeps the loop stable if connection entries change while it runs.
-                Hashtable hs_satu = (Hashtable)Ufida.T.EAP.Dal.DBConnectionFactory.DBInfos.Clone();
-                foreach (string key in hs_satu.Keys)
+                Hashtable dbInfos = (Hashtable)Ufida.T.EAP.Dal.DBConnectionFactory.DBInfos.Clone();
+                foreach (string key in dbInfos.Keys)
                 {
 
-                    DBSession db_saas1 = DBSessionFactory.getDBSession(key);
-                    if (db_saas1 == null)
+                    DBSession db = DBSessionFactory.getDBSession(key);
+                    if (db == null)
                     {
                         continue;
                     }
                     // Each database gets its own transaction. A failure rolls back that database
                     // only and moves on to the next.
-                    db_saas1.beginTransaction();
+                    db.beginTransaction();
                     try
                     {
                         //启用查询SQL
@@ -95,7 +95,7 @@ namespace Ufida.T.EAP.Services
 
 
 
-                        UFDataTable resultTable9 = db_saas1.search(seachSql9);
+                        UFDataTable resultTable9 = db.search(seachSql9);
                         if (resultTable9 != null && resultTable9.Count > 0)
                         {
                             // When a parameter has several rows, the last one wins. The same holds
@@ -118,7 +118,7 @@ namespace Ufida.T.EAP.Services
                             }
                         }
                         //查出提前天数
-                        UFDataTable resultTable = db_saas1.search(seachSql1);
+                        UFDataTable resultTable = db.search(seachSql1);
                         if (resultTable != null && resultTable.Count > 0)
                         {
                             for (int i = 0; i < resultTable.Count; i++)
@@ -139,7 +139,7 @@ namespace Ufida.T.EAP.Services
                         string seachSql = "select email from CRM_CustomerContactMan where convert(char(5),contactManBirthDay,110) = '" + queryDay + "'";
                  
 
-                        UFDataTable resultTable1 = db_saas1.search(seachSql2);
+                        UFDataTable resultTable1 = db.search(seachSql2);
                       
                         if (resultTable1 != null && resultTable1.Count > 0)
                         {
@@ -149,7 +149,7 @@ namespace Ufida.T.EAP.Services
                                 title = (row1.GetValue("paraValue")).ToString();
                             }
                         }
-                        UFDataTable resultTable2 = db_saas1.search(seachSql3);
+                        UFDataTable resultTable2 = db.search(seachSql3);
                        
                         if (resultTable2 != null && resultTable2.Count > 0)
                         {
@@ -161,7 +161,7 @@ namespace Ufida.T.EAP.Services
                         }  
                       
                            //发件邮箱
-                        UFDataTable resultTable3 = db_saas1.search(seachSql4);
+                        UFDataTable resultTable3 = db.search(seachSql4);
                      
                         if (resultTable3 != null && resultTable3.Count > 0)
                         {
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                            //查出邮箱服务器
-                        UFDataTable resultTable4 = db_saas1.search(seachSql5);
+                        UFDataTable resultTable4 = db.search(seachSql5);
                         if (resultTable4 != null && resultTable4.Count > 0)
                         {
                             for (int i = 0; i < resultTable4.Count; i++)
@@ -184,7 +184,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出端口
-                        UFDataTable resultTable5 = db_saas1.search(seachSql6);
+                        UFDataTable resultTable5 = db.search(seachSql6);
                         if (resultTable5 != null && resultTable5.Count > 0)
                         {
                             for (int i = 0; i < resultTable5.Count; i++)
@@ -197,7 +197,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出SMTP用户
-                        UFDataTable resultTable6 = db_saas1.search(seachSql7);
+                        UFDataTable resultTable6 = db.search(seachSql7);
                         if (resultTable6 != null && resultTable6.Count > 0)
                         {
                             for (int i = 0; i < resultTable6.Count; i++)
@@ -208,7 +208,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出SMTP密码
-                        UFDataTable resultTable7 = db_saas1.search(seachSql8);
+                        UFDataTable resultTable7 = db.search(seachSql8);
 
                         if (resultTable7 != null && resultTable7.Count > 0)
                         {
@@ -236,16 +236,16 @@ namespace Ufida.T.EAP.Services
 
                         //邮件收件人
 
-                        IList ilfrom = db_saas1.find(seachSql);
+                        IList recipientRows = db.find(seachSql);
                         // With no matching birthdays, nothing is scheduled or sent for this
                         // database.
-                        if (ilfrom.Count > 0)
+                        if (recipientRows.Count > 0)
                         {
-                            toEmails = new string[ilfrom.Count];
-                            for (int i = 0; i < ilfrom.Count; i++)
+                            toEmails = new string[recipientRows.Count];
+                            for (int i = 0; i < recipientRows.Count; i++)
                             {
-                                IList ill = (IList)ilfrom[i];
-                                toEmails[i] = Convert.ToString(ill[0]);
+                                IList recipientRow = (IList)recipientRows[i];
+                                toEmails[i] = Convert.ToString(recipientRow[0]);
                             }
                         }
                         else continue;
@@ -286,7 +286,7 @@ namespace Ufida.T.EAP.Services
                                     // Doubled quotes keep an address containing an apostrophe a
                                     // string literal.
                                     className = "select contactManCallName,name,contactManGender from CRM_CustomerContactMan where email = '" + toEmails[i].Replace("'", "''") + "'";
-                                    UFDataTable rt = db_saas1.search(className);
+                                    UFDataTable rt = db.search(className);
                                     if (rt != null)
                                     {
                                         if (rt.Count > 0)
@@ -391,17 +391,17 @@ namespace Ufida.T.EAP.Services
                             return;
                         }
 
-                        db_saas1.commit();
+                        db.commit();
                     }
 
                     catch (Exception ex)
                     {
                         log.Warn(ex.Message);
-                        db_saas1.rollback();
+                        db.rollback();
                     }
                     finally
                     {
-                        db_saas1.endTransaction();
+                        db.endTransaction();
                     }
                 }
             }
