@@ -276,17 +276,17 @@ namespace Ufida.T.EAP.Services
                             // element.
                             String cfgTime = productNodes[0].Attributes["time"].Value;
 
-                            string[] dayStr = null;
-                            String className = null;
+                            string[] salutations = null;
+                            String contactSql = null;
                             if (toEmails != null && toEmails.Length > 0)
                             {
-                                dayStr = new string[toEmails.Length];
+                                salutations = new string[toEmails.Length];
                                 for (int i = 0; i < toEmails.Length; i++)
                                 {
                                     // Doubled quotes keep an address containing an apostrophe a
                                     // string literal.
-                                    className = "select contactManCallName,name,contactManGender from CRM_CustomerContactMan where email = '" + toEmails[i].Replace("'", "''") + "'";
-                                    UFDataTable rt = db.search(className);
+                                    contactSql = "select contactManCallName,name,contactManGender from CRM_CustomerContactMan where email = '" + toEmails[i].Replace("'", "''") + "'";
+                                    UFDataTable rt = db.search(contactSql);
                                     if (rt != null)
                                     {
                                         if (rt.Count > 0)
@@ -294,39 +294,39 @@ namespace Ufida.T.EAP.Services
                                             // If several contacts share an address, only the first
                                             // row is used.
                                             UFDataRow row = rt[0];
-                                            string[] day_str = new string[3];
+                                            string[] contact = new string[3];
                                             if (row.GetValue("contactManCallName") != null)
-                                                day_str[0] = (row.GetValue("contactManCallName")).ToString();
+                                                contact[0] = (row.GetValue("contactManCallName")).ToString();
                                             else
-                                                day_str[0] = string.Empty;
+                                                contact[0] = string.Empty;
                                             if (row.GetValue("contactManGender") != null)
-                                                day_str[1] = (row.GetValue("contactManGender")).ToString();
+                                                contact[1] = (row.GetValue("contactManGender")).ToString();
                                             else
-                                                day_str[1] = string.Empty;
+                                                contact[1] = string.Empty;
                                             if (row.GetValue("name") != null)
-                                                day_str[2] = (row.GetValue("name")).ToString();                                          
+                                                contact[2] = (row.GetValue("name")).ToString();                                          
                                             else
-                                                day_str[2] = string.Empty;  
+                                                contact[2] = string.Empty;  
 
                                             // Gender codes become Chinese honorifics. Any other
                                             // value is kept as is.
-                                            if(day_str[1]=="Female") {
-                                                day_str[1]="女士";
-                                            }else if(day_str[1] == "Male") {
-                                                day_str[1]="先生";
+                                            if(contact[1]=="Female") {
+                                                contact[1]="女士";
+                                            }else if(contact[1] == "Male") {
+                                                contact[1]="先生";
                                              }
 
                                             // A call name wins. Otherwise the salutation is the
                                             // name followed by the honorific. With no contact row,
-                                            // dayStr[i] stays null and the text starts with ":  ".
-                                            if (day_str[0] != string.Empty && day_str[0].Length > 0)
+                                            // salutations[i] stays null and the text starts with ":  ".
+                                            if (contact[0] != string.Empty && contact[0].Length > 0)
                                             {
-                                                dayStr[i] = day_str[0];
+                                                salutations[i] = contact[0];
                                             }
                                             else
                                             {
 
-                                                dayStr[i] = day_str[2]+day_str[1];
+                                                salutations[i] = contact[2]+contact[1];
                                             }
 
                                         }
@@ -353,7 +353,7 @@ namespace Ufida.T.EAP.Services
                                 emailTask.SmtpServer = smtpServer;   //smtpServer
                                 emailTask.Port = port;  //port端口
                                 emailTask.Fromemail = fromemail; //fromemail  发件人地址
-                                emailTask.Message = dayStr[i] + ":  " + message;  //message
+                                emailTask.Message = salutations[i] + ":  " + message;  //message
                                 emailTask.SmtpUser = smtpUser;
                                 emailTask.SmtpPassword = smtpPassword;
                                 emailTask.ToEmails = Email;
@@ -369,7 +369,7 @@ namespace Ufida.T.EAP.Services
                                 // A failed send is logged, and the other recipients still go on.
                                 try
                                 {
-                                    SendSMTPEMail(smtpServer, port, fromemail,  dayStr[i] + ":  " + message, smtpUser, smtpPassword, Email);
+                                    SendSMTPEMail(smtpServer, port, fromemail,  salutations[i] + ":  " + message, smtpUser, smtpPassword, Email);
                                 }
                                 catch (Exception e)
                                 {
@@ -416,7 +416,7 @@ namespace Ufida.T.EAP.Services
         #endregion
 
         //接口
-        public static void SendSMTPEMail(string strSmtpServer, int strPort, string strFrom, string strBody, string strUser, string strPwd, params string[] strto)
+        public static void SendSMTPEMail(string strSmtpServer, int port, string strFrom, string strBody, string strUser, string strPwd, params string[] strto)
         {
             try
             {
@@ -424,7 +424,7 @@ namespace Ufida.T.EAP.Services
                 {
                     if (!string.IsNullOrEmpty(strto[i]))
                     {
-                        using (SmtpClient client = new SmtpClient(strSmtpServer, strPort))
+                        using (SmtpClient client = new SmtpClient(strSmtpServer, port))
                         using (MailMessage msg = new MailMessage(strFrom, strto[i]))
                         {
                             msg.Subject = "生日祝贺！";
