@@ -356,24 +356,24 @@ namespace Ufida.T.EAP.Services
                     double d = 0;
                     // False means the start time is already past; true means it is still ahead.
                     flag = false;                                  //日程时间超过当前时间false
-                    int dobu = System.Convert.ToInt32(aryDate[1]);
+                    int amount = System.Convert.ToInt32(aryDate[1]);
                     if (aryDate[0].Equals("01"))   //分
                     {
 
-                        d = ts1.TotalMinutes / dobu;
+                        d = ts1.TotalMinutes / amount;
 
                     }
                     else if (aryDate[0].Equals("02"))   //小时
                     {
 
-                        d = ts1.TotalHours / dobu;
+                        d = ts1.TotalHours / amount;
                     }
 
                     else if (aryDate[0].Equals("03"))   //天
                     {
 
 
-                        d = ts1.TotalDays / dobu;
+                        d = ts1.TotalDays / amount;
                     }
 
                     // When now falls exactly on a multiple of the start, d is near zero, and the
