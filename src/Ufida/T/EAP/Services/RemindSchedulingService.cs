@@ -208,9 +208,9 @@ namespace Ufida.T.EAP.Services
 
 
                             // Stays null when the activity has no entry in the table.
-                            vo.Customer = (IList)(ArrayList)CustomerHashtable[vo.ID.ToString()];
+                            vo.Customer = (ArrayList)CustomerHashtable[vo.ID.ToString()];
 
-                            vo.CustomerContactMan = (IList)(ArrayList)CustomerContactManHashtable[vo.ID.ToString()];
+                            vo.CustomerContactMan = (ArrayList)CustomerContactManHashtable[vo.ID.ToString()];
                             bool flag = true;
 
                             //参与人
