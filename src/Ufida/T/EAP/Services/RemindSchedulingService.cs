@@ -189,8 +189,7 @@ namespace Ufida.T.EAP.Services
                                 vo.FixedMode = this.EnumInvert("单次");
 
                             vo.IsEmail = (iList[18].ToString() == "0" ? false : true);
-                            string ss = iList[19].ToString();
-                            vo.IsHistory = (ss == "0" ? false : true);
+                            vo.IsHistory = (iList[19].ToString() == "0" ? false : true);
                             vo.ParentID = iList[20].ToString();
 
                             // Created and Updated are set only when the column is non-empty, and
@@ -335,10 +334,9 @@ namespace Ufida.T.EAP.Services
             {
                 DateTime dtActivity = DateTime.Parse(strDateTime); //获取日程的时间
 
-                string str = strRemindTime;                        //获取提前提醒的时间
 
 
-                string[] aryDate = str.Split('-');
+                string[] aryDate = strRemindTime.Split('-');
 
 
                 DateTime dtNow = System.DateTime.Now;              //当前时间
