@@ -66,26 +66,26 @@ namespace Ufida.T.EAP.Services
             StringBuilder sXml = new StringBuilder("");
             try
             {
-                string xmlcontent = null;
+                string line = null;
                 // Lines are joined without separators, so line breaks inside text content are
                 // lost. Attribute values on a single line are unaffected.
                 using (StreamReader sr = new StreamReader(backUpXmlPath, Encoding.GetEncoding("GB2312")))
                 {
-                    while ((xmlcontent = sr.ReadLine()) != null)
-                        sXml.Append(xmlcontent);
+                    while ((line = sr.ReadLine()) != null)
+                        sXml.Append(line);
                 }
                 xmlDoc.LoadXml(sXml.ToString());
                 XmlElement rootNode = xmlDoc.DocumentElement;
 
-                XmlNodeList dbServer = rootNode.GetElementsByTagName("service");//得到所有数据源
+                XmlNodeList services = rootNode.GetElementsByTagName("service");//得到所有数据源
                 //数据源
-                for (int i = 0; i < dbServer.Count; i++)
+                for (int i = 0; i < services.Count; i++)
                 {
                     // A missing attribute reads as empty text, so the remaining services are still
                     // scheduled; a service without a time loads nothing.
-                    string dbName = ((XmlElement)(dbServer[i])).GetAttribute("dbName");
-                    string time = ((XmlElement)(dbServer[i])).GetAttribute("time");
-                    string projectID = ((XmlElement)(dbServer[i])).GetAttribute("projectID");
+                    string dbName = ((XmlElement)(services[i])).GetAttribute("dbName");
+                    string time = ((XmlElement)(services[i])).GetAttribute("time");
+                    string projectID = ((XmlElement)(services[i])).GetAttribute("projectID");
                     try
                     {
 
