@@ -53,15 +53,15 @@ namespace Ufida.T.EAP.Services
             string password = DBInfo.Password;
 
             string directStr = Application.StartupPath;
-            // str is the parent of the startup folder. For example, C:\App\bin gives C:\App.
-            string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
-            fileName = str + "\\Admin\\" + fileName;
+            // rootDir is the parent of the startup folder. For example, C:\App\bin gives C:\App.
+            string rootDir = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
+            fileName = rootDir + "\\Admin\\" + fileName;
             fileName = fileName.Replace(" ", "-");
 
             // Both paths are resolved before comparing, so a name such as "..\x.bak" resolves
             // outside Admin and is rejected. Spaces are already replaced at this point, so the
             // check sees the final name.
-            if (!IsUnderDirectory(fileName, str + "\\Admin"))
+            if (!IsUnderDirectory(fileName, rootDir + "\\Admin"))
             {
                 throw new ServiceError("DbBackUpError");
             }
@@ -93,8 +93,8 @@ namespace Ufida.T.EAP.Services
                 fileName = fileName.Remove(0, fileName.LastIndexOf("\\"));
                 fileName = "\\Admin" + fileName.Remove(fileName.LastIndexOf('.'));
 
-                String sourceDir = str + "\\files";  //源目录
-                String fileDir = str + fileName;    //目标目录
+                String sourceDir = rootDir + "\\files";  //源目录
+                String fileDir = rootDir + fileName;    //目标目录
 
                 // billTemplates and envelopTemplates are shared by all databases, so they are
                 // copied without a database subfolder. The other folders are copied from
@@ -154,10 +154,10 @@ namespace Ufida.T.EAP.Services
 
 
             string directStr = Application.StartupPath;
-            string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
-            string realFile = str + "\\Admin\\" + fileAddr;
+            string rootDir = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
+            string realFile = rootDir + "\\Admin\\" + fileAddr;
 
-            if (!IsUnderDirectory(realFile, str + "\\Admin"))
+            if (!IsUnderDirectory(realFile, rootDir + "\\Admin"))
                 throw new ServiceError("RestoreServiceError");
 
             if (!this.RestoreDB(DBInfo, realFile))
@@ -571,8 +571,8 @@ namespace Ufida.T.EAP.Services
 
                 //变量初始化
                 string directStr = System.Windows.Forms.Application.StartupPath;
-                string str = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
-                string strDataDir = str + "\\Data\\";
+                string rootDir = directStr.Substring(0, directStr.LastIndexOf(Path.DirectorySeparatorChar));
+                string strDataDir = rootDir + "\\Data\\";
 
                 string strLogicalDataFile = null;
                 string strLogicalLogFile = null;
@@ -645,9 +645,9 @@ namespace Ufida.T.EAP.Services
                     // The folder name is derived from the backup name. For example,
                     // C:\App\Admin\x.bak leads to C:\App\Admin\x as the source folder.
                     strFileDir=strFileDir.Remove(0,strFileDir.LastIndexOf("\\")+1);
-                    strFileDir = str + "\\Admin\\" + strFileDir.Replace(".bak", "");
-                    String strNewFileDir = str + "\\files";
-                    String strNewDestDir = str + dbInstance;
+                    strFileDir = rootDir + "\\Admin\\" + strFileDir.Replace(".bak", "");
+                    String strNewFileDir = rootDir + "\\files";
+                    String strNewDestDir = rootDir + dbInstance;
 
                     // billTemplates and envelopTemplates go into the shared folders. The other
                     // folders go into per-database folders named after the dsname, as DbBackup
