@@ -46,7 +46,6 @@ namespace Ufida.T.EAP.Services
             // dbName must match a dsname in DataBaseConfig.xml. Hashtable returns null for an
             // unknown key, and the next line then throws.
             DBInfo DBInfo = (DBInfo)DBInfos[dbName];
-            DBType dbType = DBInfo.DbType;
             string dbServer = DBInfo.DbServer;
             string dbInstance = DBInfo.DbInstance;
             string user = DBInfo.User;
@@ -146,7 +145,6 @@ namespace Ufida.T.EAP.Services
             // dbName must match a dsname in DataBaseConfig.xml. Hashtable returns null for an
             // unknown key, and the next line then throws.
             DBInfo DBInfo = (DBInfo)DBInfos[dbName];
-            DBType dbType = DBInfo.DbType;
             string dbServer = DBInfo.DbServer;
             string dbInstance = DBInfo.DbInstance;
             string user = DBInfo.User;
@@ -521,12 +519,10 @@ namespace Ufida.T.EAP.Services
         /// <returns></returns>
         private bool RestoreDB(DBInfo DBInfo, string strFileName)
         {
-            DBType dbType = DBInfo.DbType;
             string dbServer = DBInfo.DbServer;
             string dbInstance = DBInfo.DbInstance;
             string user = DBInfo.User;
             string password = DBInfo.Password;
-            string databaseName = dbInstance;
 
             
             SQLDMO.SQLServer sqlserver = new SQLDMO.SQLServerClass();
@@ -560,7 +556,7 @@ namespace Ufida.T.EAP.Services
                 {
                     int spid = qr.GetColumnLong(i, spidIndex);
                     string dbname = qr.GetColumnString(i, dbnameIndex);
-                    if (dbname.ToUpper() == databaseName.ToUpper())
+                    if (dbname.ToUpper() == dbInstance.ToUpper())
                     {
                         sqlserver.KillProcess(spid);
                     }
@@ -647,7 +643,6 @@ namespace Ufida.T.EAP.Services
                     strFileDir=strFileDir.Remove(0,strFileDir.LastIndexOf("\\")+1);
                     strFileDir = rootDir + "\\Admin\\" + strFileDir.Replace(".bak", "");
                     String strNewFileDir = rootDir + "\\files";
-                    String strNewDestDir = rootDir + dbInstance;
 
                     // billTemplates and envelopTemplates go into the shared folders. The other
                     // folders go into per-database folders named after the dsname, as DbBackup
