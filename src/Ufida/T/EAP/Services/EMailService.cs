@@ -35,9 +35,9 @@ namespace Ufida.T.EAP.Services
 			string strMailUser = mailUser;//邮箱登录名
 			string strMailPW = mailPassword;//邮箱登录密码
 
-			SMTP SendMail = new SMTP();
+			SMTP smtp = new SMTP();
 			//发送邮件。在上面的参数已经配置就可以了。	
-			SendMail.Send(strMailHost,strMailSenderAddr,strReceive,strMailUser,strMailPW,strSubject,strBody,"High","Text",""); 
+			smtp.Send(strMailHost,strMailSenderAddr,strReceive,strMailUser,strMailPW,strSubject,strBody,"High","Text",""); 
 		}
 
 		public IList ReceiveMail()
