@@ -62,18 +62,18 @@ namespace Ufida.T.EAP.Services
    
 
                 // The clone keeps the loop stable if connection entries change while it runs.
-                Hashtable hs_satu = (Hashtable)Ufida.T.EAP.Dal.DBConnectionFactory.DBInfos.Clone();
-                foreach (string key in hs_satu.Keys)
+                Hashtable dbInfos = (Hashtable)Ufida.T.EAP.Dal.DBConnectionFactory.DBInfos.Clone();
+                foreach (string key in dbInfos.Keys)
                 {
 
-                    DBSession db_saas1 = DBSessionFactory.getDBSession(key);
-                    if (db_saas1 == null)
+                    DBSession db = DBSessionFactory.getDBSession(key);
+                    if (db == null)
                     {
                         continue;
                     }
                     // Each database gets its own transaction. A failure rolls back that database
                     // only and moves on to the next.
-                    db_saas1.beginTransaction();
+                    db.beginTransaction();
                     try
                     {
                         //启用查询SQL
@@ -95,7 +95,7 @@ namespace Ufida.T.EAP.Services
 
 
 
-                        UFDataTable resultTable9 = db_saas1.search(seachSql9);
+                        UFDataTable resultTable9 = db.search(seachSql9);
                         if (resultTable9 != null && resultTable9.Count > 0)
                         {
                             // When a parameter has several rows, the last one wins. The same holds
@@ -118,7 +118,7 @@ namespace Ufida.T.EAP.Services
                             }
                         }
                         //查出提前天数
-                        UFDataTable resultTable = db_saas1.search(seachSql1);
+                        UFDataTable resultTable = db.search(seachSql1);
                         if (resultTable != null && resultTable.Count > 0)
                         {
                             for (int i = 0; i < resultTable.Count; i++)
@@ -139,7 +139,7 @@ namespace Ufida.T.EAP.Services
                         string seachSql = "select email from CRM_CustomerContactMan where convert(char(5),contactManBirthDay,110) = '" + queryDay + "'";
                  
 
-                        UFDataTable resultTable1 = db_saas1.search(seachSql2);
+                        UFDataTable resultTable1 = db.search(seachSql2);
                       
                         if (resultTable1 != null && resultTable1.Count > 0)
                         {
@@ -149,7 +149,7 @@ namespace Ufida.T.EAP.Services
                                 title = (row1.GetValue("paraValue")).ToString();
                             }
                         }
-                        UFDataTable resultTable2 = db_saas1.search(seachSql3);
+                        UFDataTable resultTable2 = db.search(seachSql3);
                        
                         if (resultTable2 != null && resultTable2.Count > 0)
                         {
@@ -161,7 +161,7 @@ namespace Ufida.T.EAP.Services
                         }  
                       
                            //发件邮箱
-                        UFDataTable resultTable3 = db_saas1.search(seachSql4);
+                        UFDataTable resultTable3 = db.search(seachSql4);
                      
                         if (resultTable3 != null && resultTable3.Count > 0)
                         {
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                            //查出邮箱服务器
-                        UFDataTable resultTable4 = db_saas1.search(seachSql5);
+                        UFDataTable resultTable4 = db.search(seachSql5);
                         if (resultTable4 != null && resultTable4.Count > 0)
                         {
                             for (int i = 0; i < resultTable4.Count; i++)
@@ -184,7 +184,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出端口
-                        UFDataTable resultTable5 = db_saas1.search(seachSql6);
+                        UFDataTable resultTable5 = db.search(seachSql6);
                         if (resultTable5 != null && resultTable5.Count > 0)
                         {
                             for (int i = 0; i < resultTable5.Count; i++)
@@ -197,7 +197,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出SMTP用户
-                        UFDataTable resultTable6 = db_saas1.search(seachSql7);
+                        UFDataTable resultTable6 = db.search(seachSql7);
                         if (resultTable6 != null && resultTable6.Count > 0)
                         {
                             for (int i = 0; i < resultTable6.Count; i++)
@@ -208,7 +208,7 @@ namespace Ufida.T.EAP.Services
                         }
 
                              //查出SMTP密码
-                        UFDataTable resultTable7 = db_saas1.search(seachSql8);
+                        UFDataTable resultTable7 = db.search(seachSql8);
 
                         if (resultTable7 != null && resultTable7.Count > 0)
                         {
@@ -236,16 +236,16 @@ namespace Ufida.T.EAP.Services
 
                         //邮件收件人
 
-                        IList ilfrom = db_saas1.find(seachSql);
+                        IList recipientRows = db.find(seachSql);
                         // With no matching birthdays, nothing is scheduled or sent for this
                         // database.
-                        if (ilfrom.Count > 0)
+                        if (recipientRows.Count > 0)
                         {
-                            toEmails = new string[ilfrom.Count];
-                            for (int i = 0; i < ilfrom.Count; i++)
+                            toEmails = new string[recipientRows.Count];
+                            for (int i = 0; i < recipientRows.Count; i++)
                             {
-                                IList ill = (IList)ilfrom[i];
-                                toEmails[i] = Convert.ToString(ill[0]);
+                                IList recipientRow = (IList)recipientRows[i];
+                                toEmails[i] = Convert.ToString(recipientRow[0]);
                             }
                         }
                         else continue;
@@ -276,17 +276,17 @@ namespace Ufida.T.EAP.Services
                             // element.
                             String cfgTime = productNodes[0].Attributes["time"].Value;
 
-                            string[] dayStr = null;
-                            String className = null;
+                            string[] salutations = null;
+                            String contactSql = null;
                             if (toEmails != null && toEmails.Length > 0)
                             {
-                                dayStr = new string[toEmails.Length];
+                                salutations = new string[toEmails.Length];
                                 for (int i = 0; i < toEmails.Length; i++)
                                 {
                                     // Doubled quotes keep an address containing an apostrophe a
                                     // string literal.
-                                    className = "select contactManCallName,name,contactManGender from CRM_CustomerContactMan where email = '" + toEmails[i].Replace("'", "''") + "'";
-                                    UFDataTable rt = db_saas1.search(className);
+                                    contactSql = "select contactManCallName,name,contactManGender from CRM_CustomerContactMan where email = '" + toEmails[i].Replace("'", "''") + "'";
+                                    UFDataTable rt = db.search(contactSql);
                                     if (rt != null)
                                     {
                                         if (rt.Count > 0)
@@ -294,39 +294,39 @@ namespace Ufida.T.EAP.Services
                                             // If several contacts share an address, only the first
                                             // row is used.
                                             UFDataRow row = rt[0];
-                                            string[] day_str = new string[3];
+                                            string[] contact = new string[3];
                                             if (row.GetValue("contactManCallName") != null)
-                                                day_str[0] = (row.GetValue("contactManCallName")).ToString();
+                                                contact[0] = (row.GetValue("contactManCallName")).ToString();
                                             else
-                                                day_str[0] = string.Empty;
+                                                contact[0] = string.Empty;
                                             if (row.GetValue("contactManGender") != null)
-                                                day_str[1] = (row.GetValue("contactManGender")).ToString();
+                                                contact[1] = (row.GetValue("contactManGender")).ToString();
                                             else
-                                                day_str[1] = string.Empty;
+                                                contact[1] = string.Empty;
                                             if (row.GetValue("name") != null)
-                                                day_str[2] = (row.GetValue("name")).ToString();                                          
+                                                contact[2] = (row.GetValue("name")).ToString();                                          
                                             else
-                                                day_str[2] = string.Empty;  
+                                                contact[2] = string.Empty;  
 
                                             // Gender codes become Chinese honorifics. Any other
                                             // value is kept as is.
-                                            if(day_str[1]=="Female") {
-                                                day_str[1]="女士";
-                                            }else if(day_str[1] == "Male") {
-                                                day_str[1]="先生";
+                                            if(contact[1]=="Female") {
+                                                contact[1]="女士";
+                                            }else if(contact[1] == "Male") {
+                                                contact[1]="先生";
                                              }
 
                                             // A call name wins. Otherwise the salutation is the
                                             // name followed by the honorific. With no contact row,
-                                            // dayStr[i] stays null and the text starts with ":  ".
-                                            if (day_str[0] != string.Empty && day_str[0].Length > 0)
+                                            // salutations[i] stays null and the text starts with ":  ".
+                                            if (contact[0] != string.Empty && contact[0].Length > 0)
                                             {
-                                                dayStr[i] = day_str[0];
+                                                salutations[i] = contact[0];
                                             }
                                             else
                                             {
 
-                                                dayStr[i] = day_str[2]+day_str[1];
+                                                salutations[i] = contact[2]+contact[1];
                                             }
 
                                         }
@@ -353,7 +353,7 @@ namespace Ufida.T.EAP.Services
                                 emailTask.SmtpServer = smtpServer;   //smtpServer
                                 emailTask.Port = port;  //port端口
                                 emailTask.Fromemail = fromemail; //fromemail  发件人地址
-                                emailTask.Message = dayStr[i] + ":  " + message;  //message
+                                emailTask.Message = salutations[i] + ":  " + message;  //message
                                 emailTask.SmtpUser = smtpUser;
                                 emailTask.SmtpPassword = smtpPassword;
                                 emailTask.ToEmails = Email;
@@ -369,7 +369,7 @@ namespace Ufida.T.EAP.Services
                                 // A failed send is logged, and the other recipients still go on.
                                 try
                                 {
-                                    SendSMTPEMail(smtpServer, port, fromemail,  dayStr[i] + ":  " + message, smtpUser, smtpPassword, Email);
+                                    SendSMTPEMail(smtpServer, port, fromemail,  salutations[i] + ":  " + message, smtpUser, smtpPassword, Email);
                                 }
                                 catch (Exception e)
                                 {
@@ -391,17 +391,17 @@ namespace Ufida.T.EAP.Services
                             return;
                         }
 
-                        db_saas1.commit();
+                        db.commit();
                     }
 
                     catch (Exception ex)
                     {
                         log.Warn(ex.Message);
-                        db_saas1.rollback();
+                        db.rollback();
                     }
                     finally
                     {
-                        db_saas1.endTransaction();
+                        db.endTransaction();
                     }
                 }
             }
@@ -416,7 +416,7 @@ namespace Ufida.T.EAP.Services
         #endregion
 
         //接口
-        public static void SendSMTPEMail(string strSmtpServer, int strPort, string strFrom, string strBody, string strUser, string strPwd, params string[] strto)
+        public static void SendSMTPEMail(string strSmtpServer, int port, string strFrom, string strBody, string strUser, string strPwd, params string[] strto)
         {
             try
             {
@@ -424,7 +424,7 @@ namespace Ufida.T.EAP.Services
                 {
                     if (!string.IsNullOrEmpty(strto[i]))
                     {
-                        using (SmtpClient client = new SmtpClient(strSmtpServer, strPort))
+                        using (SmtpClient client = new SmtpClient(strSmtpServer, port))
                         using (MailMessage msg = new MailMessage(strFrom, strto[i]))
                         {
                             msg.Subject = "生日祝贺！";

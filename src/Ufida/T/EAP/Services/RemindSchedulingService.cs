@@ -189,8 +189,7 @@ namespace Ufida.T.EAP.Services
                                 vo.FixedMode = this.EnumInvert("单次");
 
                             vo.IsEmail = (iList[18].ToString() == "0" ? false : true);
-                            string ss = iList[19].ToString();
-                            vo.IsHistory = (ss == "0" ? false : true);
+                            vo.IsHistory = (iList[19].ToString() == "0" ? false : true);
                             vo.ParentID = iList[20].ToString();
 
                             // Created and Updated are set only when the column is non-empty, and
@@ -208,9 +207,9 @@ namespace Ufida.T.EAP.Services
 
 
                             // Stays null when the activity has no entry in the table.
-                            vo.Customer = (IList)(ArrayList)CustomerHashtable[vo.ID.ToString()];
+                            vo.Customer = (ArrayList)CustomerHashtable[vo.ID.ToString()];
 
-                            vo.CustomerContactMan = (IList)(ArrayList)CustomerContactManHashtable[vo.ID.ToString()];
+                            vo.CustomerContactMan = (ArrayList)CustomerContactManHashtable[vo.ID.ToString()];
                             bool flag = true;
 
                             //参与人
@@ -335,10 +334,9 @@ namespace Ufida.T.EAP.Services
             {
                 DateTime dtActivity = DateTime.Parse(strDateTime); //获取日程的时间
 
-                string str = strRemindTime;                        //获取提前提醒的时间
 
 
-                string[] aryDate = str.Split('-');
+                string[] aryDate = strRemindTime.Split('-');
 
 
                 DateTime dtNow = System.DateTime.Now;              //当前时间
@@ -356,24 +354,24 @@ namespace Ufida.T.EAP.Services
                     double d = 0;
                     // False means the start time is already past; true means it is still ahead.
                     flag = false;                                  //日程时间超过当前时间false
-                    int dobu = System.Convert.ToInt32(aryDate[1]);
+                    int amount = System.Convert.ToInt32(aryDate[1]);
                     if (aryDate[0].Equals("01"))   //分
                     {
 
-                        d = ts1.TotalMinutes / dobu;
+                        d = ts1.TotalMinutes / amount;
 
                     }
                     else if (aryDate[0].Equals("02"))   //小时
                     {
 
-                        d = ts1.TotalHours / dobu;
+                        d = ts1.TotalHours / amount;
                     }
 
                     else if (aryDate[0].Equals("03"))   //天
                     {
 
 
-                        d = ts1.TotalDays / dobu;
+                        d = ts1.TotalDays / amount;
                     }
 
                     // When now falls exactly on a multiple of the start, d is near zero, and the
