@@ -124,9 +124,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -150,9 +150,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -201,9 +201,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -420,9 +420,9 @@ namespace Ufida.T.EAP.Services
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
 
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -516,9 +516,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -584,9 +584,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -788,9 +788,9 @@ namespace Ufida.T.EAP.Services
                 long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
                 Console.WriteLine("dbSearch use:" + t2);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.find error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.find error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -931,9 +931,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -979,9 +979,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -998,9 +998,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
