@@ -121,12 +121,12 @@ namespace Ufida.T.EAP.Services
 							// Each joined table gets an alias built from the display field, the
 							// table and a fresh GUID, so two Ref fields on the same table do not
 							// collide. The display column comes back as RefDispField + Name.
-							string colname = fldtemp.RefDispField + reftable + TGuid.New32Guid();
-							strField.Append(colname).Append(".");
+							string tableAlias = fldtemp.RefDispField + reftable + TGuid.New32Guid();
+							strField.Append(tableAlias).Append(".");
 							strField.Append(fldtemp.RefDispField).Append(" ").Append(fldtemp.RefDispField + fldtemp.Name).Append(",");
 							sbtable.Append(billItemAttr.MainTable).Append(".");
 							sbtable.Append(fldtemp.Name).Append(",");
-							sbRefTable.Append("\n left join ").Append(reftable).Append(" ").Append(colname).Append(" on ").Append(colname).Append(".id=").Append(billItemAttr.MainTable).Append(".").Append(fldtemp.Name);
+							sbRefTable.Append("\n left join ").Append(reftable).Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=").Append(billItemAttr.MainTable).Append(".").Append(fldtemp.Name);
 						}
 						else
 						{

@@ -633,13 +633,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -719,13 +719,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -847,13 +847,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -1107,13 +1107,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1198,11 +1198,11 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1286,13 +1286,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1368,13 +1368,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
