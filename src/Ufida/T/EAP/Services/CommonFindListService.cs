@@ -1026,17 +1026,17 @@ namespace Ufida.T.EAP.Services
             }
             for (lcv = 0; lcv < list.Count; lcv++)
             {
-                IList list1 = (IList)list[lcv];
-                if (list1[0].ToString() == "1")
+                IList row = (IList)list[lcv];
+                if (row[0].ToString() == "1")
                     where = " Where createdby='" + SqlEscape(userID) + "' ";
-                if (list1[0].ToString() == "2")
+                if (row[0].ToString() == "2")
                 {
                     string usersid = this.GetMyUsers(userID).Replace(",", "','");
                     if (usersid == "")
                         return " where 1=0 ";
                     where = " Where createdby in('" + usersid + "')";
                 }
-                if (list1[0].ToString() == "3")
+                if (row[0].ToString() == "3")
                     return "";
             }
             return where;
@@ -1051,8 +1051,8 @@ namespace Ufida.T.EAP.Services
                 return "";
             for (int lcv = 0; lcv < list.Count; lcv++)
             {
-                IList list1 = (IList)list[lcv];
-                usersID = usersID + list1[0].ToString().Trim() + ",";
+                IList row = (IList)list[lcv];
+                usersID = usersID + row[0].ToString().Trim() + ",";
             }
             if (usersID.Length > 0)
                 usersID = usersID.Remove(usersID.Length - 1);
