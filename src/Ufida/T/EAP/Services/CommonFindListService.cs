@@ -783,9 +783,9 @@ namespace Ufida.T.EAP.Services
             IList list = null;
             try
             {
-                long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+                long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
                 list = DBSessionFactory.getDBSession().find(paraSql);
-                long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+                long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
                 Console.WriteLine("dbSearch use:" + t2);
             }
             catch (DatabaseError dbError)
@@ -806,10 +806,10 @@ namespace Ufida.T.EAP.Services
         [ServiceMethod(CompressionLevel = CompressionLevel.None)]
         public IList findCustomersByGroupID(string groupid)
         {
-            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
             string select = GetCustomerListSql("Customer", groupid);
             IList list = excuteListSql(select, "Customer");
-            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
             Console.WriteLine("service find use:" + t2);
             return list;
         }
@@ -913,10 +913,10 @@ namespace Ufida.T.EAP.Services
         [ServiceMethod(CompressionLevel = CompressionLevel.None)]
         public IList find(string objectName)
         {
-            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
             string select = GetListSql(objectName, "");
             IList list = excuteListSql(select, objectName);
-            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
             Console.WriteLine("service find use:" + t2);
             return list;
         }
