@@ -158,7 +158,7 @@ namespace Ufida.T.EAP.Services
 			}
 		}
 
-		private string getMulRefValue(string objectname, string fieldname, string refObject, string id)
+		private string getMulRefValue(string objectname, string mulRefTable, string refObject, string id)
 		{
 			if (id == null)
 			{
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
 			// Reads the table named by MulRefTable. For example, objectName "Order" and link
 			// "Product" give select idProduct ... where idOrder = id. The result looks like
 			// "a;b;", with a trailing semicolon.
-			IList list = session.find("select id" + refObject + " from " + fieldname + " where id" + objectname + "='" + escapeSql(id) + "'");
+			IList list = session.find("select id" + refObject + " from " + mulRefTable + " where id" + objectname + "='" + escapeSql(id) + "'");
 			if (list.Count == 0)
 			{
 				return null;

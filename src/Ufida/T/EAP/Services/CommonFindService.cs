@@ -98,14 +98,14 @@ namespace Ufida.T.EAP.Services
 			return AllField;
 		}
 
-		private String getMulRefValue(String objectname,String fieldname,String refObject , String id)
+		private String getMulRefValue(String objectname,String mulRefTable,String refObject , String id)
 		{
 			if (id == null) return null;
 			if (id.Equals(""))return null;
             // The link table has columns named "id" plus each object name. For objects "order" and
             // "item" this reads iditem where idorder matches. The ids are joined with a trailing
             // ";", e.g. "a;b;".
-            IList idList = DBSessionFactory.getDBSession().find("select id" + refObject + " from " + fieldname + " where id" + objectname + "='" + escapeSql(id) + "'");
+            IList idList = DBSessionFactory.getDBSession().find("select id" + refObject + " from " + mulRefTable + " where id" + objectname + "='" + escapeSql(id) + "'");
 			if (idList.Count == 0)return null;
 			String ids = "";
 			for(int i=0;i<idList.Count;i++)
