@@ -212,9 +212,8 @@ namespace Ufida.T.EAP.Services
 				return "";
 			}
 			string refTable = new BusinessObjectService().getObjectByName(linkObject).MainTable;
-			string source = ids;
 			// Empty entries, such as the one after the trailing semicolon, are skipped.
-			string[] idarray = source.Split(';');
+			string[] idarray = ids.Split(';');
 			string idinClause = "";
 			foreach (string id in idarray)
 			{
