@@ -437,7 +437,6 @@ namespace Ufida.T.EAP.Services
                                 {
                                     columnName = f1.Name;
                                     f.Type = f1.Type;
-                                    f.Type = f1.Type;
                                     string FieldValue = DBSessionFactory.getFieldValueString(f.Type, f.Value);
                                     if (f1.NotNull)
                                     {
