@@ -413,10 +413,10 @@ namespace Ufida.T.EAP.Services
             Field[] fs = FieldHelper.getAllFieldByObject(objectName);
             StringBuilder sbMain = new StringBuilder(" insert into " + oa.MainTable + "(");
             StringBuilder sbMainValue = new StringBuilder(")values(");
-            DBSession session1 = DBSessionFactory.getDBSession();
+            DBSession dbSession = DBSessionFactory.getDBSession();
             try
             {
-                session1.beginTransaction();
+                dbSession.beginTransaction();
                 string headId = null;
                 foreach (Field f in fsInput)
                 {
@@ -445,14 +445,14 @@ namespace Ufida.T.EAP.Services
                                     }
                                     if (f1.PrimaryKey)
                                     {
-                                        if (session1.getCount(oa.MainTable, f1.Name + "=" + FieldValue) > 0)
+                                        if (dbSession.getCount(oa.MainTable, f1.Name + "=" + FieldValue) > 0)
                                         {
                                             throw new Exception("keyerror");
                                         }
                                     }
                                     if (f1.Limited != null && f1.Limited != "")
                                     {
-                                        if (session1.find("select 1 where " + f1.Limited.Replace(f1.Name, FieldValue)).Count == 0)
+                                        if (dbSession.find("select 1 where " + f1.Limited.Replace(f1.Name, FieldValue)).Count == 0)
                                         {
                                             throw new Exception("limitederr");
                                         }
@@ -472,7 +472,7 @@ namespace Ufida.T.EAP.Services
                 sbMain.Append(sbMainValue);
                 sbMain.Append("'").Append(System.DateTime.Now.ToString()).Append("','");
                 sbMain.Append(lu.UserID).Append("')");
-                session1.execute(sbMain.ToString());
+                dbSession.execute(sbMain.ToString());
                 ObjectAttr bioa = new BusinessObjectService().getObjectByName(oa.BillItem);
                 Field[] bifs = new FieldService().getAllFieldByObject(oa.BillItem);
                 sbMain.Length = 0;
@@ -523,21 +523,21 @@ namespace Ufida.T.EAP.Services
                     }
                     sbCols.Append("'").Append(System.DateTime.Now.ToString()).Append("','");
                     sbCols.Append(lu.UserID).Append("','").Append(headId == null ? null : headId.Replace("'", "''")).Append("')");
-                    session1.execute(sbCols.ToString());
+                    dbSession.execute(sbCols.ToString());
                 }
 
 
-                session1.commit();
+                dbSession.commit();
             }
             catch (Exception ex)
             {
                 log.Warn(ex.Message);
-                session1.rollback();
+                dbSession.rollback();
                 throw ex;
             }
             finally
             {
-                session1.close();
+                dbSession.close();
             }
         }
         private static readonly ILog log = LogManager.GetLogger("CommonBillNewSaveService");
