@@ -31,7 +31,7 @@ namespace Ufida.T.EAP.Services
 			//得到主档对象字段集合
 			Field[] allDef = new FieldService().getAllFieldByObject(objectName);
 		
-			StringBuilder insert = new StringBuilder(" update   "+objAttr.MainTable +" set ");
+			StringBuilder update = new StringBuilder(" update   "+objAttr.MainTable +" set ");
 		
 			//开始事务处理
 			DBSession db = DBSessionFactory.getDBSession();
@@ -67,16 +67,16 @@ namespace Ufida.T.EAP.Services
 								}
 							}
 							string value = DBSessionFactory.getFieldValueString(f.Type,f.Value);
-							insert.Append(f.Name).Append("=");
-							insert.Append(value).Append(",");
+							update.Append(f.Name).Append("=");
+							update.Append(value).Append(",");
 						}
 					}
 				}
-				insert.Append("Updated='").Append( DateTime.Now.ToString()).Append("',");
-				insert.Append("UpdatedBy='").Append(user.UserID).Append("' ");
-				insert.Append(where);
+				update.Append("Updated='").Append( DateTime.Now.ToString()).Append("',");
+				update.Append("UpdatedBy='").Append(user.UserID).Append("' ");
+				update.Append(where);
 				//更新主档
-				db.execute(insert.ToString());
+				db.execute(update.ToString());
 		
 				//插入表体
 				ObjectAttr  objAttrBill= new BusinessObjectService().getObjectByName(objAttr.BillItem);
@@ -85,9 +85,9 @@ namespace Ufida.T.EAP.Services
 				//删除行
 
 				db.execute("delete from "+objAttrBill.MainTable+" where "+objAttrBill.BillItemRefField+"='"+strId.Replace("'","''")+"'");									 
-				StringBuilder sbTemp = new StringBuilder();
+				StringBuilder insertHead = new StringBuilder();
 			
-				sbTemp.Append(" insert into "+objAttrBill.MainTable+" (");
+				insertHead.Append(" insert into "+objAttrBill.MainTable+" (");
 				foreach(Field f in fsCol)
 				{
 					if(f.Name=="ID")
@@ -107,13 +107,13 @@ namespace Ufida.T.EAP.Services
 					}
 					//对于系统字段，默认给值
 					if(f.Type!="MulRef"&&f.Type!="Fun"&&!f.AssistantField)
-						sbTemp.Append(f.Name).Append(",");
+						insertHead.Append(f.Name).Append(",");
 				}
-				sbTemp.Append("Created,CreatedBy,").Append(objAttrBill.BillItemRefField).Append(")values(");
+				insertHead.Append("Created,CreatedBy,").Append(objAttrBill.BillItemRefField).Append(")values(");
 				for(int i=0;i<lBody.Count;i++)
 				{
 					StringBuilder sbValue = new StringBuilder();
-					sbValue.Append(sbTemp);
+					sbValue.Append(insertHead);
 					IList listRow = (IList)lBody[i];
 					for(int j=0;j<listRow.Count;j++)
 					{
