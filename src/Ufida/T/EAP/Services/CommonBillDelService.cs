@@ -21,14 +21,14 @@ namespace Ufida.T.EAP.Services
     public void delete(string objectName,string id)
     {
       ObjectAttr obj=new BusinessObjectService().getObjectByName(objectName);
-      ObjectAttr obj1=new BusinessObjectService().getObjectByName(obj.BillItem);
+      ObjectAttr billItemObj=new BusinessObjectService().getObjectByName(obj.BillItem);
 
       string safeId=id==null?null:id.Replace("'","''");
       DBSession session = DBSessionFactory.getDBSession();
       try
       {
         session.beginTransaction();
-        session.execute("delete from "+obj1.MainTable+" where  "+obj1.BillItemRefField+"='"+safeId+"'");
+        session.execute("delete from "+billItemObj.MainTable+" where  "+billItemObj.BillItemRefField+"='"+safeId+"'");
         session.execute("delete from "+obj.MainTable+" where id='"+safeId+"'");
         session.commit();
       }
