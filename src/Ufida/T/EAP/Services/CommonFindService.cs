@@ -84,10 +84,10 @@ namespace Ufida.T.EAP.Services
 				// exceptions pass through unchanged.
 				throw new ServiceError (objectName,"查找对象的字段错误",null ,dberror);
 			}
-			catch (BaseError hierror)
+			catch (BaseError baseError)
 			{
-				log.Warn (hierror.Message);
-				throw hierror;
+				log.Warn (baseError.Message);
+				throw baseError;
 			}
 			catch (Exception e)
 			{
