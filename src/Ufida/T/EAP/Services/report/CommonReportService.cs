@@ -468,7 +468,7 @@ namespace Ufida.T.EAP.Services.report
             XMLDoc.XmlResolver = null;
             //装载报表字段配置文件。
 
-            string configFilePath = GetFieldDateInfoPath("ReportFieldInfoConfig.xml");
+            string configFilePath = GetFieldDataInfoPath("ReportFieldInfoConfig.xml");
 
             XMLDoc.Load(configFilePath);
             //获得根节点的子节点
@@ -509,7 +509,7 @@ namespace Ufida.T.EAP.Services.report
         /// <summary>
         /// 获取字段XML配置文件路径
         /// </summary>
-        private string GetFieldDateInfoPath(string parafileName)
+        private string GetFieldDataInfoPath(string parafileName)
         {
             return Constants.getAbsolutePath("\\files\\QueryXML\\") + parafileName;
         }
