@@ -250,7 +250,7 @@ namespace Ufida.T.EAP.Services.report
                 Assembly dll = Assembly.LoadFrom(path);
                 Type cls = dll.GetType(paraClass);
 
-                IBusinessReportLogic subInvoke = (IBusinessReportLogic)Activator.CreateInstance(cls);
+                IBusinessReportLogic reportLogic = (IBusinessReportLogic)Activator.CreateInstance(cls);
                 
                 IList groupFieldList = new ArrayList();
                 foreach (XMLReportFieldVO fieldVO in paraFieldList)
@@ -261,22 +261,22 @@ namespace Ufida.T.EAP.Services.report
 
                 string filterSql = SpellFilterSql(paraFilterList);
 
-                IList grdHead = subInvoke.GetGridBodyFieldName();
-                IList dr = subInvoke.GetGridBodyFieldValue(filterSql, groupFieldList);
+                IList grdHead = reportLogic.GetGridBodyFieldName();
+                IList rows = reportLogic.GetGridBodyFieldValue(filterSql, groupFieldList);
 
-                IList headerObj = subInvoke.GetGridHeaderValue();
+                IList headerObj = reportLogic.GetGridHeaderValue();
                 session.setAttribute("report_headerData", headerObj);
 
-                IList footerObj = subInvoke.GetGridFooterValue();
+                IList footerObj = reportLogic.GetGridFooterValue();
                 session.setAttribute("report_footerData", footerObj);
 
                 grid.Add((ArrayList)grdHead);
 
-                if (dr != null)
+                if (rows != null)
                 {
-                    foreach (ArrayList dcRow in dr)
+                    foreach (ArrayList row in rows)
                     {
-                        grid.Add(dcRow);
+                        grid.Add(row);
                     }
                 }
             }
