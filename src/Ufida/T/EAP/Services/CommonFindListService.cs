@@ -182,16 +182,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
@@ -497,16 +497,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
@@ -960,16 +960,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
