@@ -121,12 +121,12 @@ namespace Ufida.T.EAP.Services
 							// Each joined table gets an alias built from the display field, the
 							// table and a fresh GUID, so two Ref fields on the same table do not
 							// collide. The display column comes back as RefDispField + Name.
-							string colname = fldtemp.RefDispField + reftable + TGuid.New32Guid();
-							strField.Append(colname).Append(".");
+							string tableAlias = fldtemp.RefDispField + reftable + TGuid.New32Guid();
+							strField.Append(tableAlias).Append(".");
 							strField.Append(fldtemp.RefDispField).Append(" ").Append(fldtemp.RefDispField + fldtemp.Name).Append(",");
 							sbtable.Append(billItemAttr.MainTable).Append(".");
 							sbtable.Append(fldtemp.Name).Append(",");
-							sbRefTable.Append("\n left join ").Append(reftable).Append(" ").Append(colname).Append(" on ").Append(colname).Append(".id=").Append(billItemAttr.MainTable).Append(".").Append(fldtemp.Name);
+							sbRefTable.Append("\n left join ").Append(reftable).Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=").Append(billItemAttr.MainTable).Append(".").Append(fldtemp.Name);
 						}
 						else
 						{
@@ -158,7 +158,7 @@ namespace Ufida.T.EAP.Services
 			}
 		}
 
-		private string getMulRefValue(string objectname, string fieldname, string refObject, string id)
+		private string getMulRefValue(string objectname, string mulRefTable, string refObject, string id)
 		{
 			if (id == null)
 			{
@@ -173,7 +173,7 @@ namespace Ufida.T.EAP.Services
 			// Reads the table named by MulRefTable. For example, objectName "Order" and link
 			// "Product" give select idProduct ... where idOrder = id. The result looks like
 			// "a;b;", with a trailing semicolon.
-			IList list = session.find("select id" + refObject + " from " + fieldname + " where id" + objectname + "='" + escapeSql(id) + "'");
+			IList list = session.find("select id" + refObject + " from " + mulRefTable + " where id" + objectname + "='" + escapeSql(id) + "'");
 			if (list.Count == 0)
 			{
 				return null;
@@ -212,9 +212,8 @@ namespace Ufida.T.EAP.Services
 				return "";
 			}
 			string refTable = new BusinessObjectService().getObjectByName(linkObject).MainTable;
-			string source = ids;
 			// Empty entries, such as the one after the trailing semicolon, are skipped.
-			string[] idarray = source.Split(';');
+			string[] idarray = ids.Split(';');
 			string idinClause = "";
 			foreach (string id in idarray)
 			{

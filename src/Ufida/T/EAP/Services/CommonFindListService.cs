@@ -124,9 +124,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -150,9 +150,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -182,16 +182,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
@@ -201,9 +201,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -420,9 +420,9 @@ namespace Ufida.T.EAP.Services
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
 
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -497,16 +497,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
@@ -516,9 +516,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -584,9 +584,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -633,13 +633,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -719,13 +719,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -783,14 +783,14 @@ namespace Ufida.T.EAP.Services
             IList list = null;
             try
             {
-                long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+                long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
                 list = DBSessionFactory.getDBSession().find(paraSql);
-                long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+                long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
                 Console.WriteLine("dbSearch use:" + t2);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.find error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.find error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -806,10 +806,10 @@ namespace Ufida.T.EAP.Services
         [ServiceMethod(CompressionLevel = CompressionLevel.None)]
         public IList findCustomersByGroupID(string groupid)
         {
-            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
             string select = GetCustomerListSql("Customer", groupid);
             IList list = excuteListSql(select, "Customer");
-            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
             Console.WriteLine("service find use:" + t2);
             return list;
         }
@@ -847,13 +847,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(theColumn.RefDispField + theColumn.Name).Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("MulRef"))
@@ -913,10 +913,10 @@ namespace Ufida.T.EAP.Services
         [ServiceMethod(CompressionLevel = CompressionLevel.None)]
         public IList find(string objectName)
         {
-            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000;
+            long t1 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond;
             string select = GetListSql(objectName, "");
             IList list = excuteListSql(select, objectName);
-            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / 10000 - t1;
+            long t2 = (DateTime.Now.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, 0).Ticks) / TimeSpan.TicksPerMillisecond - t1;
             Console.WriteLine("service find use:" + t2);
             return list;
         }
@@ -931,9 +931,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatchFirst(select, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -960,16 +960,16 @@ namespace Ufida.T.EAP.Services
                     int yu = allList.Count % pageSize;
                     if (yu > 0)
                         pageNum++;
-                    IList smallList = allList.GetRange(0, pageSize);//开始
+                    IList firstPage = allList.GetRange(0, pageSize);//开始
                     for (int i = 1; i < pageNum - 1; i++)
                     {
-                        IList bigList = allList.GetRange(i * pageSize, pageSize);
-                        session.setAttribute(sessionid + "_" + i, bigList);
+                        IList page = allList.GetRange(i * pageSize, pageSize);
+                        session.setAttribute(sessionid + "_" + i, page);
                     }
-                    IList bigList2 = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
-                    session.setAttribute(sessionid + "_" + (pageNum - 1), bigList2);
+                    IList lastPage = allList.GetRange((pageNum - 1) * pageSize, yu > 0 ? yu : pageSize);//结尾
+                    session.setAttribute(sessionid + "_" + (pageNum - 1), lastPage);
                     list[0] = allList.Count;
-                    list[1] = smallList;
+                    list[1] = firstPage;
                     return list;
                 }
                 else
@@ -979,9 +979,9 @@ namespace Ufida.T.EAP.Services
                     return list;
                 }
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatchFirst error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -998,9 +998,9 @@ namespace Ufida.T.EAP.Services
             {
                 list = DBSessionFactory.getDBSession().findBatch(select, page, pageSize);
             }
-            catch (DatabaseError oracleerr)
+            catch (DatabaseError dbError)
             {
-                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, oracleerr);
+                ServiceError err = new ServiceError(objectName, "commonfindlistservice.findBatch error ", null, dbError);
                 throw err;
             }
             catch (Exception e)
@@ -1026,17 +1026,17 @@ namespace Ufida.T.EAP.Services
             }
             for (lcv = 0; lcv < list.Count; lcv++)
             {
-                IList list1 = (IList)list[lcv];
-                if (list1[0].ToString() == "1")
+                IList row = (IList)list[lcv];
+                if (row[0].ToString() == "1")
                     where = " Where createdby='" + SqlEscape(userID) + "' ";
-                if (list1[0].ToString() == "2")
+                if (row[0].ToString() == "2")
                 {
                     string usersid = this.GetMyUsers(userID).Replace(",", "','");
                     if (usersid == "")
                         return " where 1=0 ";
                     where = " Where createdby in('" + usersid + "')";
                 }
-                if (list1[0].ToString() == "3")
+                if (row[0].ToString() == "3")
                     return "";
             }
             return where;
@@ -1051,8 +1051,8 @@ namespace Ufida.T.EAP.Services
                 return "";
             for (int lcv = 0; lcv < list.Count; lcv++)
             {
-                IList list1 = (IList)list[lcv];
-                usersID = usersID + list1[0].ToString().Trim() + ",";
+                IList row = (IList)list[lcv];
+                usersID = usersID + row[0].ToString().Trim() + ",";
             }
             if (usersID.Length > 0)
                 usersID = usersID.Remove(usersID.Length - 1);
@@ -1107,13 +1107,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1198,11 +1198,11 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1286,13 +1286,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
@@ -1368,13 +1368,13 @@ namespace Ufida.T.EAP.Services
                 else if (theColumn.Type.Equals("Ref"))
                 {
                     String secondObject = new BusinessObjectService().getObjectByName(theColumn.LinkObject).MainTable;
-                    string sql_temp = theColumn.RefDispField + secondObject + TGuid.New32Guid();
-                    selectColumn.Append(sql_temp).Append(".");
+                    string tableAlias = theColumn.RefDispField + secondObject + TGuid.New32Guid();
+                    selectColumn.Append(tableAlias).Append(".");
                     selectColumn.Append(theColumn.RefDispField).Append(" ").Append(" id ").Append(",");
                     secondSelectColumn.Append(sObject).Append(".");
                     secondSelectColumn.Append(theColumn.Name).Append(",");
                     selectLeftJoin.Append("\n left join ").Append(secondObject);
-                    selectLeftJoin.Append(" ").Append(sql_temp).Append(" on ").Append(sql_temp).Append(".id=")
+                    selectLeftJoin.Append(" ").Append(tableAlias).Append(" on ").Append(tableAlias).Append(".id=")
                         .Append(sObject).Append(".").Append(theColumn.Name);
                 }
                 else if (theColumn.Type.Equals("Fun"))
